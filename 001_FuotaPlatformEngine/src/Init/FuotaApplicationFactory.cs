@@ -1,0 +1,46 @@
+using FuotaPlatformEngine.Configuration;
+using IngeliStd.Configuration;
+using IngeliStd.Service.Applications;
+using IngeliStd.Service.Rbac;
+using IngeliStd.Service.Rbac.Model;
+using IngeliStdDatabase.Context;
+
+namespace FuotaPlatformEngine.Init;
+
+public class FuotaApplicationFactory : IApplicationFactory
+{
+    /// <summary>
+    /// Shared by the admin role and super admin setup in the database factory; changing it detaches
+    /// existing roles.
+    /// </summary>
+    public const string FuotaCredentialScopeId = "6d07c1c3bb0dd142796c8afe";
+    public const string FuotaPlatformAppId = "fuotaPlatformApp";
+    public const string IngeliTheme = "Ingeli";
+    private const string _ingeliTag = "ingeli";
+    /// <summary>
+    /// Compile-time interpolation of two constants gives "fuotaPlatformApp_ingeli".
+    /// </summary>
+    public const string FuotaPlatformAppIngeliEndpointId = $"{FuotaPlatformAppId}_{_ingeliTag}";
+
+    /// <summary>
+    /// Registers the credential scope before the application that references it, then the endpoint
+    /// that references the application.
+    /// </summary>
+    public void InitializeApplicationContext()
+    {
+        var compagnieCredentialScope = new CredentialScope(FuotaCredentialScopeId, "Fuota App");
+        RbacContext.Instance.AddCredentialScope(compagnieCredentialScope);
+
+        var compagnieA = new ApplicationAuthenticated(FuotaPlatformAppId,
+            "Fuota Platform App", compagnieCredentialScope, AccessMode.Private);
+        ApplicationContext.Instance.AddApplication(compagnieA);
+
+        // The endpoint email and URL come from configuration, so each deployment can point
+        // elsewhere.
+        var compagnieAEndpoints = ConfigurationProvider.Instance.GetConfiguration<FuotaPlatformAppEndpointsConfiguration>();
+        var compagnieAIngeliEndpoint = new ApplicationEndpoint(
+            FuotaPlatformAppIngeliEndpointId, "Fuota Platform App", IngeliTheme,
+            compagnieAEndpoints.IngeliEmail, compagnieAEndpoints.IngeliUrl, compagnieA);
+        ApplicationContext.Instance.AddApplicationEndpoint(compagnieAIngeliEndpoint);
+    }
+}

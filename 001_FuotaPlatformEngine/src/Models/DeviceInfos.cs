@@ -1,0 +1,20 @@
+using IngeliStdDatabase.Attributes;
+using IngeliStdDatabase.Entity;
+using IngeliStdDatabase.Enums;
+
+namespace FuotaPlatformEngine.Models;
+
+/// <summary>
+/// Device snapshot kept inside each update request; the short stored keys must stay stable.
+/// </summary>
+public class DeviceInfos : IdbEmbedded
+{
+    [IdbProperty("r", SerializationTarget.All)]
+    public string? Reference { get; set; }
+
+    [IdbProperty("dn", SerializationTarget.All)]
+    public string? DisplayName { get; set; }
+
+    [IdbProperty("fv", SerializationTarget.All)]
+    public string? FirmwareVersion { get; set; }
+}

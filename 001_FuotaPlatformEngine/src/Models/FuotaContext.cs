@@ -1,0 +1,36 @@
+using IngeliStdDatabase.Attributes;
+using IngeliStdDatabase.Entity;
+using IngeliStdDatabase.Enums;
+
+namespace FuotaPlatformEngine.Models;
+
+/// <summary>
+/// Platform-wide update settings stored as a revisioned entity; the reference lists start empty,
+/// never null.
+/// </summary>
+public class FuotaContext : IdbRevisionEntity
+{
+    [IdbProperty("aue", SerializationTarget.All)]
+    public bool IsAutoUpdateEnabled { get; set; }
+
+    [IdbProperty("tfv", SerializationTarget.All)]
+    public string? TargetFirmwareVersion { get; set; }
+
+    [IdbProperty("fdl", SerializationTarget.All)]
+    public string? FirmwareDownloadLink { get; set; }
+
+    /// <summary>
+    /// The shown code sets no range; zero or negative values are not guarded here.
+    /// </summary>
+    [IdbProperty("msu", SerializationTarget.All)]
+    public int MaxSimultaneousUpdates { get; set; }
+
+    [IdbProperty("nr", SerializationTarget.All)]
+    public bool NeedRefresh { get; set; }
+
+    [IdbProperty("ar", SerializationTarget.All)]
+    public List<string> AuthorizedReferences { get; set; } = new();
+
+    [IdbProperty("ur", SerializationTarget.All)]
+    public List<string> UnauthorizedReferences { get; set; } = new();
+}

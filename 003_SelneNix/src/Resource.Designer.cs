@@ -1,0 +1,9 @@
+namespace SelneNix {
+    
+    
+    public partial class Resource : global::_Microsoft.Android.Resource.Designer.Resource {
+        
+        public Resource() {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace BeldeFen.Controller
+{
+    /// <summary>
+    /// Adds a full wipe of credentials, kept internal to this assembly.
+    /// </summary>
+    internal interface IMqttRbacControllerUt
+    {
+        void ClearCredentials();
+    }
+}

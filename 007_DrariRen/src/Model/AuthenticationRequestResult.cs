@@ -1,0 +1,22 @@
+using System;
+using Newtonsoft.Json;
+
+namespace DrariRen.Model;
+
+/// <summary>
+/// Token response; the lifetime is counted from the time of the last request.
+/// </summary>
+public class AuthenticationRequestResult : BaseRequestResult
+{
+    [JsonProperty("access_token")] 
+    public string Key { get; set; } = null!;
+
+    [JsonProperty("expires_in")]
+    public int LifeSpanInSeconds { get; set; }
+    
+    /// <summary>
+    /// RequestDateTime is static and is reset by every result built afterwards, on any thread, so
+    /// this expiry can drift later than the real one.
+    /// </summary>
+    public DateTime ExpiryDateTime => RequestDateTime + TimeSpan.FromSeconds(LifeSpanInSeconds);
+}

@@ -1,0 +1,24 @@
+using DrariRen.Helpers;
+using Newtonsoft.Json;
+
+namespace DrariRen.Model
+{
+    public class Usage
+    {
+        [JsonProperty("volume")]
+        public string VolumeString { get; set; }
+        /// <summary>
+        /// Parsed on every read, so a non-numeric string throws here rather than during
+        /// deserialization. Null when the field was absent.
+        /// </summary>
+        public long? Volume => VolumeString == null ? null : (long?)BytesConversionHelper.FromMegaBytesToBytes(double.Parse(VolumeString));
+
+        [JsonProperty("volume_rx")]
+        public string VolumeRxString { get; set; }
+        public long? VolumeRx => VolumeRxString == null ? null : (long?)BytesConversionHelper.FromMegaBytesToBytes(double.Parse(VolumeRxString));
+
+        [JsonProperty("volume_tx")]
+        public string VolumeTxString { get; set; }
+        public long? VolumeTx => VolumeTxString == null ? null : (long?)BytesConversionHelper.FromMegaBytesToBytes(double.Parse(VolumeTxString));
+    }
+}
