@@ -1,5 +1,5 @@
-using IngeliStd.Configuration;
-using IngeliStdDatabase.Mapping;
+using PrirerenStd.Configuration;
+using PrirerenStdDatabase.Mapping;
 using Newtonsoft.Json;
 
 namespace FuotaPlatformEngine.Configuration;
@@ -18,7 +18,7 @@ public class FuotaConfiguration : IConfiguration
     [JsonIgnore]
     public IConfiguration DefaultValue => new FuotaConfiguration()
     {
-        DatabaseHost = IngeliStdDatabase.IdbFactory.Instance.LocalMongoContext.DatabaseHost,
+        DatabaseHost = PrirerenStdDatabase.IdbFactory.Instance.LocalMongoContext.DatabaseHost,
         DatabaseName = "Fuota",
     };
 

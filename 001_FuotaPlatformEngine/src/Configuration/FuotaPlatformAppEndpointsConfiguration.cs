@@ -1,4 +1,4 @@
-using IngeliStd.Configuration;
+using PrirerenStd.Configuration;
 using Newtonsoft.Json;
 
 namespace FuotaPlatformEngine.Configuration;

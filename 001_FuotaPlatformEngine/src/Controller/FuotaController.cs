@@ -1,7 +1,7 @@
 using FuotaPlatformEngine.Models;
 using FuotaPlatformEngine.Models.Enums;
-using IngeliStdDatabase.Context;
-using IngeliStdDatabase.Interfaces;
+using PrirerenStdDatabase.Context;
+using PrirerenStdDatabase.Interfaces;
 using System;
 using System.Linq;
 

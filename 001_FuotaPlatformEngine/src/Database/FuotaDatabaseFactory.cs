@@ -1,9 +1,9 @@
-using IngeliStd.Mapping;
-using IngeliStdDatabase;
-using IngeliStdDatabase.Database;
-using IngeliStdDatabase.Mapping;
-using IngeliStdDatabase.Service.Rbac;
-using IngeliStdDatabase.Service.Rbac.Models;
+using PrirerenStd.Mapping;
+using PrirerenStdDatabase;
+using PrirerenStdDatabase.Database;
+using PrirerenStdDatabase.Mapping;
+using PrirerenStdDatabase.Service.Rbac;
+using PrirerenStdDatabase.Service.Rbac.Models;
 
 namespace FuotaPlatformEngine.Database;
 
@@ -45,9 +45,9 @@ public class FuotaDatabaseFactory : DatabaseFactoryBase
     {
         base.MapExtendedEnum();
         // Passes false for the theme enum only; the other enums use the default.
-        ExtendedEnumMapper.Instance.MapExtendedEnum<IngeliStd.Service.Theme.ThemeBase>(false);
-        ExtendedEnumMapper.Instance.MapExtendedEnum<IngeliStd.Service.Rbac.Model.RbacFeature>();
-        ExtendedEnumMapper.Instance.MapExtendedEnum<IngeliStd.Service.Rbac.Model.BaseFeature>();
+        ExtendedEnumMapper.Instance.MapExtendedEnum<PrirerenStd.Service.Theme.ThemeBase>(false);
+        ExtendedEnumMapper.Instance.MapExtendedEnum<PrirerenStd.Service.Rbac.Model.RbacFeature>();
+        ExtendedEnumMapper.Instance.MapExtendedEnum<PrirerenStd.Service.Rbac.Model.BaseFeature>();
         ExtendedEnumMapper.Instance.MapExtendedEnum<Features.FuotaPlatformFeature>();
     }
 

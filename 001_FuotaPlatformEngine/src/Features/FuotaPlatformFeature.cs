@@ -1,5 +1,5 @@
-using IngeliStd.Service.Rbac.Model;
-using IngeliStd.SystemExt.Utils;
+using PrirerenStd.Service.Rbac.Model;
+using PrirerenStd.SystemExt.Utils;
 
 namespace FuotaPlatformEngine.Features;
 

@@ -1,9 +1,9 @@
 using FuotaPlatformEngine.Configuration;
-using IngeliStd.Configuration;
-using IngeliStd.Service.Applications;
-using IngeliStd.Service.Rbac;
-using IngeliStd.Service.Rbac.Model;
-using IngeliStdDatabase.Context;
+using PrirerenStd.Configuration;
+using PrirerenStd.Service.Applications;
+using PrirerenStd.Service.Rbac;
+using PrirerenStd.Service.Rbac.Model;
+using PrirerenStdDatabase.Context;
 
 namespace FuotaPlatformEngine.Init;
 

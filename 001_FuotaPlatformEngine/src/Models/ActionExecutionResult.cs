@@ -1,6 +1,6 @@
-using IngeliStdDatabase.Attributes;
-using IngeliStdDatabase.Entity;
-using IngeliStdDatabase.Enums;
+using PrirerenStdDatabase.Attributes;
+using PrirerenStdDatabase.Entity;
+using PrirerenStdDatabase.Enums;
 
 namespace FuotaPlatformEngine.Models;
 

@@ -1,7 +1,7 @@
 using FuotaPlatformEngine.Models.Enums;
-using IngeliStdDatabase.Attributes;
-using IngeliStdDatabase.Entity;
-using IngeliStdDatabase.Enums;
+using PrirerenStdDatabase.Attributes;
+using PrirerenStdDatabase.Entity;
+using PrirerenStdDatabase.Enums;
 
 namespace FuotaPlatformEngine.Models;
 

@@ -1,4 +1,4 @@
-using ZalleLin.Security.Transaction.RemoteClient;
+using PrirerenStd.Security.Transaction.RemoteClient;
 using SyleTra.Controller.ApplicationForm;
 using Newtonsoft.Json;
 

@@ -1,5 +1,5 @@
 using SyleTra.Controller.TerminalForm;
-using ZalleLinDatabase.Service.Applications.Models;
+using PrirerenStdDatabase.Service.Applications.Models;
 
 namespace QuataTec;
 

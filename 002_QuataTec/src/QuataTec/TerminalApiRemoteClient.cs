@@ -1,8 +1,8 @@
-using ZalleLin.Security.Transaction.RemoteClient;
+using PrirerenStd.Security.Transaction.RemoteClient;
 
 using SyleTra.Controller.TerminalForm;
 
-using ZalleLinDatabase.Service.Applications.Models;
+using PrirerenStdDatabase.Service.Applications.Models;
 
 using Newtonsoft.Json;
 

@@ -26,17 +26,17 @@ namespace ObroTor.Transaction
         internal override string EncodePayload(string payload, ITerminal? terminal = null)
         {
             if (terminal == null)
-                return SecurityHelper.Encode(payload, Configuration.Value.PublicTransactionKey.Reverse().ToString()!);
+                return SecurityHelper.Encode(payload, new string(Configuration.Value.PublicTransactionKey.Reverse().ToArray()));
 
-            return SecurityHelper.Encode(payload, terminal.TerminalTransactionKey.Reverse().ToString()!);
+            return SecurityHelper.Encode(payload, new string(terminal.TerminalTransactionKey.Reverse().ToArray()));
         }
 
         internal override string DecodePayload(string payload, ITerminal? terminal = null)
         {
             if (terminal == null)
-                return SecurityHelper.Decode(payload, Configuration.Value.PublicTransactionKey.Reverse().ToString()!);
+                return SecurityHelper.Decode(payload, new string(Configuration.Value.PublicTransactionKey.Reverse().ToArray()));
 
-            return SecurityHelper.Decode(payload, terminal.TerminalTransactionKey.Reverse().ToString()!);
+            return SecurityHelper.Decode(payload, new string(terminal.TerminalTransactionKey.Reverse().ToArray()));
         }
 
         internal override string SignPayload(string payload, ITerminal? terminal = null)

@@ -1,5 +1,5 @@
 using CommunityToolkit.Maui;
-using IngeliStd.Configuration;
+using PrirerenStd.Configuration;
 using SelneNix.Configuration;
 using AldeRo.I18nText;
 
@@ -63,11 +63,11 @@ public static class MauiProgram
 
 		// This reads the transaction configuration after the configurations above have been saved,
 		// so changes here build on that stored state.
-		var transactionConfiguration = ConfigurationProvider.Instance.GetConfiguration<IngeliStd.Security.Transaction.Configuration.TransactionConfiguration>();
+		var transactionConfiguration = ConfigurationProvider.Instance.GetConfiguration<PrirerenStd.Security.Transaction.Configuration.TransactionConfiguration>();
 		// 24 * 60 * 60 = 86 400, which is one day if the unit is seconds.
 		transactionConfiguration.FutureTime = 24 * 60 * 60;
 		transactionConfiguration.ExpirationTime = 24 * 60 * 60;
-		ConfigurationProvider.Instance.SaveConfiguration<IngeliStd.Security.Transaction.Configuration.TransactionConfiguration>();
+		ConfigurationProvider.Instance.SaveConfiguration<PrirerenStd.Security.Transaction.Configuration.TransactionConfiguration>();
 
 		// Build runs last, after every configuration is stored, so the services built from it can
 		// read them.

@@ -5,7 +5,7 @@ namespace IxteTix.Configuration
     using System.Reflection;
     using System.Runtime.InteropServices;
 
-    using ZalleLin.Configuration;
+    using PrirerenStd.Configuration;
 
     /// <summary>
     /// Provides configuration-related functionalities for desktop-based applications, including file or

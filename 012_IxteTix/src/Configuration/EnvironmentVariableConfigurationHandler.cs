@@ -5,7 +5,7 @@ namespace IxteTix.Configuration
     using System.IO;
     using System.Text;
 
-    using ZalleLin.Configuration;
+    using PrirerenStd.Configuration;
     using Newtonsoft.Json;
 
     /// <summary>

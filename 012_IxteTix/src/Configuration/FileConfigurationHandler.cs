@@ -4,8 +4,8 @@ namespace IxteTix.Configuration
     using System.IO;
     using System.Text;
 
-    using ZalleLin.Configuration;
-    using ZalleLin.Cryptography;
+    using PrirerenStd.Configuration;
+    using PrirerenStd.Cryptography;
 
     /// <summary>
     /// Represents a configuration handler that uses file-based storage.

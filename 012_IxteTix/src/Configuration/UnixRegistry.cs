@@ -4,7 +4,7 @@ namespace IxteTix.Configuration
     using System.Collections.Generic;
     using System.IO;
 
-    using ZalleLin.Serialization.Json;
+    using PrirerenStd.Serialization.Json;
 
     using Newtonsoft.Json;
 

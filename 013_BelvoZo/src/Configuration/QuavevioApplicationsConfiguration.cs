@@ -1,6 +1,6 @@
 namespace BelvoZo.Configuration;
 
-using IngeliStd.Configuration;
+using PrirerenStd.Configuration;
 using Newtonsoft.Json;
 
 /// <summary>

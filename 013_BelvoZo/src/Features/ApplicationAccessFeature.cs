@@ -1,8 +1,8 @@
 namespace BelvoZo.Features;
 
 using System.Collections.Generic;
-using IngeliStd.Service.Rbac.Model;
-using IngeliStd.SystemExt.Utils;
+using PrirerenStd.Service.Rbac.Model;
+using PrirerenStd.SystemExt.Utils;
 
 /// <summary>
 /// An extended enum of the RBAC features that grant access to a whole application.

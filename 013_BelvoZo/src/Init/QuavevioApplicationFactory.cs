@@ -3,11 +3,11 @@ namespace BelvoZo.Init;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IngeliStd.Configuration;
-using IngeliStd.Service.Applications;
-using IngeliStd.Service.Rbac;
-using IngeliStd.Service.Rbac.Model;
-using IngeliStdDatabase.Context;
+using PrirerenStd.Configuration;
+using PrirerenStd.Service.Applications;
+using PrirerenStd.Service.Rbac;
+using PrirerenStd.Service.Rbac.Model;
+using PrirerenStdDatabase.Context;
 using BelvoZo.Configuration;
 using BelvoZo.Features;
 

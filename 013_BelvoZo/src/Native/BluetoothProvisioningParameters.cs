@@ -1,6 +1,6 @@
 namespace BelvoZo.Native;
 
-using IngeliStd.Serialization.Json;
+using PrirerenStd.Serialization.Json;
 using Newtonsoft.Json;
 
 /// <summary>

@@ -4,7 +4,7 @@ using CommunityToolkit.Maui.Views;
 using MauiEspProvisioning.I18nText;
 using MauiEspProvisioning.Listeners;
 using System.Collections.ObjectModel;
-using IngeliStd.I18n;
+using PrirerenStd.I18n;
 using SelneNix.Controls.Popup;
 using MauiEspProvisioning.Popups;
 using MauiEspProvisioning.ViewModels;

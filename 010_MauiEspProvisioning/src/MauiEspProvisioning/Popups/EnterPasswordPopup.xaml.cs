@@ -1,7 +1,7 @@
 using System;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
-using IngeliStd.I18n;
+using PrirerenStd.I18n;
 using SelneNix.Controls.NeoControls;
 using SelneNix.I18nText;
 using SelneNix.Utils;

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using IngeliStd.I18n;
+using PrirerenStd.I18n;
 using SelneNix.Controls.Popup;
 using SelneNix.Services;
 using AldeRo.Animations;

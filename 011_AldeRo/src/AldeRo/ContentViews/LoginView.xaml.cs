@@ -2,8 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using SelneNix.Configuration;
 using SelneNix.Controls.Popup;
 using SelneNix.Services;
-using IngeliStd.Configuration;
-using IngeliStd.I18n;
+using PrirerenStd.Configuration;
+using PrirerenStd.I18n;
 using AldeRo.Animations;
 using AldeRo.I18nText;
 

@@ -1,4 +1,4 @@
-using IngeliStd.Configuration;
+using PrirerenStd.Configuration;
 using SelneNix.Controls.HybridWebViews;
 using MauiEspProvisioning.Pages;
 using Microsoft.Maui;

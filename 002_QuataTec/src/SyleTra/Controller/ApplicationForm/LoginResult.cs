@@ -1,4 +1,4 @@
-using ZalleLin.Service.Rbac.Enums;
+using PrirerenStd.Service.Rbac.Enums;
 
 using Newtonsoft.Json;
 

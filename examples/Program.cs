@@ -1,0 +1,14 @@
+// Runs the example of one part: dotnet run --project examples -- <part> [arguments]
+var examples = new Dictionary<string, Func<string[], Task>>
+{
+    ["009"] = Examples.ObroTorExample.Run,
+    ["012"] = Examples.IxteTixExample.Run,
+};
+if (args.Length == 0 || !examples.TryGetValue(args[0], out var example))
+{
+    Console.WriteLine("Usage: dotnet run --project examples -- <" + string.Join('|', examples.Keys) + "> [arguments]");
+    return 1;
+}
+
+await example(args[1..]);
+return 0;
