@@ -16,7 +16,7 @@ namespace NormeVan.Idb
 		{
 			// MakeId builds the same string for the same pair on every call, because the timestamp
 			// and the middle field are fixed and only classIndex and instanceIndex vary.
-			return new ObjectId(DateTime.SpecifyKind(new DateTime(2018, 1, 8, 12, 38, 51), DateTimeKind.Utc), classIndex, -13622, instanceIndex).ToString();
+			return ObjectId.Parse($"5a53665b{classIndex:x6}caca{instanceIndex:x6}").ToString();
 		}
 
 		public object ConvertId(string stringId)

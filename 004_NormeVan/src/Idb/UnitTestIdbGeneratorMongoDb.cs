@@ -36,7 +36,7 @@ namespace NormeVan.Idb
 				LastGeneratedIndexes[classIndex] = instanceIndex;
 			}
 			
-			return new ObjectId(DateTime.SpecifyKind(new DateTime(2018, 1, 8, 12, 38, 51), DateTimeKind.Utc), classIndex, -13622, instanceIndex).ToString();
+			return ObjectId.Parse($"5a53665b{classIndex:x6}caca{instanceIndex:x6}").ToString();
 		}
 
 		public object ConvertId(string stringId)

@@ -289,8 +289,8 @@ public static class DockerController
 
                 var cloneOptions = new CloneOptions
                 {
-                    CredentialsProvider = (_, _, _) =>
-                        new UsernamePasswordCredentials { Username = testUsername, Password = testAccessToken }
+                    FetchOptions = { CredentialsProvider = (_, _, _) =>
+                        new UsernamePasswordCredentials { Username = testUsername, Password = testAccessToken } }
                 };
 
                 Repository.Clone(descriptor.DockerComposeRepositoryUrl, tempFolder, cloneOptions);
@@ -357,7 +357,7 @@ public static class DockerController
                 .Select(x => new { x, serviceData = (YamlMappingNode)x.serviceNode.Value })
                 .Where(x => x.serviceData.Children.ContainsKey(new YamlScalarNode("image")))
                 .Select(x => new { x, image = ((YamlScalarNode)x.serviceData.Children[new YamlScalarNode("image")]).Value })
-                .Select(x => (x.x.serviceName!, x.image)));
+                .Select(x => (x.x.x.serviceName!, x.image)));
         }
         catch (Exception e)
         {

@@ -5,12 +5,12 @@ using MongoDB.Bson.Serialization.Serializers;
 
 namespace NormeVan.Idb.Serializer
 {
-	public class EnumStringSerializer<T> : EnumSerializer<T> where T : struct, Enum
+	public class EnumStringSerializer<T> : SerializerBase<T> where T : struct, Enum
 	{
 		public EnumStringSerializer()
 		{}
 
-		public EnumStringSerializer(BsonType representation) : base(representation)
+		public EnumStringSerializer(BsonType representation)
 		{
 		}
 		

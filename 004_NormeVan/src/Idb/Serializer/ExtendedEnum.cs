@@ -3,6 +3,7 @@ using PrirerenStd.Mapping;
 using PrirerenStd.SystemExt.Utils;
 using PrirerenStdDatabase.Mapping;
 using MongoDB.Bson;
+using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 
