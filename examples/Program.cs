@@ -1,6 +1,7 @@
 // Runs the example of one part: dotnet run --project examples -- <part> [arguments]
 var examples = new Dictionary<string, Func<string[], Task>>
 {
+    ["003"] = Examples.SelneNixExample.Run,
     ["004"] = Examples.NormeVanExample.Run,
     ["009"] = Examples.ObroTorExample.Run,
     ["012"] = Examples.IxteTixExample.Run,

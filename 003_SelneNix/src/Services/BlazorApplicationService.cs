@@ -2,6 +2,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using PrirerenStd.Configuration;
+using PrirerenStd.Service.Rbac.Enums;
 using SyleTra.Controller.ApplicationForm;
 using QuataTec;
 using SelneNix.Configuration;
@@ -83,7 +84,7 @@ public class BlazorApplicationService
             (result, _, errorMessage) = InvokeLogin();
         }
 
-        if (result?.State != LoginResultState.Success)
+        if (result?.State != AuthenticationResult.Success)
         {
             return (false, $"State '{result?.State}', {errorMessage}");
         }

@@ -33,7 +33,7 @@ public class TerminalService
 
         var terminalRegisterResult = client.RegisterTerminal(GetCurrentTerminal());
 
-        if (terminalRegisterResult.State != SyleTra.Controller.TerminalForm.TerminalRegisterResultState.Ok
+        if (terminalRegisterResult.State != SyleTra.Controller.TerminalForm.TerminalRegisterResultState.Success
             || string.IsNullOrWhiteSpace(terminalRegisterResult.TerminalId)
             || string.IsNullOrWhiteSpace(terminalRegisterResult.TerminalTransactionKey))
         { return false; }
