@@ -41,7 +41,7 @@ namespace MongoServer
             return server;
         }
 
-        /// <summary>Stops listening and closes every open connection; the data is dropped.</summary>
+        /// <summary>Stops listening and closes every open connection.</summary>
         public void Stop()
         {
             _listener?.Stop();
@@ -97,8 +97,8 @@ namespace MongoServer
                         stream.Write(reply);
                 }
             }
-            catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException or SocketException) {
-                // The connection was closed by either side.
+            catch (Exception) {
+                // The connection was closed by either side, or sent what this server does not speak.
             }
             finally {
                 lock (_clients)

@@ -18,7 +18,7 @@ namespace FuotaPlatformEngine.Init;
 
 public class FuotaInitializeParameter : IInitializeParameter
 {
-    public StorageMode ConfigurationStorageMode => StorageMode.FileSystem;
+    public StorageMode ConfigurationStorageMode => StorageMode.File;
     public DatabaseFactoryBase DatabaseFactory { get; set; } = new FuotaDatabaseFactory();
     public List<(Type feature, Type textualType)> FeaturesList { get; set; } = FeaturesListStatic;
     public IdbContextImplementation IdbContextImplementation { get; set; } = IdbMongoFactory.Implementation;

@@ -1,6 +1,6 @@
 using PrirerenStdDatabase.Models;
 using PrirerenStd.Workers;
-using NDesk.Options;
+using Mono.Options;
 using System.ComponentModel;
 using System.Timers;
 

@@ -42,7 +42,7 @@ namespace BeldeFen.VerneMq
             if (srcContet.QueryCollection<VerneMqRbacEntity>().Any(v => clientIds.Contains(v.ClientId)))
             {
                 var conflictedCredentials = srcContet.QueryCollection<VerneMqRbacEntity>().Where(v => clientIds.Contains(v.ClientId)).ToList();
-                throw new Exception($"Credential already exist for clients {string.Join(", ", conflictedCredentials)}");
+                throw new Exception($"Credential already exist for clients {string.Join(", ", conflictedCredentials.Select(v => v.ClientId))}");
             }
 
             // Inserts in groups of 100, so 250 credentials take 3 steps: 100, 100, then 50.

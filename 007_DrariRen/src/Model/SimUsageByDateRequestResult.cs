@@ -11,9 +11,9 @@ namespace DrariRen.Model
         public List<DailyUsage> DailyUsageList { get; set; }
 
         /// <summary>
-        /// Sums daily volumes in bytes; days with null usage are skipped. Null when the list itself
-        /// is null.
+        /// Sums daily volumes in bytes; days with null usage and the "TOTAL" summary row are
+        /// skipped. Null when the list itself is null.
         /// </summary>
-        public long? GetTotalConsumption() => DailyUsageList?.Sum(v => v.Usage?.Volume);
+        public long? GetTotalConsumption() => DailyUsageList?.Where(v => v.DateString != "TOTAL").Sum(v => v.Usage?.Volume);
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using PrirerenStd.Configuration;
 using DrariRen.Authenticator;
 using DrariRen.Configuration;
+using DrariRen.Enum;
 using DrariRen.Form;
 using DrariRen.Model;
 using Newtonsoft.Json;
@@ -44,7 +45,8 @@ public class OnceProvider : IMvnoProvider
                     Iccid = sim.Iccid,
                     Imei = sim.Imei,
                     Label = sim.Label,
-                    ActivationDate = sim.ActivationDate
+                    ActivationDate = sim.ActivationDate,
+                    Mvno = Mvno.Once
                 };
                 simCards.Add(simCard);
             }

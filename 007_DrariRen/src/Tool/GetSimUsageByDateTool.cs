@@ -58,10 +58,10 @@ public class GetSimUsageByDateTool : IExecutableTool
         var provider = new OnceProvider();
 
         // The dates are passed through unchanged; the provider decides how the range bounds are
-        // interpreted.
+        // interpreted. A failed request comes back flagged unsuccessful rather than null.
         var SimUsageByDate = provider.GetSimUsageByDate(simparameter.Iccid, simparameter.StartDate, simparameter.EndDate);
 
-        if(SimUsageByDate == null)
+        if(SimUsageByDate?.IsSuccessful != true)
         {
             progress?.Report(
                 new ExecutionProgress { 

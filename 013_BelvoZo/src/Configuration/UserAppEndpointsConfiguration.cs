@@ -27,11 +27,11 @@ public class UserAppEndpointsConfiguration : IConfiguration
     #endregion
 
     #region RaldeTo
-    [JsonProperty("RaldeToUrl")]
-    public string RaldeToUrl { get; set; }
+    [JsonProperty("LorbemexConnectUrl")]
+    public string LorbemexConnectUrl { get; set; }
 
-    [JsonProperty("RaldeToEmail")]
-    public string RaldeToEmail { get; set; }
+    [JsonProperty("LorbemexConnectEmail")]
+    public string LorbemexConnectEmail { get; set; }
     #endregion
 
     #region SolleFen
@@ -68,14 +68,14 @@ public class UserAppEndpointsConfiguration : IConfiguration
         
         NorveraUrl = "https://localhost:5001",
         AldariaUrl = "https://localhost:5001",
-        RaldeToUrl = "https://localhost:5001",
+        LorbemexConnectUrl = "https://localhost:5001",
         SolleFenUrl = "https://localhost:5001",
         VelviriaUrl = "https://localhost:5001",
         CynoLioUrl = "https://localhost:5001",
 
         NorveraEmail = "auto@sender.example",
         AldariaEmail = "auto@sender.example",
-        RaldeToEmail = "auto@sender.example",
+        LorbemexConnectEmail = "auto@sender.example",
         SolleFenEmail = "auto@sender.example",
         VelviriaEmail = "auto@sender.example",
         CynoLioEmail = "auto@sender.example",

@@ -12,7 +12,6 @@ using Page = Microsoft.Maui.Controls.Page;
 namespace SelneNix.Controls.Popup;
 
 [INotifyPropertyChanged]
-[XamlFilePath("Controls\\Popup\\SimpleActionPopup.xaml")]
 public partial class SimpleActionPopup : CommunityToolkit.Maui.Views.Popup
 {
     [ObservableProperty]

@@ -1,7 +1,7 @@
 using Toolbelt.Blazor.I18nText;
 using Toolbelt.Blazor.I18nText.Interfaces;
 
-namespace AldeRo.I18nText;
+namespace MauiEspProvisioning.I18nText;
 
 /// <summary>
 /// A class providing static type access of each field of the "MauiEspProvisioningText" component.
