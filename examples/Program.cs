@@ -9,6 +9,7 @@ var examples = new Dictionary<string, Func<string[], Task>>
     ["007"] = Examples.DrariRenExample.Run,
     ["008"] = Examples.ObroDorExample.Run,
     ["009"] = Examples.ObroTorExample.Run,
+    ["010"] = Examples.MauiEspProvisioningExample.Run,
     ["011"] = Examples.AldeRoExample.Run,
     ["012"] = Examples.IxteTixExample.Run,
     ["013"] = Examples.BelvoZoExample.Run,

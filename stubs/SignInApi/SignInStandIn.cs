@@ -1,7 +1,8 @@
 // Stand-in of the application sign-in service that QuataTec's remote clients call; the service is not in the
 // repository. It answers Irc/Terminal/RegisterTerminal, Irc/Application/Login, Irc/Application/Register and
-// Irc/Application/ForgotPassword over HTTP on 127.0.0.1: it decodes each signed transaction with ObroTor's
-// TransactionSecurityProvider, keeps terminals and users in memory, keeps only the password hashes hashed again with
+// Irc/Application/ForgotPassword over HTTP on 127.0.0.1, and beside them the pairing service's Irc/Pairing/SetLastBlePairing
+// (the gateways a phone paired over Bluetooth): it decodes each signed transaction with ObroTor's
+// TransactionSecurityProvider, keeps terminals, users and pairings in memory, keeps only the password hashes hashed again with
 // ObroTor's AuthSecurityProvider, and signs the users in with ObroTor's web tokens. Answers use the SyleTra forms.
 using System.Collections.Concurrent;
 using System.Net;
@@ -11,6 +12,7 @@ using System.Text;
 using Newtonsoft.Json;
 using ObroTor.Security;
 using ObroTor.Transaction;
+using PrirerenStd.Provisioning.Models;
 using PrirerenStd.Security;
 using PrirerenStd.Security.Transaction.Interfaces;
 using PrirerenStd.Security.Transaction.Model;
@@ -61,6 +63,16 @@ public sealed class SignInStandIn : ITerminalSecurityProvider, IDisposable
     /// The mails a reset-password mail was sent to, in order.
     /// </summary>
     public ConcurrentQueue<string> ResetMailsSent { get; } = new();
+
+    /// <summary>
+    /// The pairing access token the pairing route takes; none: every pairing is refused.
+    /// </summary>
+    public string? PairingAccessToken { get; set; }
+
+    /// <summary>
+    /// The last Bluetooth pairing reported of each gateway, by serial number.
+    /// </summary>
+    public ConcurrentDictionary<string, LastBlePairing> LastBlePairings { get; } = new();
 
     /// <summary>
     /// Starts listening on 127.0.0.1; port 0 picks a free port.
@@ -144,6 +156,7 @@ public sealed class SignInStandIn : ITerminalSecurityProvider, IDisposable
             "Irc/Application/Login" => Terminal<ApplicationLoginArgs>(body, (a, tid) => Login(a.Args, tid)),
             "Irc/Application/Register" => Terminal<ApplicationRegisterArgs>(body, (a, tid) => Register(a.Args, tid)),
             "Irc/Application/ForgotPassword" => Terminal<ApplicationForgotPasswordArgs>(body, (a, _) => ForgotPassword(a)),
+            "Irc/Pairing/SetLastBlePairing" => SetLastBlePairing(Public<LastBlePairing>(body)),
             _ => throw new KeyNotFoundException($"No route {route}"),
         };
     }
@@ -213,6 +226,18 @@ public sealed class SignInStandIn : ITerminalSecurityProvider, IDisposable
             Console.WriteLine($"Reset password mail sent to {args.UserEmail}");
         }
 
+        return null;
+    }
+
+    private object? SetLastBlePairing(LastBlePairing pairing)
+    {
+        if (PairingAccessToken == null || pairing.Token != PairingAccessToken || string.IsNullOrEmpty(pairing.GatewaySerialNumber))
+        {
+            throw new UnauthorizedAccessException("Pairing refused");
+        }
+
+        LastBlePairings[pairing.GatewaySerialNumber] = pairing;
+        Console.WriteLine($"Gateway {pairing.GatewaySerialNumber} paired: internet {pairing.Status}, Wi-Fi {pairing.Rssi} dBm");
         return null;
     }
 

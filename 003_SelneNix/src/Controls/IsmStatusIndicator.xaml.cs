@@ -12,6 +12,9 @@ public partial class IsmStatusIndicator : ContentView
 		Activity,
 		Success,
 		Failure,
+		Unknown = None,
+		Pending = Activity,
+		Error = Failure,
 	}
 
 	public Status CurrentStatus

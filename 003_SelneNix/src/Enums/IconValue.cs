@@ -102,6 +102,8 @@ public enum IconValue
     StatusNotificationOn,
     StatusNotificationOff,
     StatusBars,
+    Lock = StatusLock,
+    Wifi = StatusWifiOn,
 }
 
 /// <summary>

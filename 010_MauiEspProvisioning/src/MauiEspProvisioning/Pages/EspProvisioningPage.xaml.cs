@@ -116,6 +116,9 @@ public partial class EspProvisioningPage : ContentPage
         HttpRequestErrorText =
             SimpleI18nProvider.Instance.GetText<MauiEspProvisioningText>()
                 .BlePairingEspError_InternetVerificationFailed_HttpRequestError;
+        MqttCommunicationErrorText =
+            SimpleI18nProvider.Instance.GetText<MauiEspProvisioningText>()
+                .BlePairingEspError_InternetVerificationFailed_MqttCommunicationError;
         InternalErrorText =
             SimpleI18nProvider.Instance.GetText<MauiEspProvisioningText>()
                 .BlePairingEspError_InternetVerificationFailed_InternalError;
