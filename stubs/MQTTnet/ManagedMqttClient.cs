@@ -227,8 +227,9 @@ public sealed class ManagedMqttClient : IManagedMqttClient
                 await _wake.WaitAsync(ConnectionCheckInterval, stop);
             }
         }
-        catch (OperationCanceledException)
+        catch (Exception) when (stop.IsCancellationRequested)
         {
+            // Stopped: a connect or publish cut short by the stop (refused, disposed) ends the loop as quietly as a wait.
         }
         finally
         {

@@ -298,7 +298,7 @@ namespace BackEnd.Tests.GarteNia
         {
             foreach (var client in clients)
                 await client.Connect();
-            await Until(() => clients.All(client => client.IsConnected));
+            await Until(() => clients.All(client => client.IsConnected && client.State == PublisherSubscriberClientState.Connected));
         }
 
         private static async Task Stop(params MqttClient[] clients)
