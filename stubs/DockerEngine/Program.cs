@@ -1,5 +1,5 @@
 // Stand-in of the Docker engine (no daemon runs here): the command line that starts it on a unix
-// socket, seeds containers, and runs until stopped (Ctrl+C or SIGTERM).
+// socket, seeds containers, and runs until stopped (Ctrl+C or SIGTERM); or the compose stand-in.
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 
@@ -8,13 +8,16 @@ namespace DockerEngine
     public static class Program
     {
         /// <summary>
-        /// Arguments, in any order: a socket path (default /var/run/docker.sock); containers to seed
-        /// as <c>name=state</c> or <c>name=state:image</c> (e.g. <c>mongo=exited:mongo:7.0</c>; the
+        /// <c>compose -f file up -d|down</c> runs the compose stand-in (Compose.cs). Otherwise, arguments,
+        /// in any order: a socket path (default /var/run/docker.sock); containers to seed as
+        /// <c>name=state</c> or <c>name=state:image</c> (e.g. <c>mongo=exited:mongo:7.0</c>; the
         /// image defaults to the name); and JSON files holding
         /// <c>[{"Name":"mongo","Image":"mongo:7.0","State":"exited"}]</c>.
         /// </summary>
-        public static void Main(string[] args)
+        public static int Main(string[] args)
         {
+            if (args.FirstOrDefault() == "compose")
+                return Compose.Run(args[1..]);
             var socketPath = DockerEngineStandIn.DefaultSocketPath;
             var seeds = new List<(string Name, string State, string Image)>();
             foreach (var arg in args) {
@@ -42,6 +45,7 @@ namespace DockerEngine
             using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stopped.Set(); });
             using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stopped.Set(); });
             stopped.Wait();
+            return 0;
         }
     }
 }

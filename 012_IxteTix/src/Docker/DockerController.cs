@@ -447,18 +447,19 @@ public static class DockerController
 
     /// <summary>
     /// Paths are mapped by string replacement of sourceDir, so sourceDir must not appear again
-    /// later in the path. Any file whose path contains ".git" is skipped.
+    /// later in the path. The repository's own .git folder is skipped.
     /// </summary>
     private static void CopyDirectory(string sourceDir, string targetDir)
     {
         foreach (string dirPath in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
         {
+            if (Path.GetRelativePath(sourceDir, dirPath).Split(Path.DirectorySeparatorChar)[0] == ".git") continue;
             Directory.CreateDirectory(dirPath.Replace(sourceDir, targetDir));
         }
 
         foreach (string newPath in Directory.GetFiles(sourceDir, "*.*", SearchOption.AllDirectories))
         {
-            if (newPath.Contains(".git")) continue;
+            if (Path.GetRelativePath(sourceDir, newPath).Split(Path.DirectorySeparatorChar)[0] == ".git") continue;
             var fileInfo = new FileInfo(newPath);
             fileInfo.Attributes = FileAttributes.Normal;
             fileInfo.CopyTo(newPath.Replace(sourceDir, targetDir), true);
