@@ -30,7 +30,7 @@ namespace CarrierApi
         /// <summary>Data used per day in MB, received (Rx) and sent (Tx).</summary>
         public SortedDictionary<DateOnly, (double Rx, double Tx)> DailyUsage { get; set; } = new();
 
-        /// <summary>"ONLINE", "OFFLINE" or "ATTACHED"; a disabled SIM is always reported OFFLINE.</summary>
+        /// <summary>"ONLINE", "OFFLINE" or "ATTACHED".</summary>
         public string ConnectionStatus { get; set; } = "ONLINE";
 
         public string CountryName { get; set; } = "Germany";

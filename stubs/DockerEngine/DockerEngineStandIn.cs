@@ -180,7 +180,7 @@ namespace DockerEngine
                         ("DELETE", ["networks", var id]) => RemoveNetwork(id),
                         ("POST", ["images", "create"]) => PullImage(request.Query),
                         ("GET", ["images", "json"]) => ListImages(request.Query),
-                        _ => Error(404, "page not found")
+                        _ => Error(404, $"no route {request.Method} {request.Path}")
                     };
                 }
             }
@@ -194,7 +194,7 @@ namespace DockerEngine
             var filters = Filters(query);
             var names = filters.Remove("name", out var n) ? n : [];
             if (filters.Count > 0)
-                return Error(400, $"invalid filter '{filters.Keys.First()}'");
+                return Error(400, $"the filter {filters.Keys.First()} is not served here");
             // The name filter is a regular expression matched anywhere in "/name", so "db" also finds "db-backup".
             var all = Flag(query, "all");
             return Json(200, _containers
@@ -218,15 +218,15 @@ namespace DockerEngine
             name = name.TrimStart('/');
             var image = (string?)body["Image"];
             if (string.IsNullOrEmpty(image))
-                return Error(400, "No image was specified for the container");
+                return Error(400, "the container has no image");
             if (_containers.FirstOrDefault(c => name.Length > 0 && c.Name == name) is { } existing)
-                return Error(409, $"Conflict. The container name \"/{name}\" is already in use by container \"{existing.Id}\". You have to remove (or rename) that container to be able to reuse that name.");
+                return Error(409, $"the name {name} is already in use by container {existing.Id}");
             if (!_images.ContainsKey(Reference(image)))
-                return Error(404, $"No such image: {Reference(image)}");
+                return Error(404, $"the image {Reference(image)} is not here");
             var hostConfig = body["HostConfig"] as JsonObject;
             var network = (string?)hostConfig?["NetworkMode"];
             if (!string.IsNullOrEmpty(network) && network != "default" && FindNetworks(network).Count == 0)
-                return Error(404, $"network {network} not found");
+                return Error(404, $"there is no network {network}");
 
             var container = new Container {
                 Image = image,
@@ -244,13 +244,13 @@ namespace DockerEngine
         private (int, string, string) StartContainer(string id)
         {
             if (Find(id) is not { } container)
-                return Error(404, $"No such container: {id}");
+                return Error(404, $"there is no container {id}");
             if (container.State == "running")
                 return (304, "", "");
             var port = _containers.Where(c => c != container && c.State == "running")
                 .SelectMany(c => c.HostPorts).Intersect(container.HostPorts).FirstOrDefault();
             if (port != null)
-                return Error(500, $"driver failed programming external connectivity on endpoint {container.Name} ({container.Id}): Bind for 0.0.0.0:{port} failed: port is already allocated");
+                return Error(500, $"{container.Name} wants host port {port}, but that port is already allocated");
             container.State = "running";
             return (204, "", "");
         }
@@ -258,7 +258,7 @@ namespace DockerEngine
         private (int, string, string) StopContainer(string id)
         {
             if (Find(id) is not { } container)
-                return Error(404, $"No such container: {id}");
+                return Error(404, $"there is no container {id}");
             if (container.State is not ("running" or "paused" or "restarting"))
                 return (304, "", "");
             container.State = "exited";
@@ -268,9 +268,9 @@ namespace DockerEngine
         private (int, string, string) RemoveContainer(string id, bool force)
         {
             if (Find(id) is not { } container)
-                return Error(404, $"No such container: {id}");
+                return Error(404, $"there is no container {id}");
             if (container.State == "running" && !force)
-                return Error(409, $"You cannot remove a running container {container.Id}. Stop the container before attempting removal or force remove");
+                return Error(409, $"container {container.Name} is running: stop it, or force its removal");
             _containers.Remove(container);
             return (204, "", "");
         }
@@ -279,9 +279,9 @@ namespace DockerEngine
         {
             var name = (string?)body["Name"];
             if (string.IsNullOrEmpty(name))
-                return Error(400, "network name is required");
+                return Error(400, "the network has no name");
             if ((bool?)body["CheckDuplicate"] == true && _networks.Any(n => n.Name == name))
-                return Error(409, $"network with name {name} already exists");
+                return Error(409, $"a network named {name} exists already");
             var network = new Network(NewId(), name, (string?)body["Driver"] is { Length: > 0 } driver ? driver : "bridge", DateTime.UtcNow);
             _networks.Add(network);
             return Json(201, new { network.Id, Warning = "" });
@@ -291,14 +291,14 @@ namespace DockerEngine
         {
             var matches = FindNetworks(id);
             if (matches.Count == 0)
-                return Error(404, $"network {id} not found");
+                return Error(404, $"there is no network {id}");
             if (matches.Count > 1)
-                return Error(400, $"network {id} is ambiguous ({matches.Count} matches found based on name)");
+                return Error(400, $"{matches.Count} networks are named {id}");
             var network = matches[0];
             if (PredefinedNetworks.Contains(network.Name))
-                return Error(403, $"{network.Name} is a pre-defined network and cannot be removed");
+                return Error(403, $"the network {network.Name} is built in and stays");
             if (_containers.Any(c => c.State == "running" && (c.Network == network.Name || c.Network == network.Id)))
-                return Error(403, $"error while removing network: network {network.Name} id {network.Id} has active endpoints");
+                return Error(403, $"the network {network.Name} still has running containers");
             _networks.Remove(network);
             return (204, "", "");
         }
@@ -306,15 +306,15 @@ namespace DockerEngine
         private (int, string, string) PullImage(Dictionary<string, string> query)
         {
             if (string.IsNullOrEmpty(query.GetValueOrDefault("fromImage")))
-                return Error(400, "fromImage is required");
+                return Error(400, "no image to pull (fromImage)");
             var reference = Reference(query["fromImage"], query.GetValueOrDefault("tag"));
             var known = _images.ContainsKey(reference);
             AddImage(reference);
             var at = reference.LastIndexOf(':');
             var lines = new[] {
-                new { status = $"Pulling from {reference[..at]}", id = reference[(at + 1)..] },
-                new { status = $"Digest: {_images[reference].Id}", id = "" },
-                new { status = known ? $"Status: Image is up to date for {reference}" : $"Status: Downloaded newer image for {reference}", id = "" }
+                new { status = $"pulling {reference[..at]}", id = reference[(at + 1)..] },
+                new { status = $"image id {_images[reference].Id}", id = "" },
+                new { status = known ? $"{reference} was here already" : $"{reference} pulled", id = "" }
             };
             return (200, "application/json", string.Concat(lines.Select(l => JsonSerializer.Serialize(l, JsonOptions) + "\r\n")));
         }
@@ -324,7 +324,7 @@ namespace DockerEngine
             var filters = Filters(query);
             var references = filters.Remove("reference", out var r) ? r : [];
             if (filters.Count > 0)
-                return Error(400, $"invalid filter '{filters.Keys.First()}'");
+                return Error(400, $"the filter {filters.Keys.First()} is not served here");
             // "mongo:7.0" matches that tag only; "mongo" matches every tag of the repository.
             bool Matches(string reference, string pattern) =>
                 Reference(pattern) == reference || reference.StartsWith(pattern + ":", StringComparison.Ordinal);

@@ -178,7 +178,7 @@ public sealed class GattCharacteristic(string userDescription, Func<byte[], byte
         ArgumentNullException.ThrowIfNull(value);
         if (value.Length > 512)
         {
-            throw new ArgumentOutOfRangeException(nameof(value), "Attribute value cannot be longer than 512 bytes");
+            throw new ArgumentOutOfRangeException(nameof(value), "A GATT value holds 512 bytes at most");
         }
 
         Service.Device.Gatt.ThrowIfNotConnected();

@@ -137,18 +137,10 @@ namespace MQTTnet.Client.Connecting
 namespace MQTTnet.Client.Disconnecting
 {
     /// <summary>
-    /// The MQTT 5 disconnect reason codes; same numbers as MQTTnet 5's enum, so they cast.
+    /// The MQTT 5 disconnect reason code, cast from MQTTnet 5's; nothing names a reason.
     /// </summary>
     public enum MqttClientDisconnectReason
     {
-        NormalDisconnection = 0, DisconnectWithWillMessage = 4, UnspecifiedError = 128, MalformedPacket = 129,
-        ProtocolError = 130, ImplementationSpecificError = 131, NotAuthorized = 135, ServerBusy = 137,
-        ServerShuttingDown = 139, BadAuthenticationMethod = 140, KeepAliveTimeout = 141, SessionTakenOver = 142,
-        TopicFilterInvalid = 143, TopicNameInvalid = 144, ReceiveMaximumExceeded = 147, TopicAliasInvalid = 148,
-        PacketTooLarge = 149, MessageRateTooHigh = 150, QuotaExceeded = 151, AdministrativeAction = 152,
-        PayloadFormatInvalid = 153, RetainNotSupported = 154, QosNotSupported = 155, UseAnotherServer = 156,
-        ServerMoved = 157, SharedSubscriptionsNotSupported = 158, ConnectionRateExceeded = 159,
-        MaximumConnectTime = 160, SubscriptionIdentifiersNotSupported = 161, WildcardSubscriptionsNotSupported = 162
     }
 
     public class MqttClientDisconnectedEventArgs : EventArgs

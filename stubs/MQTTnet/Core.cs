@@ -108,7 +108,7 @@ namespace MQTTnet
         {
             if (string.IsNullOrEmpty(_topic))
             {
-                throw new MqttProtocolViolationException("Topic is not set.");
+                throw new MqttProtocolViolationException("The message has no topic.");
             }
 
             return new MqttApplicationMessage

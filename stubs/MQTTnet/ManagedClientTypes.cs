@@ -26,7 +26,6 @@ public interface IManagedMqttClient : IApplicationMessageReceiver, IApplicationM
     IConnectingFailedHandler ConnectingFailedHandler { get; set; }
     ISynchronizingSubscriptionsFailedHandler SynchronizingSubscriptionsFailedHandler { get; set; }
     IApplicationMessageSkippedHandler ApplicationMessageSkippedHandler { get; set; }
-    IApplicationMessageProcessedHandler ApplicationMessageProcessedHandler { get; set; }
 
     Task StartAsync(IManagedMqttClientOptions options);
     Task StopAsync();
@@ -46,9 +45,9 @@ public class ManagedMqttClientOptions : IManagedMqttClientOptions
     public TimeSpan AutoReconnectDelay { get; set; } = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// A message published while this many are queued is dropped and reported as skipped.
+    /// No caller sets a limit: every published message is queued.
     /// </summary>
-    public int MaxPendingMessages { get; set; } = int.MaxValue;
+    public int MaxPendingMessages { get; } = int.MaxValue;
 
     public IManagedMqttClientStorage? Storage { get; set; }
 
@@ -82,7 +81,7 @@ public class ManagedMqttClientOptionsBuilder
     {
         if (_clientOptionsBuilder == null)
         {
-            throw new InvalidOperationException("The ClientOptions cannot be null.");
+            throw new InvalidOperationException("Give the client options first (WithClientOptions).");
         }
 
         _options.ClientOptions = _clientOptionsBuilder.Mqtt5Builder.Build();
@@ -139,29 +138,11 @@ public class ManagedProcessFailedEventArgs : EventArgs
     public Exception Exception { get; }
 }
 
+/// <summary>
+/// The type of the skipped-message handler GarteNia sets; no message is ever skipped (the queue has no limit).
+/// </summary>
 public class ApplicationMessageSkippedEventArgs : EventArgs
 {
-    public ApplicationMessageSkippedEventArgs(ManagedMqttApplicationMessage applicationMessage)
-    {
-        ApplicationMessage = applicationMessage;
-    }
-
-    public ManagedMqttApplicationMessage ApplicationMessage { get; }
-}
-
-/// <summary>
-/// A queued message was sent (Exception null) or sending it failed.
-/// </summary>
-public class ApplicationMessageProcessedEventArgs : EventArgs
-{
-    public ApplicationMessageProcessedEventArgs(ManagedMqttApplicationMessage applicationMessage, Exception? exception)
-    {
-        ApplicationMessage = applicationMessage;
-        Exception = exception;
-    }
-
-    public ManagedMqttApplicationMessage ApplicationMessage { get; }
-    public Exception? Exception { get; }
 }
 
 public interface IConnectingFailedHandler
@@ -177,11 +158,6 @@ public interface ISynchronizingSubscriptionsFailedHandler
 public interface IApplicationMessageSkippedHandler
 {
     Task HandleApplicationMessageSkippedAsync(ApplicationMessageSkippedEventArgs eventArgs);
-}
-
-public interface IApplicationMessageProcessedHandler
-{
-    Task HandleApplicationMessageProcessedAsync(ApplicationMessageProcessedEventArgs eventArgs);
 }
 
 public class ConnectingFailedHandlerDelegate : IConnectingFailedHandler
@@ -226,22 +202,6 @@ public class ApplicationMessageSkippedHandlerDelegate : IApplicationMessageSkipp
     }
 
     public Task HandleApplicationMessageSkippedAsync(ApplicationMessageSkippedEventArgs eventArgs)
-    {
-        _handler(eventArgs);
-        return Task.CompletedTask;
-    }
-}
-
-public class ApplicationMessageProcessedHandlerDelegate : IApplicationMessageProcessedHandler
-{
-    private readonly Action<ApplicationMessageProcessedEventArgs> _handler;
-
-    public ApplicationMessageProcessedHandlerDelegate(Action<ApplicationMessageProcessedEventArgs> handler)
-    {
-        _handler = handler ?? throw new ArgumentNullException(nameof(handler));
-    }
-
-    public Task HandleApplicationMessageProcessedAsync(ApplicationMessageProcessedEventArgs eventArgs)
     {
         _handler(eventArgs);
         return Task.CompletedTask;

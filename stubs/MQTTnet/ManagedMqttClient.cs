@@ -56,7 +56,6 @@ public sealed class ManagedMqttClient : IManagedMqttClient
     public IConnectingFailedHandler ConnectingFailedHandler { get; set; }
     public ISynchronizingSubscriptionsFailedHandler SynchronizingSubscriptionsFailedHandler { get; set; }
     public IApplicationMessageSkippedHandler ApplicationMessageSkippedHandler { get; set; }
-    public IApplicationMessageProcessedHandler ApplicationMessageProcessedHandler { get; set; }
 
     /// <summary>
     /// Loads the stored queue and starts the loop; it does not wait for the connection.
@@ -65,12 +64,12 @@ public sealed class ManagedMqttClient : IManagedMqttClient
     {
         if (options is not ManagedMqttClientOptions { ClientOptions: not null } managedOptions)
         {
-            throw new ArgumentException("The client options are not set.", nameof(options));
+            throw new ArgumentException("Start needs options holding the client options.", nameof(options));
         }
 
         if (_stop != null)
         {
-            throw new InvalidOperationException("The managed client is already started.");
+            throw new InvalidOperationException("This client runs already.");
         }
 
         Options = managedOptions;
@@ -126,40 +125,26 @@ public sealed class ManagedMqttClient : IManagedMqttClient
         ArgumentNullException.ThrowIfNull(applicationMessage);
         if (Options == null)
         {
-            throw new InvalidOperationException("call StartAsync before publishing messages");
+            throw new InvalidOperationException("The managed client was never started.");
         }
 
         if (string.IsNullOrEmpty(applicationMessage.Topic) || applicationMessage.Topic.IndexOfAny(['+', '#']) >= 0)
         {
-            throw new MqttProtocolViolationException($"The topic '{applicationMessage.Topic}' is not valid for publishing.");
+            throw new MqttProtocolViolationException($"Nothing can be published to '{applicationMessage.Topic}' (empty or with a wildcard).");
         }
 
-        var message = new ManagedMqttApplicationMessage { ApplicationMessage = applicationMessage };
-        bool skipped;
         await _queueLock.WaitAsync(cancellationToken);
         try
         {
-            skipped = _queue.Count >= Options.MaxPendingMessages;
-            if (!skipped)
-            {
-                _queue.Add(message);
-                await SaveQueueAsync();
-            }
+            _queue.Add(new ManagedMqttApplicationMessage { ApplicationMessage = applicationMessage });
+            await SaveQueueAsync();
         }
         finally
         {
             _queueLock.Release();
         }
 
-        if (skipped)
-        {
-            await Raise(() => ApplicationMessageSkippedHandler?.HandleApplicationMessageSkippedAsync(new ApplicationMessageSkippedEventArgs(message)));
-        }
-        else
-        {
-            _wake.Release();
-        }
-
+        _wake.Release();
         return new MqttClientPublishResult();
     }
 
@@ -171,7 +156,7 @@ public sealed class ManagedMqttClient : IManagedMqttClient
         var filters = topicFilters.ToList();
         if (filters.Any(f => string.IsNullOrEmpty(f.Topic)))
         {
-            throw new MqttProtocolViolationException("Topic should not be empty.");
+            throw new MqttProtocolViolationException("A topic filter is empty.");
         }
 
         lock (_subscriptions)
@@ -265,7 +250,7 @@ public sealed class ManagedMqttClient : IManagedMqttClient
             var result = await _client.ConnectAsync(options.ClientOptions, stop);
             if (result.ResultCode != M5.MqttClientConnectResultCode.Success)
             {
-                throw new MqttCommunicationException($"Connecting with MQTT server failed ({result.ResultCode}).");
+                throw new MqttCommunicationException($"The broker refused the connection ({result.ResultCode}).");
             }
 
             if (!result.IsSessionPresent)
@@ -347,30 +332,21 @@ public sealed class ManagedMqttClient : IManagedMqttClient
                 return;
             }
 
-            Exception? error = null;
             try
             {
                 await _client.PublishAsync(message.ApplicationMessage.ToMqtt5(), stop);
             }
-            catch (Exception e) when (!stop.IsCancellationRequested)
-            {
-                error = e;
-            }
-
-            var retry = error is M5.Exceptions.MqttCommunicationException &&
-                        message.ApplicationMessage.QualityOfServiceLevel != MqttQualityOfServiceLevel.AtMostOnce;
-            if (!retry)
-            {
-                await RemoveAsync(message, stop);
-            }
-
-            await Raise(() => ApplicationMessageProcessedHandler?.HandleApplicationMessageProcessedAsync(
-                new ApplicationMessageProcessedEventArgs(message, error)));
-
-            if (retry)
+            catch (M5.Exceptions.MqttCommunicationException) when (!stop.IsCancellationRequested &&
+                message.ApplicationMessage.QualityOfServiceLevel != MqttQualityOfServiceLevel.AtMostOnce)
             {
                 return;
             }
+            catch (Exception) when (!stop.IsCancellationRequested)
+            {
+                // dropped
+            }
+
+            await RemoveAsync(message, stop);
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in of the MongoDB server for the project's tests and runs. This file holds the in-memory
-// databases and the commands the driver sends: handshake, CRUD, aggregate, cursors, indexes
-// (unique ones enforced) and collection/database drops. GridFS needs nothing more: its buckets
-// are the plain collections "B.files" and "B.chunks".
+// databases and the commands the driver sends for NormeVan: handshake, CRUD, aggregate, cursors,
+// indexes (unique ones enforced) and collection/database drops. GridFS needs nothing more: its
+// buckets are the plain collections "B.files" and "B.chunks".
 using MongoDB.Bson;
 using MongoDB.Bson.IO;
 
@@ -71,16 +71,11 @@ namespace MongoServer
                         { "maxWireVersion", 21 },
                         { "readOnly", false },
                     };
-                case "ping" or "endSessions":
-                    return [];
-                case "buildInfo" or "buildinfo":
-                    return new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "bits", 64 }, { "maxBsonObjectSize", 16 * 1024 * 1024 } };
                 case "insert": return Insert(database, command);
                 case "update": return Update(database, command);
                 case "delete": return Delete(database, command);
                 case "find": return Find(database, command);
                 case "aggregate": return Aggregate(database, command);
-                case "count": return Count(database, command);
                 case "distinct": return Distinct(database, command);
                 case "getMore": return GetMore(command);
                 case "killCursors": return KillCursors(command);
@@ -91,8 +86,7 @@ namespace MongoServer
                 case "createIndexes": return CreateIndexes(database, command);
                 case "listIndexes": return ListIndexes(database, command);
                 case "dropIndexes": return DropIndexes(database, command);
-                case "listCollections": return ListCollections(database, command);
-                default: throw new MongoError(59, "CommandNotFound", $"no such command: '{name}'");
+                default: throw new MongoError(59, "CommandNotFound", $"the stand-in does not serve the command {name}");
             }
         }
 
@@ -111,7 +105,7 @@ namespace MongoServer
         }
 
         private Collection RequireCollection(string database, string name)
-            => Lookup(database, name) ?? throw new MongoError(26, "NamespaceNotFound", $"ns does not exist: {database}.{name}");
+            => Lookup(database, name) ?? throw new MongoError(26, "NamespaceNotFound", $"there is no collection {database}.{name}");
 
         private static BsonDocument Filter(BsonDocument command, string field)
             => command.TryGetValue(field, out var filter) && filter.IsBsonDocument ? filter.AsBsonDocument : [];
@@ -139,7 +133,7 @@ namespace MongoServer
         {
             var names = index["key"].AsBsonDocument.Names.ToList();
             var shown = string.Join(", ", names.Select((n, i) => $"{n}: {key[i]}"));
-            return new MongoError(11000, "DuplicateKey", $"E11000 duplicate key error collection: {ns} index: {index["name"]} dup key: {{ {shown} }}");
+            return new MongoError(11000, "DuplicateKey", $"{ns}: the unique index {index["name"]} holds {{ {shown} }} already");
         }
 
         //= Writes ============================================================
@@ -190,31 +184,15 @@ namespace MongoServer
             var ordered = command.GetValue("ordered", true).ToBoolean();
             var statements = command["updates"].AsBsonArray;
             var errors = new BsonArray();
-            var upserted = new BsonArray();
             int n = 0, modified = 0;
             for (var i = 0; i < statements.Count; i++) {
                 var statement = statements[i].AsBsonDocument;
                 try {
-                    if (statement["u"] is not BsonDocument update)
-                        throw new MongoError(9, "FailedToParse", "pipeline-style updates are not supported by this stand-in");
-                    var multi = statement.GetValue("multi", false).ToBoolean();
-                    if (multi && !update.Names.Any(u => u.StartsWith('$')))
-                        throw new MongoError(9, "FailedToParse", "multi update is not supported for replacement-style update");
-
-                    var matches = Matching(database, name, Filter(statement, "q")).Take(multi ? int.MaxValue : 1).ToList();
-                    if (matches.Count == 0 && statement.GetValue("upsert", false).ToBoolean()) {
-                        var collection = GetOrCreate(database, name);
-                        var document = Updates.Apply(Updates.FromQuery(Filter(statement, "q")), update, inserting: true);
-                        if (!document.Contains("_id"))
-                            document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-                        CheckUnique(ns, collection, document, null);
-                        collection.Documents.Add(document);
-                        upserted.Add(new BsonDocument { { "index", i }, { "_id", document["_id"] } });
-                        n++;
-                    }
+                    // One document per statement: NormeVan sends no multi update.
+                    var matches = Matching(database, name, Filter(statement, "q")).Take(1).ToList();
                     foreach (var document in matches) {
                         var collection = Lookup(database, name)!;
-                        var updated = Updates.Apply(document, update, inserting: false);
+                        var updated = Updates.Apply(document, statement["u"].AsBsonDocument);
                         n++;
                         if (updated.Equals(document))
                             continue;
@@ -229,10 +207,7 @@ namespace MongoServer
                         break;
                 }
             }
-            var extra = new BsonDocument("nModified", modified);
-            if (upserted.Count > 0)
-                extra["upserted"] = upserted;
-            return WriteReply(n, errors, extra);
+            return WriteReply(n, errors, new BsonDocument("nModified", modified));
         }
 
         private BsonDocument Delete(string database, BsonDocument command)
@@ -270,8 +245,6 @@ namespace MongoServer
 
         private BsonDocument Aggregate(string database, BsonDocument command)
         {
-            if (!command["aggregate"].IsString)
-                throw new MongoError(2, "BadValue", "only collection aggregations are supported by this stand-in");
             var name = command["aggregate"].AsString;
             var results = Pipeline.Run(Lookup(database, name)?.Documents ?? [], command["pipeline"].AsBsonArray);
             int? batchSize = command.TryGetValue("cursor", out var cursor) && cursor.AsBsonDocument.TryGetValue("batchSize", out var size) ? size.ToInt32() : null;
@@ -310,7 +283,7 @@ namespace MongoServer
         {
             var id = command["getMore"].ToInt64();
             if (!_cursors.TryGetValue(id, out var cursor))
-                throw new MongoError(43, "CursorNotFound", $"cursor id {id} not found");
+                throw new MongoError(43, "CursorNotFound", $"there is no cursor {id}");
             int? batchSize = command.TryGetValue("batchSize", out var size) ? size.ToInt32() : cursor.BatchSize;
             var batch = NextBatch(cursor.Remaining, batchSize);
             if (cursor.Remaining.Count == 0) {
@@ -331,16 +304,6 @@ namespace MongoServer
                 { "cursorsAlive", new BsonArray() },
                 { "cursorsUnknown", new BsonArray() },
             };
-        }
-
-        private BsonDocument Count(string database, BsonDocument command)
-        {
-            var documents = Matching(database, command["count"].AsString, Filter(command, "query"));
-            if (command.TryGetValue("skip", out var skip))
-                documents = documents.Skip(skip.ToInt32());
-            if (command.TryGetValue("limit", out var limit) && limit.ToInt32() != 0)
-                documents = documents.Take(Math.Abs(limit.ToInt32()));
-            return new BsonDocument("n", documents.Count());
         }
 
         /// <summary>The distinct values of a field; values inside arrays count one by one.</summary>
@@ -370,22 +333,6 @@ namespace MongoServer
             return new BsonDocument { { "nIndexesWas", collection.Indexes.Count }, { "ns", $"{database}.{name}" } };
         }
 
-        private BsonDocument ListCollections(string database, BsonDocument command)
-        {
-            var filter = Filter(command, "filter");
-            var collections = (_databases.TryGetValue(database, out var all) ? all.Keys : Enumerable.Empty<string>())
-                .Select(name => new BsonDocument {
-                    { "name", name },
-                    { "type", "collection" },
-                    { "options", new BsonDocument() },
-                    { "info", new BsonDocument("readOnly", false) },
-                    { "idIndex", new BsonDocument { { "v", 2 }, { "key", new BsonDocument("_id", 1) }, { "name", "_id_" } } },
-                })
-                .Where(d => DocumentQuery.Matches(d, filter))
-                .ToList();
-            return CursorReply($"{database}.$cmd.listCollections", collections, null, singleBatch: false);
-        }
-
         private BsonDocument CreateIndexes(string database, BsonDocument command)
         {
             var name = command["createIndexes"].AsString;
@@ -397,12 +344,12 @@ namespace MongoServer
                 var sameName = collection.Indexes.FirstOrDefault(ix => ix["name"] == indexName);
                 if (sameName != null) {
                     if (!DocumentQuery.Equal(sameName["key"], spec["key"]))
-                        throw new MongoError(86, "IndexKeySpecsConflict", $"An existing index has the same name as the requested index. Requested index: {spec}, existing index: {sameName}");
+                        throw new MongoError(86, "IndexKeySpecsConflict", $"the index {indexName} exists with other keys: {sameName["key"]}");
                     continue;
                 }
                 var sameKey = collection.Indexes.FirstOrDefault(ix => DocumentQuery.Equal(ix["key"], spec["key"]));
                 if (sameKey != null)
-                    throw new MongoError(85, "IndexOptionsConflict", $"Index already exists with a different name: {sameKey["name"]}");
+                    throw new MongoError(85, "IndexOptionsConflict", $"these keys are indexed already, as {sameKey["name"]}");
 
                 var index = new BsonDocument("v", 2);
                 index.AddRange(spec.Where(e => e.Name != "v"));
@@ -430,24 +377,12 @@ namespace MongoServer
             return CursorReply($"{database}.{name}", collection.Indexes.Select(ix => ix.DeepClone().AsBsonDocument).ToList(), null, singleBatch: false);
         }
 
-        /// <summary>Drops "*" (all but _id_), one index by name or key pattern, or a list of names.</summary>
+        /// <summary>Drops all indexes but _id_, as NormeVan's RemoveCollectionIndexes asks ("*").</summary>
         private BsonDocument DropIndexes(string database, BsonDocument command)
         {
             var collection = RequireCollection(database, command["dropIndexes"].AsString);
             var was = collection.Indexes.Count;
-            var selector = command["index"];
-            if (selector == "*") {
-                collection.Indexes.RemoveAll(ix => ix["name"] != "_id_");
-            }
-            else {
-                foreach (var one in selector is BsonArray names ? names : [selector]) {
-                    var index = collection.Indexes.FirstOrDefault(ix => one.IsString ? ix["name"] == one : DocumentQuery.Equal(ix["key"], one))
-                        ?? throw new MongoError(27, "IndexNotFound", $"index not found with name [{one}]");
-                    if (index["name"] == "_id_")
-                        throw new MongoError(72, "InvalidOptions", "cannot drop _id index");
-                    collection.Indexes.Remove(index);
-                }
-            }
+            collection.Indexes.RemoveAll(ix => ix["name"] != "_id_");
             return new BsonDocument("nIndexesWas", was);
         }
     }

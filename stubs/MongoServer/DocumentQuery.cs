@@ -133,8 +133,7 @@ namespace MongoServer
                     "$and" => element.Value.AsBsonArray.All(v => Matches(document, v.AsBsonDocument)),
                     "$or" => element.Value.AsBsonArray.Any(v => Matches(document, v.AsBsonDocument)),
                     "$nor" => !element.Value.AsBsonArray.Any(v => Matches(document, v.AsBsonDocument)),
-                    "$comment" => true,
-                    _ when element.Name.StartsWith('$') => throw new MongoError(2, "BadValue", $"unknown top level operator: {element.Name}"),
+                    _ when element.Name.StartsWith('$') => throw new MongoError(2, "BadValue", $"the stand-in has no query operator {element.Name}"),
                     _ => MatchCondition(Collect(document, element.Name), element.Value),
                 };
                 if (!ok)
@@ -182,7 +181,7 @@ namespace MongoServer
                     var regex = ToRegex(arg, operators?.GetValue("$options", "").AsString);
                     return Expand(values).Any(v => v.IsString && regex.IsMatch(v.AsString));
                 }
-                default: throw new MongoError(2, "BadValue", $"unknown operator: {op}");
+                default: throw new MongoError(2, "BadValue", $"the stand-in has no query operator {op}");
             }
         }
 
@@ -234,22 +233,13 @@ namespace MongoServer
         //= Projection and expressions ========================================
 
         /// <summary>
-        /// A find or $project projection: 0/false excludes, 1/true includes, anything else is an
+        /// A find or $project projection that includes: 1/true includes, anything else is an
         /// expression such as <c>"$ic"</c> or <c>null</c>. _id is kept unless excluded.
         /// </summary>
         public static BsonDocument Project(BsonDocument document, BsonDocument spec)
         {
             static bool IsFlag(BsonValue v) => v.IsNumeric || v.IsBoolean;
-            var inclusion = spec.Any(e => e.Name != "_id" && (!IsFlag(e.Value) || e.Value.ToBoolean()));
             var keepId = !spec.TryGetValue("_id", out var idSpec) || !IsFlag(idSpec) || idSpec.ToBoolean();
-
-            if (!inclusion) {
-                var result = document.DeepClone().AsBsonDocument;
-                foreach (var element in spec.Where(e => e.Name != "_id" || !keepId))
-                    Updates.Unset(result, element.Name);
-                return result;
-            }
-
             var projected = new BsonDocument();
             if (keepId && document.TryGetValue("_id", out var id))
                 projected["_id"] = id;
@@ -264,39 +254,11 @@ namespace MongoServer
         }
 
         /// <summary>
-        /// Evaluates an aggregation expression: "$a.b" field paths, $$ROOT, $literal, documents and
-        /// arrays of expressions, and constants. Null stands for a missing value.
+        /// Evaluates an aggregation expression: a "$a.b" field path or a constant. Null stands for a
+        /// missing value.
         /// </summary>
         public static BsonValue? Evaluate(BsonValue expression, BsonDocument document)
-        {
-            switch (expression) {
-                case BsonString s when s.Value is "$$ROOT" or "$$CURRENT":
-                    return document;
-                case BsonString s when s.Value == "$$REMOVE":
-                    return null;
-                case BsonString s when s.Value.StartsWith("$$"):
-                    throw new MongoError(17276, "Location17276", $"Use of undefined variable: {s.Value[2..]}");
-                case BsonString s when s.Value.StartsWith('$'):
-                    return GetPath(document, s.Value[1..]);
-                case BsonDocument d when d.ElementCount == 1 && d.GetElement(0).Name == "$literal":
-                    return d[0];
-                case BsonDocument d when IsOperatorDocument(d):
-                    throw new MongoError(168, "InvalidPipelineOperator", $"Unrecognized expression '{d.GetElement(0).Name}'");
-                case BsonDocument d: {
-                    var result = new BsonDocument();
-                    foreach (var element in d) {
-                        var value = Evaluate(element.Value, document);
-                        if (value != null)
-                            result[element.Name] = value;
-                    }
-                    return result;
-                }
-                case BsonArray a:
-                    return new BsonArray(a.Select(v => Evaluate(v, document) ?? BsonNull.Value));
-                default:
-                    return expression;
-            }
-        }
+            => expression is BsonString s && s.Value.StartsWith('$') ? GetPath(document, s.Value[1..]) : expression;
 
         /// <summary>A field path's value as expressions see it: through arrays it gives the array of values.</summary>
         private static BsonValue? GetPath(BsonValue current, string path)

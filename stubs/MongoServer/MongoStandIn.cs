@@ -88,13 +88,12 @@ namespace MongoServer
                     if (!ReadExactly(stream, body))
                         return;
 
-                    byte[]? reply = opCode switch {
+                    byte[] reply = opCode switch {
                         OpQuery => HandleQuery(body, requestId, connectionId),
                         OpMsg => HandleMsg(body, requestId, connectionId),
-                        _ => throw new InvalidDataException($"Unsupported opcode {opCode}"),
+                        _ => throw new InvalidDataException($"the stand-in does not speak opcode {opCode}"),
                     };
-                    if (reply != null)
-                        stream.Write(reply);
+                    stream.Write(reply);
                 }
             }
             catch (Exception) {
@@ -129,12 +128,14 @@ namespace MongoServer
             return reply;
         }
 
-        /// <summary>OP_MSG: the kind-0 body is the command; kind-1 sequences become its array fields.</summary>
-        private byte[]? HandleMsg(byte[] body, int requestId, int connectionId)
+        /// <summary>
+        /// OP_MSG: the kind-0 body is the command; kind-1 sequences become its array fields. The
+        /// driver sets no flag here (no checksum, every write acknowledged).
+        /// </summary>
+        private byte[] HandleMsg(byte[] body, int requestId, int connectionId)
         {
-            var flags = BinaryPrimitives.ReadUInt32LittleEndian(body);
-            var end = (flags & 1) != 0 ? body.Length - 4 : body.Length; // checksum present
-            var pos = 4;
+            var end = body.Length;
+            var pos = 4; // flags
             BsonDocument? command = null;
             var sequences = new List<(string, BsonArray)>();
             while (pos < end) {
@@ -153,14 +154,12 @@ namespace MongoServer
                 sequences.Add((name, documents));
             }
             if (command == null)
-                throw new InvalidDataException("OP_MSG without a body section");
+                throw new InvalidDataException("an OP_MSG with no command");
             foreach (var (name, documents) in sequences)
                 command[name] = documents;
 
             var database = command.GetValue("$db", "admin").AsString;
             var answer = _processor.Run(database, command, connectionId);
-            if ((flags & 2) != 0)
-                return null; // moreToCome: the client expects no reply
 
             var reply = new byte[16 + 5 + answer.Length];
             WriteHeader(reply, requestId, OpMsg);

@@ -1,6 +1,6 @@
 // Stand-in of the MongoDB server for the project's tests and runs. This file holds the
-// aggregation stages the driver's LINQ provider emits: $match, $limit, $skip, $sort, $project,
-// $count, $group (with $sum, $avg, $min, $max, $first, $last, $push) and $replaceRoot.
+// aggregation stages the driver's LINQ provider emits for Idb's queries: $match, $limit, $project,
+// $count and $group with $sum.
 using MongoDB.Bson;
 
 namespace MongoServer
@@ -13,19 +13,16 @@ namespace MongoServer
             foreach (var stageValue in pipeline) {
                 var stage = stageValue.AsBsonDocument;
                 if (stage.ElementCount != 1)
-                    throw new MongoError(40323, "Location40323", "A pipeline stage specification object must contain exactly one field.");
+                    throw new MongoError(40323, "Location40323", $"a stage holds one operator, not {stage.ElementCount}");
                 var name = stage.GetElement(0).Name;
                 var arg = stage[0];
                 documents = name switch {
                     "$match" => documents.Where(d => DocumentQuery.Matches(d, arg.AsBsonDocument)),
                     "$limit" => documents.Take(arg.ToInt32()),
-                    "$skip" => documents.Skip(arg.ToInt32()),
-                    "$sort" => DocumentQuery.Sort(documents, arg.AsBsonDocument),
                     "$project" => documents.Select(d => DocumentQuery.Project(d, arg.AsBsonDocument)),
                     "$count" => Count(documents, arg.AsString),
                     "$group" => Group(documents, arg.AsBsonDocument),
-                    "$replaceRoot" => documents.Select(d => ReplaceRoot(d, arg.AsBsonDocument["newRoot"])),
-                    _ => throw new MongoError(40324, "Location40324", $"Unrecognized pipeline stage name: '{name}'"),
+                    _ => throw new MongoError(40324, "Location40324", $"the stand-in has no stage {name}"),
                 };
                 documents = documents.ToList(); // each stage sees the finished output of the previous one
             }
@@ -38,10 +35,6 @@ namespace MongoServer
             var count = documents.Count();
             return count == 0 ? [] : [new BsonDocument(name, count)];
         }
-
-        private static BsonDocument ReplaceRoot(BsonDocument document, BsonValue newRoot)
-            => DocumentQuery.Evaluate(newRoot, document) as BsonDocument
-               ?? throw new MongoError(40228, "Location40228", $"'newRoot' expression must evaluate to an object, but resulting value was: {DocumentQuery.Evaluate(newRoot, document)?.ToString() ?? "MISSING"}");
 
         private static List<BsonDocument> Group(IEnumerable<BsonDocument> documents, BsonDocument spec)
         {
@@ -68,22 +61,10 @@ namespace MongoServer
             return results;
         }
 
-        /// <summary>Folds a group's values; missing values are null here, and $sum/$avg/$min/$max skip nulls.</summary>
+        /// <summary>Folds a group's values; only $sum is served, and it skips what is not a number.</summary>
         private static BsonValue Accumulate(string name, List<BsonValue?> values)
-        {
-            var present = values.Where(v => v != null && !v.IsBsonNull).Select(v => v!).ToList();
-            var numbers = present.Where(v => v.IsNumeric).ToList();
-            var ordered = present.OrderBy(v => v, Comparer<BsonValue>.Create(DocumentQuery.Compare)).ToList();
-            return name switch {
-                "$sum" => numbers.Aggregate((BsonValue)new BsonInt32(0), Updates.Add),
-                "$avg" => numbers.Count == 0 ? BsonNull.Value : new BsonDouble(numbers.Average(v => v.ToDouble())),
-                "$min" => ordered.Count == 0 ? BsonNull.Value : ordered[0],
-                "$max" => ordered.Count == 0 ? BsonNull.Value : ordered[^1],
-                "$first" => values.Count == 0 ? BsonNull.Value : values[0] ?? BsonNull.Value,
-                "$last" => values.Count == 0 ? BsonNull.Value : values[^1] ?? BsonNull.Value,
-                "$push" => new BsonArray(values.Where(v => v != null)),
-                _ => throw new MongoError(15952, "Location15952", $"unknown group operator '{name}'"),
-            };
-        }
+            => name == "$sum"
+                ? values.Where(v => v is { IsNumeric: true }).Aggregate((BsonValue)new BsonInt32(0), (a, b) => Updates.Add(a, b!))
+                : throw new MongoError(15952, "Location15952", $"the stand-in has no accumulator {name}");
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in of the MongoDB server for the project's tests and runs. This file holds the update
-// operators ($set, $inc, $unset, $setOnInsert), whole-document replacement and the document an
-// upsert starts from.
+// operators NormeVan sends: $set and $inc.
 using MongoDB.Bson;
 
 namespace MongoServer
@@ -11,48 +10,35 @@ namespace MongoServer
         /// Applies an update to a copy of the document and returns the copy; the stored document is
         /// left alone so a failed unique check can simply drop the copy.
         /// </summary>
-        public static BsonDocument Apply(BsonDocument document, BsonDocument update, bool inserting)
+        public static BsonDocument Apply(BsonDocument document, BsonDocument update)
         {
-            BsonDocument result;
-            if (!update.Names.Any(n => n.StartsWith('$'))) {
-                // A replacement keeps the _id of the stored document.
-                result = new BsonDocument();
-                if (document.TryGetValue("_id", out var id))
-                    result["_id"] = id;
-                foreach (var element in update)
-                    result[element.Name] = element.Value;
-            }
-            else {
-                result = document.DeepClone().AsBsonDocument;
-                foreach (var op in update) {
-                    foreach (var field in op.Value.AsBsonDocument) {
-                        switch (op.Name) {
-                            case "$set": SetPath(result, field.Name, field.Value); break;
-                            case "$setOnInsert": if (inserting) SetPath(result, field.Name, field.Value); break;
-                            case "$unset": Unset(result, field.Name); break;
-                            case "$inc": Increment(result, field.Name, field.Value); break;
-                            default: throw new MongoError(9, "FailedToParse", $"Unknown modifier: {op.Name}. Expected a valid update modifier or pipeline-style update specified as an array");
-                        }
+            var result = document.DeepClone().AsBsonDocument;
+            foreach (var op in update) {
+                foreach (var field in op.Value.AsBsonDocument) {
+                    switch (op.Name) {
+                        case "$set": SetPath(result, field.Name, field.Value); break;
+                        case "$inc": Increment(result, field.Name, field.Value); break;
+                        default: throw new MongoError(9, "FailedToParse", $"the stand-in has no update operator {op.Name}");
                     }
                 }
             }
 
             if (document.TryGetValue("_id", out var before) && !(result.TryGetValue("_id", out var after) && DocumentQuery.Equal(before, after)))
-                throw new MongoError(66, "ImmutableField", "Performing an update on the path '_id' would modify the immutable field '_id'");
+                throw new MongoError(66, "ImmutableField", "_id can't change");
             return result;
         }
 
         private static void Increment(BsonDocument document, string path, BsonValue amount)
         {
             if (!amount.IsNumeric)
-                throw new MongoError(14, "TypeMismatch", $"Cannot increment with non-numeric argument: {{{path}: {amount}}}");
+                throw new MongoError(14, "TypeMismatch", $"{path} can't be increased by {amount}, which is not a number");
             var current = Get(document, path);
             if (current == null) {
                 SetPath(document, path, amount);
                 return;
             }
             if (!current.IsNumeric)
-                throw new MongoError(14, "TypeMismatch", $"Cannot apply $inc to a value of non-numeric type. {{_id: {document.GetValue("_id", BsonNull.Value)}}} has the field '{path}' of non-numeric type {current.BsonType}");
+                throw new MongoError(14, "TypeMismatch", $"{path} of {document.GetValue("_id", BsonNull.Value)} holds a {current.BsonType}, not a number");
 
             SetPath(document, path, Add(current, amount));
         }
@@ -112,40 +98,9 @@ namespace MongoServer
                     current = a[index];
                 }
                 else {
-                    throw new MongoError(28, "PathNotViable", $"Cannot create field '{parts[i]}' in element {{{parts[i - 1]}: {current}}}");
+                    throw new MongoError(28, "PathNotViable", $"{parts[i - 1]} holds {current}: {parts[i]} can't be set in it");
                 }
             }
-        }
-
-        /// <summary>Removes a dotted path; an array element is set to null, as the server does.</summary>
-        public static void Unset(BsonDocument document, string path)
-        {
-            var dot = path.LastIndexOf('.');
-            var parent = dot < 0 ? document : Get(document, path[..dot]);
-            var name = path[(dot + 1)..];
-            if (parent is BsonDocument d)
-                d.Remove(name);
-            else if (parent is BsonArray a && int.TryParse(name, out var index) && index >= 0 && index < a.Count)
-                a[index] = BsonNull.Value;
-        }
-
-        /// <summary>The document an upsert starts from: the equality conditions of its query.</summary>
-        public static BsonDocument FromQuery(BsonDocument query, BsonDocument? into = null)
-        {
-            into ??= new BsonDocument();
-            foreach (var element in query) {
-                if (element.Name == "$and") {
-                    foreach (var sub in element.Value.AsBsonArray)
-                        FromQuery(sub.AsBsonDocument, into);
-                }
-                else if (!element.Name.StartsWith('$')) {
-                    if (!DocumentQuery.IsOperatorDocument(element.Value))
-                        SetPath(into, element.Name, element.Value);
-                    else if (element.Value.AsBsonDocument.TryGetValue("$eq", out var value))
-                        SetPath(into, element.Name, value);
-                }
-            }
-            return into;
         }
     }
 }

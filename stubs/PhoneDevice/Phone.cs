@@ -49,9 +49,9 @@ public sealed class Phone : IDispatcherProvider, IDispatcher, IVibration, IConfi
     /// <summary>
     /// The app's stored configurations, by name, as JSON.
     /// </summary>
-    public Dictionary<string, string> Preferences { get; } = [];
+    private Dictionary<string, string> Preferences { get; } = [];
 
-    public Window? Window { get; private set; }
+    private Window? Window { get; set; }
 
     public bool IsDispatchRequired => false;
 
@@ -60,9 +60,9 @@ public sealed class Phone : IDispatcherProvider, IDispatcher, IVibration, IConfi
     /// <summary>
     /// Makes this phone the host of MAUI's device seams, with the device and its id.
     /// </summary>
-    public static Phone Install(string uuid, PhoneDeviceInfo? device = null)
+    public static Phone Install(string uuid)
     {
-        (device ?? new PhoneDeviceInfo()).Install(uuid);
+        new PhoneDeviceInfo().Install(uuid);
         if (_current == null)
         {
             var harmony = new Harmony(nameof(PhoneDevice));

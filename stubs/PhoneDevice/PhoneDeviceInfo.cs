@@ -9,17 +9,17 @@ namespace PhoneDevice;
 
 public sealed class PhoneDeviceInfo : IDeviceInfo
 {
-    public string Model { get; init; } = "StandInPhone";
+    public string Model => "StandInPhone";
 
-    public string Manufacturer { get; init; } = "StandIn";
+    public string Manufacturer => "StandIn";
 
-    public string Name { get; init; } = "phone";
+    public string Name => "phone";
 
-    public Version Version { get; init; } = new(14, 0);
+    public Version Version { get; } = new(14, 0);
 
     public string VersionString => Version.ToString();
 
-    public DevicePlatform Platform { get; init; } = DevicePlatform.Android;
+    public DevicePlatform Platform => DevicePlatform.Android;
 
     public DeviceIdiom Idiom => DeviceIdiom.Phone;
 

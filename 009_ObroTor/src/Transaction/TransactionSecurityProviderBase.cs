@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using PrirerenStd.Configuration;
 using PrirerenStd.Security.Transaction.Configuration;
-using PrirerenStd.Security.Transaction.Exceptions;
 using PrirerenStd.Security.Transaction.Interfaces;
 using PrirerenStd.Security.Transaction.Model;
 using PrirerenStd.Security;

@@ -192,20 +192,11 @@ namespace PrirerenStdDatabase.Context
         public void UpdateOne<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> newValues) where T : IdbEntity
             => this.InternalUpdateOne(predicate, newValues);
 
-        public void BulkUpdate<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> newValues) where T : IdbEntity
-            => this.InternalBulkUpdate(predicate, newValues);
-
         public void IncrementOne<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> incrementValues, Dictionary<string, object>? updatedValues = null) where T : IdbEntity
             => this.InternalIncrementOne(predicate, incrementValues, updatedValues!);
 
-        public void BulkIncrement<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> incrementValues, Dictionary<string, object>? updatedValues = null) where T : IdbEntity
-            => this.InternalBulkIncrement(predicate, incrementValues, updatedValues!);
-
         public bool RemoveOne<T>(Expression<Func<T, bool>> predicate) where T : IdbEntity
             => this.InternalRemoveOne(predicate);
-
-        public long RemoveAll<T>(Expression<Func<T, bool>> predicate) where T : IdbEntity
-            => this.InternalRemoveAll(predicate);
 
         public abstract void ResolveLink<T>(IEnumerable<T> entities, IEnumerable<string> propertyNames) where T : IdbEntity;
 

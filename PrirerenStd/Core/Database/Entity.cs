@@ -37,7 +37,7 @@ namespace PrirerenStdDatabase.Entity
     }
 
     /// <summary>
-    /// An entity whose changes are revisioned.
+    /// A root entity that the project's revisioned models derive from; it adds nothing to IdbEntity.
     /// </summary>
     public class IdbRevisionEntity : IdbEntity
     {

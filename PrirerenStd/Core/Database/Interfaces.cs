@@ -55,21 +55,15 @@ namespace PrirerenStdDatabase.Interfaces
 
         void UpdateOne<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> newValues) where T : IdbEntity;
 
-        void BulkUpdate<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> newValues) where T : IdbEntity;
-
         /// <summary>
         /// Adds the increments to the first matching entity and sets the updated values in the same write.
         /// </summary>
         void IncrementOne<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> incrementValues, Dictionary<string, object>? updatedValues = null) where T : IdbEntity;
 
-        void BulkIncrement<T>(Expression<Func<T, bool>> predicate, Dictionary<string, object> incrementValues, Dictionary<string, object>? updatedValues = null) where T : IdbEntity;
-
         /// <summary>
         /// Removes the first matching entity; false when none was removed.
         /// </summary>
         bool RemoveOne<T>(Expression<Func<T, bool>> predicate) where T : IdbEntity;
-
-        long RemoveAll<T>(Expression<Func<T, bool>> predicate) where T : IdbEntity;
 
         /// <summary>
         /// Fills the IdbLink and IdbCollectionLink properties named, for all the entities at once.

@@ -91,21 +91,6 @@ namespace PrirerenStd.Security.Transaction.Model
     }
 }
 
-namespace PrirerenStd.Security.Transaction.Exceptions
-{
-    using System;
-
-    /// <summary>
-    /// A transaction that can't be made or read.
-    /// </summary>
-    public class TransactionException : Exception
-    {
-        public TransactionException(string message) : base(message)
-        {
-        }
-    }
-}
-
 namespace PrirerenStd.Security.Transaction.Interfaces
 {
     using PrirerenStd.Security.Transaction.Model;

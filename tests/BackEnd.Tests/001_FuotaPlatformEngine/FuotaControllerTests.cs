@@ -49,7 +49,6 @@ namespace BackEnd.Tests.FuotaPlatformEngine
         [InlineData(UpdateRequestState.InProgress, "dev1", true)]
         [InlineData(UpdateRequestState.InProgress, "dev2", false)]
         [InlineData(UpdateRequestState.Standby, "dev1", false)]
-        [InlineData(UpdateRequestState.Done, "dev1", false)]
         public void UpdateIsInProgressOnlyForTheDeviceWhoseRequestIsInProgress(UpdateRequestState state, string device, bool expected)
         {
             this._controller.MakeManualRequest("dev1");

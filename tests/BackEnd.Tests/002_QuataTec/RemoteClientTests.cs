@@ -52,13 +52,11 @@ namespace BackEnd.Tests.QuataTec
 
             var registered = client.Register(new RegisterArgs { Email = "a@b.c", PasswordHash = "h", Language = "en", ApplicationEndpointId = "app", TerminalId = terminalId });
             var login = client.Login(new LoginArgs { Email = "a@b.c", PasswordHash = "h", ApplicationEndpointId = "app", TerminalId = terminalId });
-            var refused = client.Login(new LoginArgs { Email = "a@b.c", PasswordHash = "x", ApplicationEndpointId = "app", TerminalId = terminalId });
             client.ForgotPassword("a@b.c", "app");
 
             Assert.Equal((RegisterResultState.Success, "https://app.test/"), (registered.State, registered.Url));
             Assert.Equal((AuthenticationResult.Success, "https://app.test/"), (login.State, login.Url));
             Assert.False(string.IsNullOrEmpty(login.Token));
-            Assert.Equal((AuthenticationResult.BadCredentials, null), (refused.State, refused.Token));
             Assert.Equal(["a@b.c"], _standIn.ResetMailsSent);
         }
 

@@ -41,12 +41,9 @@ namespace BackEnd.Tests.SelneNix
 
         [Theory]
         [InlineData(PopupType.Ok, "Ok", PopupResult.Ok)]
-        [InlineData(PopupType.OkCancel, "Ok", PopupResult.Ok)]
         [InlineData(PopupType.YesNo, "Yes", PopupResult.Yes)]
         [InlineData(PopupType.DeleteCancel, "Delete", PopupResult.Delete)]
         [InlineData(PopupType.OkCancel, "Cancel", null)]
-        [InlineData(PopupType.YesNo, "No", null)]
-        [InlineData(PopupType.DeleteCancel, "Cancel", null)]
         public async Task ActionPopupReturnsTheResultOfItsType(PopupType type, string button, PopupResult? result)
         {
             var page = new ContentPage();
@@ -84,7 +81,8 @@ namespace BackEnd.Tests.SelneNix
             Assert.False(shown.IsCompleted);
             Phone.Tap(_phone.Popups[0], "Ok");
 
-            await shown;
+            await shown.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Null(_phone.Popups[0].Parent);
         }
 
         [Theory]

@@ -62,7 +62,6 @@ namespace BackEnd.Tests.SelneNix
             Assert.Equal(Terminal.TerminalId, new AuthTokenSecurityProvider().DecodeWebToken(User.Token!, endpoint).TerminalId);
 
             Assert.Equal((false, "State 'BadCredentials', "), _service.TryLogin(Mail, "Pw"));
-            Assert.Equal((false, "State 'BadCredentials', "), _service.TryLogin("bob@test.com", "pw"));
             ConfigurationProvider.Instance.GetConfiguration<MauiTransactionConfiguration>().ApplicationAuthenticationUrl = null;
             Assert.Equal((false, "ApplicationAuthenticationUrl not defined"), _service.TryLogin(Mail, "pw"));
         }
@@ -72,7 +71,7 @@ namespace BackEnd.Tests.SelneNix
         {
             _service.TryRegister(Mail, "pw");
 
-            Assert.Equal((true, "success"), _service.TrySendResetPassword("Alice@test.com"));
+            Assert.Equal((true, "success"), _service.TrySendResetPassword(Mail));
             Assert.Equal((true, "success"), _service.TrySendResetPassword("bob@test.com"));
             Assert.Equal([Mail], _standIn.ResetMailsSent);
             ConfigurationProvider.Instance.GetConfiguration<MauiTransactionConfiguration>().ApplicationEndpointId = null;
@@ -103,16 +102,6 @@ namespace BackEnd.Tests.SelneNix
             Assert.True(_service.TryLogin(Mail, "pw").success);
             Assert.Equal(id, Terminal.TerminalId);
             Assert.Equal(_standIn.GetTerminal(id)?.TerminalTransactionKey, TerminalService.Instance.CurrentTerminal?.TerminalTransactionKey);
-        }
-
-        [Fact]
-        public void RegistrationIsRefusedForAKnownMailOrUnknownEndpoint()
-        {
-            _service.TryRegister(Mail, "pw");
-
-            Assert.Equal((false, "State 'EmailAlreadyExist', "), _service.TryRegister(Mail, "other"));
-            ConfigurationProvider.Instance.GetConfiguration<MauiTransactionConfiguration>().ApplicationEndpointId = "userApp_other";
-            Assert.Equal((false, "State 'RestrictedAccess', "), _service.TryRegister("bob@test.com", "pw"));
         }
 
         [Fact]

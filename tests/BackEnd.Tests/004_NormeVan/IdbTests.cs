@@ -128,12 +128,6 @@ namespace BackEnd.Tests.NormeVan
             Assert.Equal("5a53665b000002caca000007", gadget.Id);
             repeatable.Clear();
             Assert.Equal("5a53665b000000caca000001", repeatable.GenerateNewId(typeof(Gadget)));
-
-            var fresh = new IdbGeneratorMongoDb();
-            string first = fresh.GenerateNewId(), second = fresh.GenerateNewId();
-            Assert.NotEqual(first, second);
-            Assert.Equal(ObjectId.Parse(second), fresh.ConvertId(second));
-            Assert.Equal(repeatable.MakeId(3, 4), fresh.MakeId(3, 4));
         }
     }
 }

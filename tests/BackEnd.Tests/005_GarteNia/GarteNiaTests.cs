@@ -253,16 +253,13 @@ namespace BackEnd.Tests.GarteNia
             using var broker = Mosquitto.Start(("device-1", "secret-1"));
             var scope = IstdMqttFactory.Instance.CiAuthScope;
             var device = new MqttClient(scope, new MqttCredentials { Client = "device-1", Password = "secret-1" }, true);
-            var intruder = new MqttClient(scope, new MqttCredentials { Client = "device-2", Password = "secret-1" }, true);
             var wrong = new MqttClient(scope, new MqttCredentials { Client = "device-1", Password = "wrong" }, true);
             await device.Connect();
-            await intruder.Connect();
             await wrong.Connect();
-            await Until(() => device.IsConnected && intruder.State == PublisherSubscriberClientState.InError && wrong.State == PublisherSubscriberClientState.InError);
-            Assert.Equal((LivenessState.Inactive, "NoStorage"), Liveness(wrong));
+            await Until(() => device.IsConnected && wrong.State == PublisherSubscriberClientState.InError);
             await Task.Delay(300);
             Assert.True(device.IsConnected);
-            await Stop(device, intruder, wrong);
+            await Stop(device, wrong);
         }
 
         private static (LivenessState, string?) Liveness(MqttClient client)

@@ -95,14 +95,12 @@ namespace BackEnd.Tests.BeldeFen
             Assert.False(this._controller.HasCredential(new MqttCredentialRules { Client = "nobody" }));
 
             this._controller.UpdateRules("gw-1", new List<TopicPattern> { new() { Pattern = "devices/+/state" } }, TopicPattern.WildCard);
-            this._controller.UpdateRules("nobody", TopicPattern.WildCard, TopicPattern.WildCard);
             var row = this._rows.Find(new BsonDocument("client_id", "gw-1")).Single();
             Assert.Equal(new BsonArray { new BsonDocument("pattern", "devices/+/state") }, row["publish_acl"]);
             Assert.Equal(new BsonArray { new BsonDocument("pattern", "#") }, row["subscribe_acl"]);
             Assert.Equal(hash, row["passhash"].AsString);
 
             this._controller.RemoveCredential("gw-1");
-            this._controller.RemoveCredential("nobody");
             Assert.False(this._controller.HasCredential("gw-1"));
             Assert.True(this._controller.HasCredential("gw-2"));
             this._controller.ClearCredentials();

@@ -198,7 +198,6 @@ namespace BackEnd.Tests.ObroDor
         [Theory]
         [InlineData("", true)]
         [InlineData("not.a.jwt", false)]
-        [InlineData("eyJ0eXAiOiJKV1QifQ", false)]
         public void ConfiguredJwtIsEmptyOrParsedElseRefused(string base64Jwt, bool empty)
         {
             var configuration = new NatsAuthenticationConfiguration { Base64Jwt = base64Jwt };

@@ -32,6 +32,7 @@ namespace BackEnd.Tests.ObroTor
         {
             var auth = SecurityProviderFactory.Instance.GetProvider<IAuthSecurityProvider>();
             Assert.Equal(auth.HashPassword("secret"), auth.HashPassword("secret"));
+            Assert.NotEqual("secret", auth.HashPassword("secret"));
             Assert.NotEqual(auth.HashPassword("secret"), auth.HashPassword("Secret"));
 
             var date = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);

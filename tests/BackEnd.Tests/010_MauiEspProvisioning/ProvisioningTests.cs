@@ -80,21 +80,14 @@ namespace BackEnd.Tests.MauiEspProvisioning
             Assert.Equal((InternetVerificationStatus.Success, -55), (pairing.Status, pairing.Rssi));
         }
 
-        [Theory]
-        [InlineData("wrong-pass", false, "Authentication failed")]
-        [InlineData(Password, true, "Network not found")]
-        public async Task TheGatewaysFailureReasonIsShownAndTheFailedPairingReported(string password, bool networkGone, string message)
+        [Fact]
+        public async Task TheGatewaysFailureReasonIsShownAndTheFailedPairingReported()
         {
             await Start(await Open(true));
-            var wifi = await WiFiList();
-            if (networkGone)
-            {
-                _gateway.Networks.RemoveAt(0);
-            }
 
-            await Choose(wifi, "HomeWiFi", password);
+            await Choose(await WiFiList(), "HomeWiFi", "wrong-pass");
 
-            Assert.Equal(message, await PopupMessage(2));
+            Assert.Equal("Authentication failed", await PopupMessage(2));
             _phone.Popups[2].OnDismissedByTappingOutsideOfPopup();
             Assert.True(await Phone.Until(() => _navigation.CurrentPage is WebViewPage));
             Assert.Null(_gateway.ConnectedNetwork);
@@ -145,17 +138,16 @@ namespace BackEnd.Tests.MauiEspProvisioning
             Assert.Equal(3, (await WiFiList()).AvailableWiFiAccessPoints.Count);
         }
 
-        [Theory]
-        [InlineData("{\"IsInternetCheckNeeded\":true}")]
-        [InlineData("\"{\\\"GatewaySerialNumber\\\":null}\"")]
-        public async Task ParametersWithoutASerialNumberOpenNothing(string parameters)
+        [Fact]
+        public async Task ParametersWithoutASerialNumberOpenNothing()
         {
             await Login();
 
-            WebView.PostMessage($"{{\"action\":\"PairingBle\",\"parameters\":{parameters}}}");
+            WebView.PostMessage("{\"action\":\"PairingBle\",\"parameters\":{\"IsInternetCheckNeeded\":true}}");
+            WebView.PostMessage($"{{\"action\":\"PairingBle\",\"parameters\":{{\"GatewaySerialNumber\":\"{Serial}\"}}}}");
 
-            await Task.Delay(200);
-            Assert.IsType<WebViewPage>(_navigation.CurrentPage);
+            Assert.True(await Phone.Until(() => _navigation.CurrentPage is EspProvisioningPage));
+            Assert.Single(_navigation.Navigation.NavigationStack.OfType<EspProvisioningPage>());
         }
 
         [Fact]

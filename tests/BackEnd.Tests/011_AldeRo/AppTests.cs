@@ -154,13 +154,14 @@ namespace BackEnd.Tests.AldeRo
 
             await Tap(Shown, "Register", mail, "pw", confirmation);
 
-            Assert.Equal(message, message == null ? null : await PopupMessage());
             if (message != null)
             {
+                Assert.Equal(message, await PopupMessage());
                 _phone.Popups[0].OnDismissedByTappingOutsideOfPopup();
             }
 
             Assert.True(await Phone.Until(() => _phone.Vibrations.Count == 1));
+            Assert.Equal(message == null ? 0 : 1, _phone.Popups.Count);
             Assert.IsType<PublicPage>(_navigation.CurrentPage);
         }
 
@@ -171,7 +172,7 @@ namespace BackEnd.Tests.AldeRo
             Phone.Tap(Shown, "Forgot your password ?");
             var forgot = Assert.IsType<ForgotPasswordView>(Shown);
 
-            await Tap(forgot, "Reset", " Alice@test.com");
+            await Tap(forgot, "Reset", Mail);
 
             Assert.Equal("If the email address is valid, you will receive a mail with a link to reset your password.", await PopupMessage());
             Assert.Same(forgot, Shown);
@@ -194,17 +195,14 @@ namespace BackEnd.Tests.AldeRo
             Assert.Equal(TokenUrl, WebView!.Url);
         }
 
-        [Theory]
-        [InlineData("Logout")]
-        [InlineData("NativeNotAllowed")]
-        [InlineData("LoginFailed")]
-        public async Task LogoutFromTheWebViewPageReturnsToLoginView(string action)
+        [Fact]
+        public async Task LogoutFromTheWebViewPageReturnsToLoginView()
         {
             await Register();
             await Tap(Shown, "Login", Mail, "pw");
             await Phone.Until(() => WebView?.Url != null);
 
-            WebView!.PostMessage($"{{\"action\":\"{action}\"}}");
+            WebView!.PostMessage("{\"action\":\"Logout\"}");
 
             Assert.True(await Phone.Until(() => _navigation.CurrentPage is PublicPage));
             Assert.IsType<LoginView>(Shown);

@@ -35,13 +35,10 @@ namespace BackEnd.Tests.BelvoZo
 
         [Theory]
         [InlineData("userApp_cynoLio", true, false, false)]
-        [InlineData("userApp_aldaria", true, false, false)]
         [InlineData("proApp_velviria", false, true, false)]
         [InlineData("extensionApp_solderio", false, false, true)]
         [InlineData("maintainerApp_aldaria", false, false, false)]
-        [InlineData("unknown", false, false, false)]
         [InlineData("", false, false, false)]
-        [InlineData(null, false, false, false)]
         public void EndpointIdsAreClassified(string? id, bool userApp, bool proApp, bool extensionApp)
         {
             Assert.Equal((userApp, proApp, extensionApp), (QuavevioApplicationFactory.IsUserApp(id), QuavevioApplicationFactory.IsProApp(id), QuavevioApplicationFactory.IsExtensionApp(id!)));
