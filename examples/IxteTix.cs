@@ -30,7 +30,7 @@ namespace Examples
             Console.WriteLine($"Saved ExpirationTime={configuration.ExpirationTime}");
             return Task.CompletedTask;
         }
-    
+
         /// <summary>
         /// A two-service stack run from a folder (Local), then from a git repository whose path ends
         /// in ".git" (Gitlab), on the engine stand-in started on the socket DockerController uses,
@@ -41,7 +41,8 @@ namespace Examples
             using var engine = DockerEngineStandIn.Start();
             var root = Directory.CreateTempSubdirectory("compose-example-").FullName;
             const string stack = "services:\n  web:\n    image: nginx:1.25\n  db:\n    image: postgres:16\n";
-            try {
+            try
+            {
                 // Local: the compose file is in the current folder, which names the project ("shop").
                 Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(root, "Shop")).FullName);
                 File.WriteAllText("docker-compose.yml", stack);
@@ -49,7 +50,8 @@ namespace Examples
 
                 // Gitlab: the stack is cloned from a repository into the current folder ("deploy").
                 var repositoryPath = Path.Combine(root, "stack.git");
-                using (var repository = new Repository(Repository.Init(repositoryPath))) {
+                using (var repository = new Repository(Repository.Init(repositoryPath)))
+                {
                     File.WriteAllText(Path.Combine(repositoryPath, "docker-compose.yml"), stack);
                     Commands.Stage(repository, "*");
                     var author = new Signature("examples", "examples@localhost", DateTimeOffset.Now);
@@ -58,14 +60,17 @@ namespace Examples
                 Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(root, "Deploy")).FullName);
                 await RunStack(new DockerComposeDescriptor { DockerComposeFileName = "docker-compose.yml", RepositoryKind = RepositoryKind.Gitlab, DockerComposeRepositoryUrl = repositoryPath, ContainerPrefixName = "deploy_" });
 
-                try {
+                try
+                {
                     await DockerController.GetDockerComposeStateAsync(new DockerComposeDescriptor { DockerComposeFileName = "docker-compose.yml" });
                 }
-                catch (Exception e) {
+                catch (Exception e)
+                {
                     Console.WriteLine($"A descriptor with no ContainerPrefixName: {e.Message}");
                 }
             }
-            finally {
+            finally
+            {
                 Directory.SetCurrentDirectory(Path.GetTempPath());
                 Directory.Delete(root, recursive: true);
             }
