@@ -217,21 +217,21 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     }
 
     /// <summary>
-    /// State is assigned before Error and ExceptionError, so StateChanged handlers run while the
-    /// previous values are still in place.
+    /// Error and ExceptionError are assigned before State, so StateChanged handlers read the new
+    /// values.
     /// </summary>
     private void SetError(MqttClientErrorType type, Exception e)
     {
-        State = PublisherSubscriberClientState.InError;
         Error = type;
         ExceptionError = e;
+        State = PublisherSubscriberClientState.InError;
     }
 
     private void SetOkState(PublisherSubscriberClientState state)
     {
-        State = state;
         Error = MqttClientErrorType.None;
         ExceptionError = null;
+        State = state;
     }
 
     private void SetOfflineState(PublisherSubscriberClientState state)
@@ -261,9 +261,9 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
             {
                 var s = _messageReceivedDelegates[k];
 
-                // The retain setting comes from the first subscription recorded with the plain
+                // The retain setting comes from the latest subscription recorded with the plain
                 // topic stored alongside the handler.
-                var subs = _subscribedTopics.First(v => v.Item2 == s.Item3);
+                var subs = _subscribedTopics.Last(v => v.Item2 == s.Item3);
 
                 // A retained message reaches the handler only if that subscription asked for
                 // retained messages. Live messages always reach it.
@@ -517,8 +517,9 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     }
 
     /// <summary>
-    /// If the client was not started, it is started just for this batch and stopped again
-    /// afterwards. String payloads are queued before raw ones. These messages are never retained.
+    /// If the client was not started, it is started just for this batch and stopped again once the
+    /// batch has left the queue, or after the communication timeout. String payloads are queued
+    /// before raw ones. These messages are never retained.
     /// </summary>
     public async Task Publish(string topic, MqttQualityOfService qualityOfService, List<string> payloads, List<byte[]> rawPayloads)
     {
@@ -557,6 +558,12 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
 
         if (!alreadyConnected)
         {
+            var sendEnd = DateTime.UtcNow + TimeOutSpan;
+            while (HasMessageInQueue && DateTime.UtcNow < sendEnd)
+            {
+                await Task.Delay(10);
+            }
+
             await Disconnect();
         }
     }
@@ -840,14 +847,16 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     public bool HasMessageInQueue => _client.PendingApplicationMessagesCount > 0;
 
     /// <summary>
-    /// IsDisposed is set before stopping, so it is true while the stop is still running.
+    /// IsDisposed is set before stopping, so it is true while the stop is still running. The
+    /// storage is let go, so it no longer reaches this client.
     /// </summary>
-    public async void Dispose()
+    public void Dispose()
     {
         IsDisposed = true;
 
-        await _client.StopAsync();
+        _client.StopAsync().GetAwaiter().GetResult();
         _client?.Dispose();
+        Storage = null;
     }
 
     /// <summary>
@@ -874,8 +883,8 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
 
     /// <summary>
     /// Turns an MQTT topic filter into an anchored regex used as the handler key. Escaping first
-    /// keeps dots and other characters literal. For example, "a/+/c" becomes "^a/[^\/]+/c$" and
-    /// "a/#" becomes "^a/.+$"; the latter matches "a/b/c" but not "a".
+    /// keeps dots and other characters literal. For example, "a/+/c" becomes "^a/[^\/]+/c$",
+    /// "+/c" becomes "^[^\/]+/c$" and "a/#" becomes "^a/.+$"; the latter matches "a/b/c" but not "a".
     /// </summary>
     internal string GetRegexFromTopic(string topic)
     {
@@ -885,6 +894,12 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
         while (s.Contains(@"/\+/"))
         {
             s = s.ReplaceFirst(@"/\+/", @"/[^\/]+/");
+        }
+
+        if (s == @"\+" || s.StartsWith(@"\+/"))
+        {
+            // A leading level matches exactly one segment too.
+            s = @"[^\/]+" + s.Substring(2);
         }
 
         if (s.EndsWith(@"/\+"))

@@ -9,6 +9,8 @@ namespace FuotaPlatformEngine.Controller;
 
 public class FuotaController
 {
+    private static readonly object _manualRequestLock = new();
+
     public bool HasUpdateRequestInProgress(string reference)
     {
         using var ctx = IdbContextFactory.Implementation.MakeContext();
@@ -23,23 +25,26 @@ public class FuotaController
     public void MakeManualRequest(string reference)
     {
         using var ctx = IdbContextFactory.Implementation.MakeContext();
-        if (ctx.QueryCollection<UpdateRequest>()
-            .Any(v => v.DeviceInfos.Reference == reference && v.EndDate == null))
-            return;
-
-        var request = new UpdateRequest()
+        // The check and the insert are separate queries, so concurrent calls take them one at a time.
+        lock (_manualRequestLock)
         {
-            UpdateRequestState = UpdateRequestState.Standby,
-            CreationDate = DateTime.UtcNow,
-            DeviceInfos = new DeviceInfos()
+            if (ctx.QueryCollection<UpdateRequest>()
+                .Any(v => v.DeviceInfos.Reference == reference && v.EndDate == null))
+                return;
+
+            var request = new UpdateRequest()
             {
-                Reference = reference,
-                FirmwareVersion = "unknown",
-                DisplayName = $"{reference} (Manual)",
-            },
-            ForceStart = true,
-        };
-        // The check and the insert are separate queries, so two concurrent calls can both insert.
-        ctx.Insert(request);
+                UpdateRequestState = UpdateRequestState.Standby,
+                CreationDate = DateTime.UtcNow,
+                DeviceInfos = new DeviceInfos()
+                {
+                    Reference = reference,
+                    FirmwareVersion = "unknown",
+                    DisplayName = $"{reference} (Manual)",
+                },
+                ForceStart = true,
+            };
+            ctx.Insert(request);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using PrirerenStd.Configuration;
 using PrirerenStd.Mapping;
 using PrirerenStdDatabase;
 using PrirerenStdDatabase.Database;
@@ -22,17 +23,11 @@ public class FuotaDatabaseFactory : DatabaseFactoryBase
     }
 
     /// <summary>
-    /// Fuota entities are mapped onto the local host with a fixed database name, not the configured
-    /// FuotaScope.
+    /// Fuota entities are mapped onto the configured FuotaScope.
     /// </summary>
     public override void Map()
     {
-        var scope = new IdbScope()
-        {
-            DatabaseHost = IdbFactory.Instance.LocalMongoContext.DatabaseHost,
-            DatabaseName = "DemoFuota",
-            Scope = "DemoScope"
-        };
+        var scope = ConfigurationProvider.Instance.GetConfiguration<Configuration.FuotaConfiguration>().FuotaScope;
     
         MapFuotaEntities(scope);
         MapIngeliStdModels(scope);

@@ -19,7 +19,7 @@ public class FuotaPlatformFeature : RbacFeature
     public static FuotaPlatformFeature ViewUpdatesManagement { get; private set; }
 
     [EnumValue(3)]
-    public static FuotaPlatformFeature EditUpdatesParameters { get; private set; }
+    public static FuotaPlatformFeature EditUpdatesManagement { get; private set; }
 
     [EnumValue(4)]
     public static FuotaPlatformFeature EditUpdateReferences { get; private set; }

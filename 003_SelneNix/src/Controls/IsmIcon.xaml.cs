@@ -166,6 +166,8 @@ public partial class IsmIcon : ContentView
     /// </summary>
     private void MapIcon()
     {
+        // Each icon starts from IconColor, so a per-icon colour goes away with its icon.
+        label.TextColor = IconColor;
         MapActionIcon();
         MapControlIcon();
         MapFileIcon();
@@ -468,7 +470,7 @@ public partial class IsmIcon : ContentView
                     label.FontFamily = fontAwesomeSolid;
                     break;
                 case IconValue.StandardLogout:
-                    label.Text = "\uf007";
+                    label.Text = "\uf2f5";
                     label.FontFamily = fontAwesomeSolid;
                     break;
                 case IconValue.StandardEraser:

@@ -57,7 +57,7 @@ public class BlazorApplicationService
 
     private (bool success, string message) Login(string mail, string password)
     {
-        mail = mail.Trim().ToLower();
+        mail = mail.Trim().ToLowerInvariant();
 
         var terminalInfo = ConfigurationProvider.Instance.GetConfiguration<TerminalTransactionConfiguration>();
         if (terminalInfo.IsValid() == false && TerminalService.Instance.TryRegister() == false)
@@ -139,7 +139,7 @@ public class BlazorApplicationService
 
     private (bool success, string message) Register(string mail, string password)
     {
-        mail = mail.Trim().ToLower();
+        mail = mail.Trim().ToLowerInvariant();
 
         var terminalInfo = ConfigurationProvider.Instance.GetConfiguration<TerminalTransactionConfiguration>();
         if (terminalInfo.IsValid() == false && TerminalService.Instance.TryRegister() == false)
@@ -215,7 +215,7 @@ public class BlazorApplicationService
 
     private (bool success, string message) SendResetPassword(string mail)
     {
-        mail = mail.Trim().ToLower();
+        mail = mail.Trim().ToLowerInvariant();
 
         var terminalInfo = ConfigurationProvider.Instance.GetConfiguration<TerminalTransactionConfiguration>();
         if (terminalInfo.IsValid() == false && TerminalService.Instance.TryRegister() == false)

@@ -116,7 +116,7 @@ namespace BeldeFen.VerneMq
 
         public void ClearCredentials()
         {
-            var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var srcContet = IdbContextFactory.Implementation.MakeContext();
             // Drops the whole credential table, removing every client at once.
             srcContet.DropCollection<VerneMqRbacEntity>();
         }
@@ -134,7 +134,7 @@ namespace BeldeFen.VerneMq
                 return;
             }
 
-            var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var srcContet = IdbContextFactory.Implementation.MakeContext();
             srcContet.RemoveOne<VerneMqRbacEntity>(v => v.ClientId == client);
         }
     }

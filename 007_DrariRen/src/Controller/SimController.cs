@@ -73,8 +73,8 @@ namespace DrariRen.Controller
             if(simCard == null)
                 return;
 
-            // Becomes null if the provider call fails; LastUpdateDate is still advanced.
-            simCard.TotalConsumption = mvnoProvider.GetTotalDataUsage(iccid)?.UsedVolume;
+            // Keeps the stored value if the provider call fails; LastUpdateDate is still advanced.
+            simCard.TotalConsumption = mvnoProvider.GetTotalDataUsage(iccid)?.UsedVolume ?? simCard.TotalConsumption;
             simCard.LastUpdateDate = DateTime.UtcNow;
             dbContext.Update(simCard, new Dictionary<string, object>()
             {

@@ -15,8 +15,7 @@ public class AuthenticationRequestResult : BaseRequestResult
     public int LifeSpanInSeconds { get; set; }
     
     /// <summary>
-    /// RequestDateTime is static and is reset by every result built afterwards, on any thread, so
-    /// this expiry can drift later than the real one.
+    /// Counted from the time this token's own result was built.
     /// </summary>
     public DateTime ExpiryDateTime => RequestDateTime + TimeSpan.FromSeconds(LifeSpanInSeconds);
 }

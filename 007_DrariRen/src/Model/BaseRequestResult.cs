@@ -15,9 +15,9 @@ public class BaseRequestResult
     }
 
     /// <summary>
-    /// Static: shared by every instance and overwritten each time any result is built.
+    /// When this result was built.
     /// </summary>
-    public static DateTime RequestDateTime { get; set; }
+    public DateTime RequestDateTime { get; set; }
 
     public bool IsSuccessful { get; set; }
 

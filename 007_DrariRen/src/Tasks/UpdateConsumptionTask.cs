@@ -24,6 +24,7 @@ public class UpdateConsumptionTask : AsyncScheduledTask
     private readonly TimeSpan? _simListUpdateDelay;
     private readonly ISimProvider _simProvider;
     private int _simIndex;
+    private bool _isUpdating;
     private List<SimCard>? SimCards { get; set; }
     public override ITaskInfo TaskInfo { get; set; } = new TaskInfo{Name = nameof(UpdateConsumptionTask)};
 
@@ -50,21 +51,24 @@ public class UpdateConsumptionTask : AsyncScheduledTask
 
     /// <summary>
     /// Shares the time left over the SIMs left. Example: 60 min over 10 SIMs gives 6 min; after 4
-    /// SIMs at that pace, (60 - 24) / 6 still gives 6 min.
+    /// SIMs at that pace, (60 - 24) / 6 still gives 6 min. A list with no SIM left to update keeps
+    /// the delay as it is.
     /// </summary>
     private void RefreshDelayBetweenUpdate()
     {
-        if(SimCards != null)
+        if(SimCards != null && SimCards.Count > _simIndex)
             DelayBetweenUpdate = (_totalUpdateDuration - (DelayBetweenUpdate * _simIndex)) / (SimCards.Count - _simIndex);
     }
     protected override void ExecuteInternal(IProgress<ExecutionProgress>? progress = null)
     {
         // Not awaited: the list reload runs in parallel with the loop below and replaces SimCards
-        // and the delay while it runs.
+        // and the delay while this run lasts.
+        _isUpdating = true;
         Task.Run(RefreshSimListTask);                
 
         if (SimCards == null)
         {
+            _isUpdating = false;
             progress?.Report(new ExecutionProgress
             {
                 Message = "No sim card found",
@@ -73,18 +77,19 @@ public class UpdateConsumptionTask : AsyncScheduledTask
             return;
         }
         
+        // The run goes through the list as it is now; a reload takes effect at the next run.
+        List<SimCard> simCards = SimCards;
         // This pause gives the background reload time to set DelayBetweenUpdate before the first
         // wait.
         Thread.Sleep(1000);
-        PercentHelper percent = new PercentHelper(0, 100, SimCards.Count);
+        PercentHelper percent = new PercentHelper(0, 100, simCards.Count);
         
-        for (_simIndex = 0; _simIndex < SimCards.Count; _simIndex++)
+        for (_simIndex = 0; _simIndex < simCards.Count; _simIndex++)
         {
-            SimCard sim = SimCards[_simIndex];
-            // A SIM whose MVNO has no registered provider ends the whole run, so the SIMs after it
-            // are not updated in this pass.
+            SimCard sim = simCards[_simIndex];
+            // A SIM whose MVNO has no registered provider is skipped.
             if (!_simProvider.Providers.ContainsKey(sim.Mvno))
-                return;
+                continue;
 
             IMvnoProvider provider = _simProvider.Providers[sim.Mvno];
                     
@@ -102,6 +107,7 @@ public class UpdateConsumptionTask : AsyncScheduledTask
         }
 
         progress?.Report($"{_simIndex} Updated ");
+        _isUpdating = false;
         // Reset so the next run starts at the first SIM and the delay formula again counts from
         // zero.
         _simIndex = 0;
@@ -109,9 +115,8 @@ public class UpdateConsumptionTask : AsyncScheduledTask
 
     private async Task RefreshSimListTask()
     {
-        // Keeps reloading until the loop has gone through the whole list; with no reload interval
-        // it reloads only once.
-        while (_simIndex != SimCards?.Count)
+        // Keeps reloading until the run has ended; with no reload interval it reloads only once.
+        do
         {
             SimCards = _simProvider.GetSimList();
             RefreshDelayBetweenUpdate();
@@ -121,6 +126,7 @@ public class UpdateConsumptionTask : AsyncScheduledTask
 
             await Task.Delay(_simListUpdateDelay.Value);
         }
+        while (_isUpdating);
     }
 
 }

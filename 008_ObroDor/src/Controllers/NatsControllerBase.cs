@@ -21,7 +21,7 @@ public abstract class NatsControllerBase
     public string ClientId;
     public TimeSpan DelayBeforeReconnecting;
     public string GroupName;
-    protected bool _isRunning;
+    protected bool _isRunning = true;
 
     protected List<NatsReplier> _repliers = [];
 
@@ -51,12 +51,11 @@ public abstract class NatsControllerBase
     }
 
     /// <summary>
-    /// Blocks the calling thread until Stop clears _isRunning; it can take up to one second to
-    /// notice.
+    /// Blocks the calling thread until Stop clears _isRunning, even a Stop made before the loop
+    /// started; it can take up to one second to notice.
     /// </summary>
     public virtual void Loop()
     {
-        _isRunning = true;
         while (_isRunning)
         {
             Thread.Sleep(1000);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using PrirerenStd.PublisherSubscriber;
@@ -25,7 +26,7 @@ public class NatsStreamClient(
     /// Keyed by filter subject, holding the consumer and whether messages are acked here.
     /// Subscribing twice to one subject replaces the entry.
     /// </summary>
-    private readonly Dictionary<string, (ConsumerInfo, bool)> _consumerInfoDictionary = new();
+    private readonly ConcurrentDictionary<string, (ConsumerInfo, bool)> _consumerInfoDictionary = new();
 
     public async Task SubscribeWithPullingPreviousMessage<T>(
         string streamName,
@@ -196,11 +197,11 @@ public class NatsStreamClient(
 
     public override async Task Unsubscribe<T>(string topic, PayloadHandler<T>? handler = null)
     {
-        await base.Unsubscribe(topic, handler);
-
-        // topic must be the filter subject used when subscribing; the entry stays in the
-        // dictionary after removal.
+        // topic must be the filter subject used when subscribing, whose consumer delivers to the
+        // subject the handlers are on; the entry stays in the dictionary after removal.
         _consumerInfoDictionary.TryGetValue(topic, out var consumerInfo);
+        await base.Unsubscribe(consumerInfo.Item1?.ConsumerConfiguration.DeliverSubject ?? topic, handler);
+
         _jetStreamManager.RemoveConsumer(consumerInfo.Item1);
     }
 }

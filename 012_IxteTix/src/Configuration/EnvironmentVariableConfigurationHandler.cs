@@ -31,6 +31,11 @@ namespace IxteTix.Configuration
         /// <inheritdoc />
         public string? Load(string filepath, string configurationName, string? defaultJsonString)
         {
+            if (defaultJsonString == null)
+            {
+                return null;
+            }
+
             // Only keys present in the default JSON are loaded, so a setting absent from the
             // default is never read back.
             Dictionary<string, string?> valuesDictionary = this.ExtractValues(defaultJsonString);
@@ -79,7 +84,8 @@ namespace IxteTix.Configuration
             // value.
             Dictionary<string, string?> valuesDictionary = new Dictionary<string, string?>();
 
-            JsonTextReader reader = new JsonTextReader(new StringReader(jsonString));
+            // Dates are kept as the text they were written as.
+            JsonTextReader reader = new JsonTextReader(new StringReader(jsonString)) { DateParseHandling = DateParseHandling.None };
             string? key = null;
             while (reader.Read())
             {

@@ -93,8 +93,8 @@ namespace IxteTix.Configuration
         {
             string keyCurrentUser = string.IsNullOrEmpty(pathKey) ? Path.Combine(this._defaultPath, this._softwareKey) : Path.Combine(this._defaultPath, this._softwareKey, pathKey);
             using RegistryKey? currentUserKey = Registry.CurrentUser.OpenSubKey(keyCurrentUser, true);
-            // A missing key is ignored.
-            currentUserKey?.DeleteValue(key);
+            // A missing key or value is ignored.
+            currentUserKey?.DeleteValue(key, false);
         }
 
         /// <summary>

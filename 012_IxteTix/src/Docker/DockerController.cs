@@ -52,9 +52,11 @@ public static class DockerController
         }
     }
 
+    private static DockerClient? _dockerClient;
+
     /// <summary>
-    /// Each access builds a new client, so every call site talks to the engine over a new
-    /// connection. Only Linux (unix socket) and Windows (named pipe) are handled.
+    /// The client is built on the first access and shared by every call site. Only Linux (unix
+    /// socket) and Windows (named pipe) are handled.
     /// </summary>
     private static DockerClient DockerClient
     {
@@ -62,14 +64,14 @@ public static class DockerController
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                return new DockerClientConfiguration(
+                return _dockerClient ??= new DockerClientConfiguration(
                         new Uri("unix:///var/run/docker.sock"))
                     .CreateClient();
             }
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                return new DockerClientConfiguration(
+                return _dockerClient ??= new DockerClientConfiguration(
                         new Uri("npipe://./pipe/docker_engine"))
                     .CreateClient();
             }
@@ -489,12 +491,13 @@ public static class DockerController
             process.StandardInput.Flush();
             process.StandardInput.Close();
 
+            // stderr is read while stdout is, so a process that fills the stderr buffer first
+            // does not block.
+            Task<string> stderrReading = process.StandardError.ReadToEndAsync();
             // Keeps only the output after the echoed command text, because stdin-fed shells may
             // echo the command.
             string result = process.StandardOutput.ReadToEnd().Split(shellCommand??"").Last();
-            // stdout is read to the end before stderr; a process that fills the stderr buffer
-            // first could block.
-            string stderr = process.StandardError.ReadToEnd();
+            string stderr = stderrReading.Result;
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
@@ -759,9 +762,9 @@ public static class DockerController
             case DockerContainerState.Running:
                 if (!await StopContainerAsync(container))
                 {
-                    // container is a snapshot taken before the stop, so these state checks read
-                    // the old state rather than polling the engine.
-                    await TaskExt.WaitUntil(() => GetStateFromContainer(container) == DockerContainerState.Exited, TimeSpan.FromSeconds(2), TimeSpan.FromMilliseconds(200));
+                    // Each poll reads the container again from the engine, so the checks below see
+                    // its current state.
+                    await TaskExt.WaitUntil(() => GetStateFromContainer(container = GetContainerAsync(name).Result) == DockerContainerState.Exited, TimeSpan.FromSeconds(2), TimeSpan.FromMilliseconds(200));
 
                     if (GetStateFromContainer(container) != DockerContainerState.Exited)
                     {
@@ -777,7 +780,7 @@ public static class DockerController
                                 Force = true
                             });
                             Console.WriteLine("Force remove");
-                            return GetStateFromContainer(container) == DockerContainerState.NotFound;
+                            return GetStateFromContainer(await GetContainerAsync(name)) == DockerContainerState.NotFound;
                         }
                         catch (Exception e)
                         {

@@ -1,6 +1,8 @@
 using DockerEngine;
 using FuotaPlatformEngine.Features;
 using FuotaPlatformEngine.Init;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using MongoServer;
 using PrirerenStd.Service.Applications;
 using PrirerenStdDatabase;
@@ -18,6 +20,8 @@ namespace BackEnd.Tests.FuotaPlatformEngine
     public class BackEndStartTests
     {
         private static readonly MongoStandIn Server = MongoStandIn.Start(0);
+
+        private static readonly MongoStandIn Remote = MongoStandIn.Start(0);
 
         private static DockerEngineStandIn Start(string folder, string mongoState)
         {
@@ -65,7 +69,7 @@ namespace BackEnd.Tests.FuotaPlatformEngine
         public void StartWithARemoteDatabaseLeavesDockerAloneAndUsesTheConfiguredEndpoint()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(folder, "FuotaConfiguration.json"), "{\"DatabaseHost\":\"mongodb://db.example:27017\",\"DatabaseName\":\"Fuota\"}");
+            File.WriteAllText(Path.Combine(folder, "FuotaConfiguration.json"), $"{{\"DatabaseHost\":\"{Remote.ConnectionString}\",\"DatabaseName\":\"FuotaRemote\"}}");
             File.WriteAllText(Path.Combine(folder, "FuotaPlatformAppEndpointsConfiguration.json"), "{\"IngeliUrl\":\"https://fuota.example\",\"IngeliEmail\":\"ops@fuota.example\"}");
 
             var engine = Start(folder, "exited");
@@ -74,6 +78,8 @@ namespace BackEnd.Tests.FuotaPlatformEngine
             Assert.Empty(engine.Requests);
             var endpoint = ApplicationContext.Instance.GetApplicationEndpoint(FuotaApplicationFactory.FuotaPlatformAppIngeliEndpointId)!;
             Assert.Equal(("https://fuota.example", "ops@fuota.example"), (endpoint.Url, endpoint.Email));
+            var roles = new MongoClient(Remote.ConnectionString).GetDatabase("FuotaRemote").GetCollection<BsonDocument>(nameof(Role)).Find(new BsonDocument()).ToList();
+            Assert.Equal("Admin Fuota", Assert.Single(roles)["n"].AsString);
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 using PhoneDevice;
 using PrirerenStd.I18n;
 using SelneNix.Controls;
@@ -37,6 +38,20 @@ namespace BackEnd.Tests.SelneNix
             Assert.Equal((false, FontAwesomeIcons.EyeSlash), (inner.IsPassword, entry.EyeIcon));
             ((IButton)eye).Clicked();
             Assert.Equal((true, FontAwesomeIcons.Eye), (inner.IsPassword, entry.EyeIcon));
+
+            entry.SetValue(PasswordEntry.TextProperty, null);
+            Assert.True(string.IsNullOrEmpty(inner.Text));
+        }
+
+        [Fact]
+        public void IconShowsItsOwnColourOnlyWhileItIsShown()
+        {
+            var icon = new IsmIcon { Icon = IconValue.StatusOnline };
+            var label = icon.FindByName<Label>("label");
+            Assert.Equal(Colors.Green, label.TextColor);
+
+            icon.Icon = IconValue.NavHome;
+            Assert.Equal(Colors.DimGrey, label.TextColor);
         }
 
         [Theory]

@@ -53,6 +53,10 @@ namespace BackEnd.Tests.NormeVan
             Assert.Null(await files.Get(second.StorageBucket, first.File!.FileId, 1));
             Assert.Equal(new byte[] { 2, 3 }, await files.Get(second));
             Assert.True(await files.DeleteAsync(new EntityFileTarget(new Gadget(), nameof(Gadget.File))));
+
+            var rest = new MemoryStream(new byte[] { 4, 5, 6 }) { Position = 1 };
+            Assert.True(await Task.Run(() => files.Set(new EntityFileTarget(second.Target, nameof(Gadget.File)) { OriginalFileName = "c.txt", Size = 2 }, rest)).WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new byte[] { 5, 6 }, await files.Get(new EntityFileTarget(context.FilterCollection<Gadget>(nameof(IdbEntity.Id), gadget.Id).Single(), nameof(Gadget.File))));
         }
     }
 }

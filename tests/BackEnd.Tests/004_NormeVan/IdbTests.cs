@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using NormeVan.Idb;
@@ -43,7 +44,7 @@ namespace BackEnd.Tests.NormeVan
             context.Insert(new Gadget
             {
                 Name = "s", Level = GadgetLevel.High, Color = Color.FromArgb(255, 255, 0, 0), Price = 1.25m,
-                At = new DateTime(2025, 1, 2, 10, 0, 0), Keys = new() { [1.5] = 2 }, Feature = GadgetFeature.Second,
+                At = new DateTime(2025, 1, 2, 10, 0, 0), Keys = new() { [1.5] = 2.25 }, Feature = GadgetFeature.Second, Part = new(),
             });
 
             var stored = NormeVanStore.Raw("Gadgets", "s");
@@ -51,13 +52,25 @@ namespace BackEnd.Tests.NormeVan
             Assert.Equal("#FFFF0000", stored["col"].AsString);
             Assert.Equal(1.25, stored["pr"].AsDouble);
             Assert.Equal(new DateTime(2025, 1, 2, 10, 0, 0, DateTimeKind.Utc), stored["at"].ToUniversalTime());
-            Assert.Equal("2", stored["k"]["1.5"].AsString);
+            Assert.Equal("2.25", stored["k"]["1.5"].AsString);
             Assert.Equal(new BsonDocument { ["_t"] = "GadgetFeature", ["v"] = 2 }, stored["fe"]);
             Assert.False(stored.Contains("end"));
 
-            var read = context.QueryCollection<Gadget>().Single(v => v.Name == "s");
-            Assert.Equal((Color.FromArgb(255, 255, 0, 0).ToArgb(), 1.25m, 2, DateTimeKind.Utc), (read.Color.ToArgb(), read.Price, read.Keys[1.5], read.At.Kind));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Gadget read;
+            try
+            {
+                read = context.QueryCollection<Gadget>().Single(v => v.Name == "s");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal((Color.FromArgb(255, 255, 0, 0).ToArgb(), 1.25m, 2.25, DateTimeKind.Utc), (read.Color.ToArgb(), read.Price, read.Keys[1.5], read.At.Kind));
             Assert.Same(GadgetFeature.Second, read.Feature);
+            Assert.True(read.Part!.Keys == null && read.Part.Feature == null);
         }
 
         [Fact]

@@ -36,16 +36,23 @@ namespace BackEnd.Tests.NormeVan
         [IdbProperty("nm", Index = IndexType.Inc)] public string Name { get; set; }
         [IdbProperty("c")] public int Count { get; set; }
         [IdbProperty("m")] public Dictionary<string, long?> Months { get; set; } = new();
-        [IdbProperty("k")] public Dictionary<double, int> Keys { get; set; } = new();
+        [IdbProperty("k")] public Dictionary<double, double> Keys { get; set; } = new();
         [IdbProperty("lv")] public GadgetLevel Level { get; set; }
         [IdbProperty("col")] public Color Color { get; set; }
         [IdbProperty("pr")] public decimal Price { get; set; }
         [IdbProperty("at")] public DateTime At { get; set; }
         [IdbProperty("end")] public DateTime? End { get; set; }
         [IdbProperty("fe")] public GadgetFeature? Feature { get; set; }
+        [IdbProperty("pt")] public GadgetPart? Part { get; set; }
         [IdbProperty("file")] public FileMetadata? File { get; set; }
         [IdbForeignKey("own")] public string? OwnerId { get; set; }
         [IdbLink(nameof(OwnerId))] public IdbLink<GadgetOwner> Owner { get; set; } = new();
+    }
+
+    public class GadgetPart
+    {
+        public GadgetFeature? Feature { get; set; }
+        public Dictionary<double, double>? Keys { get; set; }
     }
 
     public class BigGadget : Gadget

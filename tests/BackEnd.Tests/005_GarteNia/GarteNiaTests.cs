@@ -66,6 +66,12 @@ namespace BackEnd.Tests.GarteNia
             await Until(() => got.Count == 4);
             await Task.Delay(300);
             Assert.Equal(new[] { "s1=21", "s2=19", "raw 1,2,3", "unhandled alerts/s1 door open" }, got);
+
+            var batch = new MqttClient(Scope, "batch", cleanSession: true);
+            await batch.Publish("sensors/s4/reading", MqttQualityOfService.AtLeastOnce, new List<Reading> { new() { Sensor = "s4", Value = 1 }, new() { Sensor = "s4", Value = 2 } });
+            Assert.False(batch.IsStarted);
+            await Until(() => got.Count == 6);
+            Assert.Equal(new[] { "s4=1", "s4=2" }, got.Skip(4));
             await Stop(reader, writer);
         }
 
@@ -131,6 +137,7 @@ namespace BackEnd.Tests.GarteNia
         [InlineData("a/#", "a/b/c", true)]
         [InlineData("a/#", "a", false)]
         [InlineData("a.b/+", "axb/c", false)]
+        [InlineData("+/reading", "s1/reading", true)]
         public void TopicFiltersMatchAsMqttWildcards(string filter, string topic, bool matches)
         {
             Assert.Equal(matches, Regex.IsMatch(topic, new MqttClient(Scope, "nobody").GetRegexFromTopic(filter)));
@@ -259,7 +266,9 @@ namespace BackEnd.Tests.GarteNia
             await Until(() => device.IsConnected && wrong.State == PublisherSubscriberClientState.InError);
             await Task.Delay(300);
             Assert.True(device.IsConnected);
-            await Stop(device, wrong);
+            device.Dispose();
+            Assert.False(device.IsConnected);
+            await Stop(wrong);
         }
 
         private static (LivenessState, string?) Liveness(MqttClient client)

@@ -1,9 +1,11 @@
+using System.Globalization;
 using CarrierApi;
 using DrariRen.Configuration;
 using DrariRen.DataAccess;
 using DrariRen.Database;
 using DrariRen.Enum;
 using DrariRen.Model;
+using DrariRen.Providers;
 using DrariRen.Tasks;
 using DrariRen.Tool;
 using DrariRen.Tool.Parameter;
@@ -119,6 +121,29 @@ namespace BackEnd.Tests.DrariRen
             Assert.Contains($"- {start} : 2000000", progress.Messages);
             Assert.Contains("VolumeRx : 2000000", progress.Messages);
             Assert.True(progress.Reports[^1].Success);
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                progress = await Run(new GetSimUsageByDateTool(), new GetSimUsageByDateParameter { Iccid = Sim2, StartDate = start.AddMonths(1), EndDate = start.AddMonths(1).AddDays(3) });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Contains("Volume : 500000", progress.Messages);
+        }
+
+        [Fact]
+        public void TokenExpiryIsCountedFromItsOwnRequest()
+        {
+            var token = new AuthenticationRequestResult { LifeSpanInSeconds = 60 };
+            DateTime expiry = token.ExpiryDateTime;
+            Thread.Sleep(20);
+            _ = new TotalDataUsageResult();
+            Assert.Equal(expiry, token.ExpiryDateTime);
         }
 
         [Fact]
@@ -188,21 +213,57 @@ namespace BackEnd.Tests.DrariRen
         [Fact]
         public async Task SchedulerRunsTheConsumptionTaskOverEverySim()
         {
+            this._context.Insert(new SimCard { Iccid = "8988000000000000000", Mvno = Mvno.Mock });
             await Run(new GetAllSimsTool());
             var scheduler = new Scheduler();
             var progress = new Recorder();
             scheduler.Add(new UpdateConsumptionTask(TimeSpan.FromSeconds(2), new SimProvider()), progress);
-            Assert.True(await TaskExt.WaitUntil(() => progress.Messages.Contains("2 Updated "), TimeSpan.FromSeconds(20)));
+            Assert.True(await TaskExt.WaitUntil(() => progress.Messages.Contains("3 Updated "), TimeSpan.FromSeconds(20)));
             await scheduler.Stop();
 
             string last = ThisMonth.AddMonths(-1).ToString("yyyy-MM"), current = ThisMonth.ToString("yyyy-MM");
-            foreach (var sim in this.Stored())
+            Assert.Equal(2, this.Stored().Count(s => s.TotalConsumption != null));
+            foreach (var sim in this.Stored().Where(s => s.Mvno == Mvno.Once))
             {
                 int n = sim.Iccid[^1] - '0';
                 Assert.Equal(new Dictionary<string, long?> { [last] = n * 1_000_000, [current] = n * 250_000 }, sim.ConsumptionPerMonth);
                 Assert.Equal(n * 1_250_000, sim.TotalConsumption);
                 Assert.True(sim.LastUpdateDate > DateTime.UtcNow.AddMinutes(-1));
             }
+        }
+
+        /// <summary>
+        /// The stored SIMs, then only the first of them from the third load on.
+        /// </summary>
+        private class ShrinkingSimProvider : ISimProvider
+        {
+            private readonly SimProvider _stored = new();
+
+            public int Loads;
+
+            public Dictionary<Mvno, IMvnoProvider> Providers { get => this._stored.Providers; set => this._stored.Providers = value; }
+
+            public List<SimCard> GetSimList()
+            {
+                var sims = this._stored.GetSimList();
+                return Interlocked.Increment(ref this.Loads) <= 2 ? sims : sims.Take(1).ToList();
+            }
+        }
+
+        [Fact]
+        public async Task ConsumptionRunGoesThroughItsListWhileReloadsShrinkItAndReloadsEndWithTheRun()
+        {
+            await Run(new GetAllSimsTool());
+            var provider = new ShrinkingSimProvider();
+            var progress = new Recorder();
+
+            await new UpdateConsumptionTask(TimeSpan.FromSeconds(2), provider, TimeSpan.FromMilliseconds(100)).Execute(progress);
+
+            Assert.Contains("2 Updated ", progress.Messages);
+            Assert.All(this.Stored(), sim => Assert.NotNull(sim.TotalConsumption));
+            int loads = provider.Loads;
+            await Task.Delay(500);
+            Assert.Equal(loads, provider.Loads);
         }
 
         private class CountingTask : AsyncScheduledTask

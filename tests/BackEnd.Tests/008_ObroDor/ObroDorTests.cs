@@ -136,6 +136,9 @@ namespace BackEnd.Tests.ObroDor
             Assert.Equal((1ul, 0L), (consumer.AckFloor.ConsumerSeq, consumer.NumAckPending));
             await client.Unsubscribe<Order>("orders.a");
             Assert.Empty(management.GetConsumerNames("S"));
+            await client.SubscribeDurably<Order>("S", "orders.a", since, order => received.Add("again " + order.Id), true);
+            Assert.Equal(new[] { "again new" }, Drain(received));
+            await client.Unsubscribe<Order>("orders.a");
 
             await client.SubscribeWithPullingPreviousMessage<Order>("S", "orders.b", since.AddMinutes(-1), order => received.Add(order.Id), false, true);
             Assert.Equal(new[] { "other" }, Drain(received));

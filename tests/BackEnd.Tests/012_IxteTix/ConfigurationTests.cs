@@ -47,11 +47,12 @@ namespace BackEnd.Tests.IxteTix
             var provider = new ConfigurationProviderDesktop("BackEndTests", "1.0", StorageMode.EnvironmentVariable);
             string prefix = provider.GetConfigurationPath();
             Assert.Equal("PRIREREN_BACKENDTESTS_1_0", prefix);
-            provider.Save(prefix, "Env", "{\"Port\":8080,\"Name\":\"it's\"}");
+            provider.Save(prefix, "Env", "{\"Port\":8080,\"Name\":\"it's\",\"Since\":\"2025-01-02T03:04:05Z\"}");
 
-            string? loaded = new ConfigurationProviderDesktop("BackEndTests", "1.0", StorageMode.EnvironmentVariable).Load(prefix, "Env", "{\"Port\":1,\"Name\":null}");
+            string? loaded = new ConfigurationProviderDesktop("BackEndTests", "1.0", StorageMode.EnvironmentVariable).Load(prefix, "Env", "{\"Port\":1,\"Name\":null,\"Since\":null}");
 
-            Assert.Equal("{\"Port\":\"8080\",\"Name\":\"it's\"}", loaded);
+            Assert.Equal("{\"Port\":\"8080\",\"Name\":\"it's\",\"Since\":\"2025-01-02T03:04:05Z\"}", loaded);
+            Assert.Null(provider.Load(prefix, "Missing", null));
             Assert.Throws<Exception>(() => provider.Save(prefix, "Env", "{\"Nested\":{\"Port\":1}}"));
         }
     }

@@ -8,7 +8,7 @@ namespace BackEnd.Tests.IxteTix
 {
     /// <summary>
     /// A compose stack through DockerController, on the engine stand-in and the docker-compose stand-in that .ci/run
-    /// puts on the login shell's PATH.
+    /// puts on the login shell's PATH; a shell command run in a folder.
     /// </summary>
     public class DockerComposeTests
     {
@@ -39,6 +39,13 @@ namespace BackEnd.Tests.IxteTix
             {
                 Directory.SetCurrentDirectory(current);
             }
+        }
+
+        [Fact]
+        public async Task AShellCommandFillingItsErrorOutputBeforeItsOutputEnds()
+        {
+            string output = await Task.Run(() => DockerController.ExecuteShellCommandInFolder(Path.GetTempPath(), "head -c 200000 /dev/zero >&2; echo done")).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("done", output.Trim());
         }
     }
 }

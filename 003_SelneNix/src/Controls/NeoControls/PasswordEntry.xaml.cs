@@ -165,9 +165,9 @@ public partial class PasswordEntry
     // 属性改变处理方法
     static void ChangeText(BindableObject bindable, object oldValue, object newValue)
     {
-        // A null value fails the pattern, so clearing the bound Text leaves the old text in Entry.
-        if (bindable is PasswordEntry control && newValue is string text)
-            control.Text = text;
+        // A null value clears the text in Entry too.
+        if (bindable is PasswordEntry control)
+            control.Text = (string)newValue;
     }
 
     static void ChangeTextColor(BindableObject bindable, object oldValue, object newValue)

@@ -46,8 +46,8 @@ public class HybridWebViewHandler : ViewHandler<IHybridWebView, WebView>
         webView.Settings.AllowContentAccess            = true;
         webView.Settings.DomStorageEnabled             = true;
         webView.Settings.SetSupportZoom(false);
-        webView.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow;
-        webView.SetWebChromeClient(new PrirerenWebChromeClient());
+        webView.Settings.MixedContentMode = MixedContentHandling.NeverAllow;
+        webView.SetWebChromeClient(new PrirerenWebChromeClient(() => (VirtualView.Source as UrlWebViewSource)?.Url));
         webView.SetWebViewClient(new JavascriptWebViewClient($"javascript: {_javascriptFunction}"));
         webView.AddJavascriptInterface(_jsBridgeHandler, "jsBridge");
 
@@ -77,6 +77,7 @@ public class HybridWebViewHandler : ViewHandler<IHybridWebView, WebView>
         base.DisconnectHandler(platformView);
 
         VirtualView.SourceChanged -= VirtualView_SourceChanged;
+        VirtualView.RequestEvaluateJavaScript -= VirtualView_RequestEvaluateJavaScript;
         VirtualView.Cleanup();
 
         _jsBridgeHandler?.Dispose();
@@ -152,9 +153,10 @@ public class JavascriptWebViewClient : WebViewClient
 
     public override void OnReceivedSslError(WebView? view, SslErrorHandler? handler, SslError? error)
     {
+        // A certificate error ends the load, on a local network address as anywhere else.
         if (error is not null && error.Url is not null && (error.Url.StartsWith("https://192.168.") || error.Url.StartsWith("https://10.0.")))
         {
-            handler?.Proceed();
+            handler?.Cancel();
         }
         else
         {
@@ -165,11 +167,24 @@ public class JavascriptWebViewClient : WebViewClient
 
 public class PrirerenWebChromeClient : WebChromeClient
 {
+    private readonly Func<string?> _sourceUrl;
+
+    /// <param name="sourceUrl">The URL the web view was given to load: only its origin gets the device rights it asks for.</param>
+    public PrirerenWebChromeClient(Func<string?> sourceUrl) => _sourceUrl = sourceUrl;
+
     public override void OnPermissionRequest(PermissionRequest? request)
     {
         if (request != null)
         {
-            request.Grant(request.GetResources());
+            if (System.Uri.TryCreate(_sourceUrl(), UriKind.Absolute, out var source) && request.Origin is { } origin
+                && origin.Scheme == source.Scheme && origin.Host == source.Host && (origin.Port == -1 ? source.IsDefaultPort : origin.Port == source.Port))
+            {
+                request.Grant(request.GetResources());
+            }
+            else
+            {
+                request.Deny();
+            }
         }
     }
 }

@@ -66,6 +66,12 @@ namespace NormeVan.Idb.Serializer
         
         public override void Serialize(BsonSerializationContext context, BsonSerializationArgs args, T value)
         {
+            if (value == null)
+            {
+                context.Writer.WriteNull();
+                return;
+            }
+
             context.Writer.WriteStartDocument();
             foreach (DictionaryEntry entry in value)
             {
@@ -100,9 +106,8 @@ namespace NormeVan.Idb.Serializer
             // loop stops at the end of the document.
             while (context.Reader.State != BsonReaderState.Type || context.Reader.ReadBsonType() != BsonType.EndOfDocument)
             {
-                // The name is re-formatted with the current culture and then parsed with the
-                // invariant one, so fractional keys depend on the host culture.
-                string nomNumerique = reader.ReadName().NumericToString(CultureInfo.CurrentCulture);
+                // The name was written with the invariant culture and is parsed with it.
+                string nomNumerique = reader.ReadName().NumericToString(CultureInfo.InvariantCulture);
                 var key = ParseNumeric(KeyType, nomNumerique);
 
                 // The value must be read in the same way Serialize wrote it, or the reader goes
@@ -112,7 +117,7 @@ namespace NormeVan.Idb.Serializer
                 // Numeric values come back as strings and are turned back into their declared type
                 // here.
                 if (ValueType.IsNumeric())
-                    value = ParseNumeric(ValueType, value.NumericToString(CultureInfo.CurrentCulture));
+                    value = ParseNumeric(ValueType, value.NumericToString(CultureInfo.InvariantCulture));
 
                 if (dic != null)
                     dic[key] = value;

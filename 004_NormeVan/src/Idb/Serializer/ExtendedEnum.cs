@@ -24,6 +24,12 @@ public class ExtendedEnumSerializer<T> : SerializerBase<T> where T : ExtendedEnu
 {
 	public override void Serialize(BsonSerializationContext context, BsonSerializationArgs args, T value)
 	{
+		if (value == null)
+		{
+			context.Writer.WriteNull();
+			return;
+		}
+
 		// A mapped type name decides the stored shape: a plain Int32, or a document holding "_t"
 		// and "v".
 		string t = ExtendedEnumMapper.Instance.GetSerializationTypeName(value.GetType());

@@ -45,7 +45,7 @@ namespace NormeVan.Service.Files
             if (target.CurrentMetadata == null) { return null; }
 
             // try for entity seter datas
-            try { return await _fileStorage.DownloadAsync(target.StorageBucket, target.CurrentMetadata.FileId); }
+            try { return await _fileStorage.DownloadAsync(target.StorageBucket, ObjectId.Parse(target.CurrentMetadata.FileId)); }
             catch { }
 
             // try from the entity property
@@ -116,14 +116,16 @@ namespace NormeVan.Service.Files
 
             // First, save data into the file
 
-            var fileData = new byte[data.Length];
-            // ReadAsync may return fewer bytes than asked, so reading loops until the whole stream
-            // is buffered; the stream must be seekable for Length.
+            var fileData = new byte[data.Length - data.Position];
+            // ReadAsync may return fewer bytes than asked, so reading loops until the rest of the
+            // stream is buffered or it ends early; the stream must be seekable for Length.
             var ur = 0;
-            while (data.Length > ur)
+            var read = -1;
+            while (fileData.Length > ur && read != 0)
             {
-                ur += await data.ReadAsync(fileData, ur, (int)(data.Length - ur));
+                ur += read = await data.ReadAsync(fileData, ur, fileData.Length - ur);
             }
+            Array.Resize(ref fileData, ur);
 
             // The GridFS id is stored as a string on the entity and parsed back with
             // ObjectId.Parse when reading or deleting.

@@ -302,23 +302,35 @@ public partial class EspProvisioningPage : ContentPage
             return;
         }
 
-        var services = await bleDevice.Gatt.GetPrimaryServicesAsync();
-        services = services.Where(v => v.Uuid.ToString().Length > 10).ToList();
-        if (services.Count != 1)
+        try
         {
-            await this.ShowPopupMessageAsync($"{WrongNumberOfServicesText} : {services.Count}");
+            var services = await bleDevice.Gatt.GetPrimaryServicesAsync();
+            services = services.Where(v => v.Uuid.ToString().Length > 10).ToList();
+            if (services.Count != 1)
+            {
+                bleDevice.Gatt.Disconnect();
+                await this.ShowPopupMessageAsync($"{WrongNumberOfServicesText} : {services.Count}");
+                ConnectionIsmStatusIndicator.CurrentStatus = Status.Error;
+                RetryButton.IsVisible = true;
+                return;
+            }
+
+            var gattService = services[0];
+            _currentDevice = new EspDevice(new EspContext(), EspConstants.TransportType.TRANSPORT_BLE,
+                EspConstants.SecurityType.SECURITY_0, _isInternetCheckNeeded);
+            _currentDevice.BluetoothDevice = bleDevice;
+            _currentDevice.PrimaryServiceUuid = gattService.Uuid;
+
+            await _currentDevice.ConnectToDevice();
+        }
+        catch (Exception)
+        {
             ConnectionIsmStatusIndicator.CurrentStatus = Status.Error;
             RetryButton.IsVisible = true;
+            await this.ShowPopupMessageAsync(FailedToCreateSession);
             return;
         }
 
-        var gattService = services[0];
-        _currentDevice = new EspDevice(new EspContext(), EspConstants.TransportType.TRANSPORT_BLE,
-            EspConstants.SecurityType.SECURITY_0, _isInternetCheckNeeded);
-        _currentDevice.BluetoothDevice = bleDevice;
-        _currentDevice.PrimaryServiceUuid = gattService.Uuid;
-
-        await _currentDevice.ConnectToDevice();
         ConnectionIsmStatusIndicator.CurrentStatus = Status.Success;
         ScanIsmStatusIndicator.CurrentStatus = Status.Pending;
 
@@ -494,6 +506,7 @@ public partial class EspProvisioningPage : ContentPage
                 return s.GetValueOrDefault(errorMessage, errorMessage);
             }
 
+            RetryButton.IsVisible = true;
             await this.ShowPopupMessageAsync(getErrorByTextType());
             SetLastBlePairing(InternetVerificationStatus.Unknown);
             ProvisioningFinished?.Invoke(false);
