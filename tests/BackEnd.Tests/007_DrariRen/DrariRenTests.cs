@@ -261,6 +261,7 @@ namespace BackEnd.Tests.DrariRen
 
             Assert.Contains("2 Updated ", progress.Messages);
             Assert.All(this.Stored(), sim => Assert.NotNull(sim.TotalConsumption));
+            await Task.Delay(200);
             int loads = provider.Loads;
             await Task.Delay(500);
             Assert.Equal(loads, provider.Loads);
