@@ -105,7 +105,7 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
 
     public bool NonPersistentSession { get; private set; }
     
-    private readonly GarteNia.Model.MqttCredentials _credentials;
+    private readonly MqttCredentials _credentials;
 
     /// <summary>
     /// Keyed by the regex from GetRegexFromTopic. The value holds the payload type, the handler
@@ -131,9 +131,9 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     /// <summary>
     /// No storage is set here, so any disconnect reports NoStorage.
     /// </summary>
-    internal MqttClient(IManagedMqttClient manageClient)
+    internal MqttClient(IManagedMqttClient managedClient)
     {
-        _client = manageClient;
+        _client = managedClient;
         ClientId = "mock";
         _scope = new MqttScope
         {
@@ -146,14 +146,14 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
         InitHandlers();
     }
 
-    public MqttClient(MqttScope scope, MqttCredentials credentials, bool cleanSession = false, MqttClientStorage baseClientStorage = null)
+    public MqttClient(MqttScope scope, MqttCredentials credentials, bool cleanSession = false, MqttClientStorage storage = null)
     {
         ClientId = credentials.Client;
         _credentials = credentials;
         _scope = scope;
         NonPersistentSession = cleanSession;
         _client = new MqttFactory().CreateManagedMqttClient();
-        Storage = baseClientStorage;
+        Storage = storage;
 
         InitHandlers();
     }
@@ -246,30 +246,30 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     /// pattern matches the topic. MessageReceivedNotHandled fires only when no handler actually
     /// ran.
     /// </summary>
-    private void MessageReceivedHandlerInternal(MqttApplicationMessageReceivedEventArgs obj)
+    private void MessageReceivedHandlerInternal(MqttApplicationMessageReceivedEventArgs args)
     {
-        var mqttMessage = new MqttMessage(obj);
+        var mqttMessage = new MqttMessage(args);
 
         // fire global event
         MessageReceived?.Invoke(mqttMessage);
 
         var handled = false;
         // fire handler event
-        foreach (var k in _messageReceivedDelegates.Keys)
+        foreach (var key in _messageReceivedDelegates.Keys)
         {
-            if (Regex.IsMatch(mqttMessage.Topic, k))
+            if (Regex.IsMatch(mqttMessage.Topic, key))
             {
-                var s = _messageReceivedDelegates[k];
+                var receivedDelegate = _messageReceivedDelegates[key];
 
                 // The retain setting comes from the latest subscription recorded with the plain
                 // topic stored alongside the handler.
-                var subs = _subscribedTopics.Last(v => v.Item2 == s.Item3);
+                var subscription = _subscribedTopics.Last(v => v.Item2 == receivedDelegate.Item3);
 
                 // A retained message reaches the handler only if that subscription asked for
                 // retained messages. Live messages always reach it.
-                if (!obj.ApplicationMessage.Retain || subs.Item3)
+                if (!args.ApplicationMessage.Retain || subscription.Item3)
                 {
-                    handled |= CallMessageReceivedDelegate(k, mqttMessage);
+                    handled |= CallMessageReceivedDelegate(key, mqttMessage);
                 }
             }
         }
@@ -314,18 +314,18 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
         {
             // The method is looked up by its name string, so renaming TryDeserializeMessage breaks
             // every typed handler.
-            var deserialized = typeof(MqttClient)
+            var deserializeMethod = typeof(MqttClient)
                 .GetMethod("TryDeserializeMessage", BindingFlags.NonPublic | BindingFlags.Instance)?
                 .MakeGenericMethod(type);
             
-            if (deserialized == null)
+            if (deserializeMethod == null)
             {
                 throw new MqttMessageReceivedException(
                     type,
                     "Unable to make generic method TryDeserializeMessage");
             }
 
-            instance = deserialized.Invoke(this, new object[] { mqttMessage.Message });
+            instance = deserializeMethod.Invoke(this, new object[] { mqttMessage.Message });
             
             // TryDeserializeMessage returns null on any parse failure, and that null becomes an
             // exception here.
@@ -480,12 +480,12 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
     public async Task Publish<T>(string topic, MqttQualityOfService qualityOfService, List<T> payload)
         where T : class, new()
     {
-        var s = new List<string>();
-        var r = new List<byte[]>();
+        var payloads = new List<string>();
+        var rawPayloads = new List<byte[]>();
         
         if (typeof(T) == typeof(RawPayload))
         {
-            r.AddRange(payload.Select(p => (p as RawPayload)?.Payload));
+            rawPayloads.AddRange(payload.Select(p => (p as RawPayload)?.Payload));
         }
         else
         {
@@ -494,8 +494,8 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
                 try
                 {
                     // Serialize with json
-                    var s2 = new JsonSerializer<T>();
-                    s.Add(s2.ToJsonString(p));
+                    var serializer = new JsonSerializer<T>();
+                    payloads.Add(serializer.ToJsonString(p));
                 }
                 catch
                 {
@@ -504,7 +504,7 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
             }
         }
 
-        await Publish(topic, qualityOfService, s, r);
+        await Publish(topic, qualityOfService, payloads, rawPayloads);
 
         // MessageInError is cleared unless the queue is still at 98% of its limit or above. With
         // MaxPendingMessages = 1000, 980 pending messages keep the error.
@@ -722,17 +722,17 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
             }
             else
             {
-                if (currentDelegate is not PayloadHandler<T> currentDelegateStd)
+                if (currentDelegate is not PayloadHandler<T> currentHandler)
                 {
                     throw new MqttSubscribeException(topic, currentType, $"Failed to cast current delegate to {typeof(PayloadHandler<T>).Name}");
                 }
 
                 // Removing first and then adding keeps the same handler from being attached twice
                 // on repeated subscribes.
-                currentDelegateStd -= handler;
-                currentDelegateStd += handler;
+                currentHandler -= handler;
+                currentHandler += handler;
                 
-                _messageReceivedDelegates[key] = (currentType, currentDelegateStd, topic);
+                _messageReceivedDelegates[key] = (currentType, currentHandler, topic);
             }
         }
     }
@@ -796,7 +796,7 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
         }
         else
         {
-            if (currentDelegate is not PayloadHandler<T> currentDelegateStd)
+            if (currentDelegate is not PayloadHandler<T> currentHandler)
             {
                 throw new MqttSubscribeException(fullTopic, currentType,
                     $"Unable to unsubscribe, failed to cast current delegate to {typeof(PayloadHandler<T>).Name}");
@@ -804,10 +804,10 @@ public class MqttClient : ILivenessCheckable, IPublisherSubscriberClient, IDispo
             
             // The entry stays in the map even after its last handler is gone. The broker
             // subscription is dropped only then.
-            currentDelegateStd -= handler;
-            _messageReceivedDelegates[key] = (currentType, currentDelegateStd, topic);
+            currentHandler -= handler;
+            _messageReceivedDelegates[key] = (currentType, currentHandler, topic);
             
-            if (currentDelegateStd == null)
+            if (currentHandler == null)
             {
                 await UnsubscribeInternal(fullTopic);
             }
