@@ -65,18 +65,18 @@ namespace GarteNia.Service
 		public MqttService(MqttScope scope, MqttServiceExecutionTarget execution, int index = 0) 
 		{
 			_execution = execution;
-			bool pmode = false;
+			bool cleanSession = false;
             if (execution == MqttServiceExecutionTarget.Anonymous)
             {
 				// Anonymous ignores the given index and picks 10000 to 19999 (upper bound
 				// exclusive), so its id differs between runs.
 				index = new Random().Next(10000, 20000);
-				pmode = true;
+				cleanSession = true;
             }
 
 			// Persistent and clean runs with the same index share this id, e.g. "Base-3".
 			_clientId = $"{BaseClientId}-{index}";
-			_mqttClient = new MqttClient(scope, _clientId, null, pmode);
+			_mqttClient = new MqttClient(scope, _clientId, null, cleanSession);
 		}
 
         public LivenessResult CheckLiveness
