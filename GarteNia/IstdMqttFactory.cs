@@ -5,7 +5,7 @@ using System;
 
 /// <summary>
 ///     Mqtt factory.
-///     Use a singleton instance to build your news mqtt services.
+///     Use a singleton instance to build your new mqtt services.
 /// </summary>
 public class IstdMqttFactory
 {
