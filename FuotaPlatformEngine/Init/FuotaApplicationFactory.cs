@@ -28,19 +28,19 @@ public class FuotaApplicationFactory : IApplicationFactory
     /// </summary>
     public void InitializeApplicationContext()
     {
-        var compagnieCredentialScope = new CredentialScope(FuotaCredentialScopeId, "Fuota App");
-        RbacContext.Instance.AddCredentialScope(compagnieCredentialScope);
+        var fuotaCredentialScope = new CredentialScope(FuotaCredentialScopeId, "Fuota App");
+        RbacContext.Instance.AddCredentialScope(fuotaCredentialScope);
 
-        var compagnieA = new ApplicationAuthenticated(FuotaPlatformAppId,
-            "Fuota Platform App", compagnieCredentialScope, AccessMode.Private);
-        ApplicationContext.Instance.AddApplication(compagnieA);
+        var fuotaPlatformApp = new ApplicationAuthenticated(FuotaPlatformAppId,
+            "Fuota Platform App", fuotaCredentialScope, AccessMode.Private);
+        ApplicationContext.Instance.AddApplication(fuotaPlatformApp);
 
         // The endpoint email and URL come from configuration, so each deployment can point
         // elsewhere.
-        var compagnieAEndpoints = ConfigurationProvider.Instance.GetConfiguration<FuotaPlatformAppEndpointsConfiguration>();
-        var compagnieAIngeliEndpoint = new ApplicationEndpoint(
+        var fuotaPlatformAppEndpoints = ConfigurationProvider.Instance.GetConfiguration<FuotaPlatformAppEndpointsConfiguration>();
+        var fuotaPlatformAppIngeliEndpoint = new ApplicationEndpoint(
             FuotaPlatformAppIngeliEndpointId, "Fuota Platform App", IngeliTheme,
-            compagnieAEndpoints.IngeliEmail, compagnieAEndpoints.IngeliUrl, compagnieA);
-        ApplicationContext.Instance.AddApplicationEndpoint(compagnieAIngeliEndpoint);
+            fuotaPlatformAppEndpoints.IngeliEmail, fuotaPlatformAppEndpoints.IngeliUrl, fuotaPlatformApp);
+        ApplicationContext.Instance.AddApplicationEndpoint(fuotaPlatformAppIngeliEndpoint);
     }
 }
