@@ -20,7 +20,7 @@ public class FuotaContext : IdbRevisionEntity
     public string? FirmwareDownloadLink { get; set; }
 
     /// <summary>
-    /// The shown code sets no range; zero or negative values are not guarded here.
+    /// No range is set; zero or negative values are not guarded here.
     /// </summary>
     [IdbProperty("msu", SerializationTarget.All)]
     public int MaxSimultaneousUpdates { get; set; }
