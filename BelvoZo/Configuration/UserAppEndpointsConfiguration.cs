@@ -26,7 +26,7 @@ public class UserAppEndpointsConfiguration : IConfiguration
     public string AldariaEmail { get; set; }
     #endregion
 
-    #region RaldeTo
+    #region LorbemexConnect
     [JsonProperty("LorbemexConnectUrl")]
     public string LorbemexConnectUrl { get; set; }
 
