@@ -131,7 +131,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
         RbacContext.Instance.AddCredentialScope(userAppCredentialScope);
         RbacContext.Instance.AddCredentialScope(simulatorCredentialScope);
 
-        var supervisorMaintainerApp = new ApplicationAuthenticated(
+        var maintainerApp = new ApplicationAuthenticated(
             MaintainerAppId,
             "Maintainer",
             professionalCredentialScope,
@@ -141,7 +141,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
 
         // The maintainer and pro apps share the professional scope but need different access
         // features, so one login can reach one app and not the other.
-        var supervisorProApp = new ApplicationAuthenticated(
+        var proApp = new ApplicationAuthenticated(
             ProAppId,
             "ProApp",
             professionalCredentialScope,
@@ -149,35 +149,35 @@ public class QuavevioApplicationFactory : IApplicationFactory
             ApplicationAccessFeature.AccessProApp);
 
         // The user app is built without an access feature, unlike the maintainer and pro apps.
-        var supervisorUserApp = new ApplicationAuthenticated(
+        var userApp = new ApplicationAuthenticated(
             UserAppId,
             "UserApp",
             userAppCredentialScope,
             AccessMode.Debug);
 
-        var supervisorSimulatorApp = new ApplicationAuthenticated(
+        var simulatorApp = new ApplicationAuthenticated(
             SimulatorAppId,
             "Simulator",
             simulatorCredentialScope,
             AccessMode.User);
 
         // The heat pump and extension apps are plain applications with no credential scope.
-        var supervisorHeatPumpApp = new Application(
+        var heatPumpApp = new Application(
             HeatPumpAppId,
             "HeatPumpApp",
             AccessMode.User);
 
-        var supervisorExtensionApp = new Application(
+        var extensionApp = new Application(
             ExtensionAppId,
             "ExtensionApp",
             AccessMode.User);
 
-        ApplicationContext.Instance.AddApplication(supervisorMaintainerApp);
-        ApplicationContext.Instance.AddApplication(supervisorProApp);
-        ApplicationContext.Instance.AddApplication(supervisorUserApp);
-        ApplicationContext.Instance.AddApplication(supervisorSimulatorApp);
-        ApplicationContext.Instance.AddApplication(supervisorHeatPumpApp);
-        ApplicationContext.Instance.AddApplication(supervisorExtensionApp);
+        ApplicationContext.Instance.AddApplication(maintainerApp);
+        ApplicationContext.Instance.AddApplication(proApp);
+        ApplicationContext.Instance.AddApplication(userApp);
+        ApplicationContext.Instance.AddApplication(simulatorApp);
+        ApplicationContext.Instance.AddApplication(heatPumpApp);
+        ApplicationContext.Instance.AddApplication(extensionApp);
 
         // Each application reads its own configuration section; when one is absent, its
         // DefaultValue supplies localhost addresses.
@@ -195,7 +195,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             AldariaTheme,
             maintainerConfig.LorbemexConnectEmail,
             maintainerConfig.AldariaUrl,
-            supervisorMaintainerApp);
+            maintainerApp);
 
         var maintainerLorbemex = new ApplicationEndpoint(
             MaintainerLorbeMexEndpointId,
@@ -203,7 +203,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             LorbemexConnectMaintainerTheme,
             maintainerConfig.LorbemexConnectEmail,
             maintainerConfig.LorbemexConnectUrl,
-            supervisorMaintainerApp);
+            maintainerApp);
 
             // Solderio also reuses LorbemexConnectEmail; only Norvera has its own maintainer
             // e-mail.
@@ -213,7 +213,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             SolderioMaintainerTheme,
             maintainerConfig.LorbemexConnectEmail,
             maintainerConfig.SolderioUrl,
-            supervisorMaintainerApp);
+            maintainerApp);
 
         var maintainerNorvera = new ApplicationEndpoint(
             MaintainerNorveraEndpointId,
@@ -221,7 +221,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             NorveraTheme,
             maintainerConfig.NorveraEmail,
             maintainerConfig.NorveraUrl,
-            supervisorMaintainerApp);
+            maintainerApp);
 
 
         // Add Application EndPoints for ProApp
@@ -231,7 +231,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             AldariaTheme,
             proAppConfig.AldariaEmail,
             proAppConfig.AldariaUrl,
-            supervisorProApp);
+            proApp);
 
         var proAppNorvera = new ApplicationEndpoint(
             ProAppNorveraEndpointId,
@@ -239,7 +239,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             NorveraTheme,
             proAppConfig.NorveraEmail,
             proAppConfig.NorveraUrl,
-            supervisorProApp);
+            proApp);
 
         var proAppLorbemex = new ApplicationEndpoint(
             ProAppLorbemexConnectEndpointId,
@@ -247,7 +247,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             LorbemexConnectTheme,
             proAppConfig.LorbemexConnectEmail,
             proAppConfig.LorbemexConnectUrl,
-            supervisorProApp);
+            proApp);
 
         var proAppSollefen = new ApplicationEndpoint(
             ProAppSollefenEndpointId,
@@ -255,7 +255,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             SolleFenTheme,
             proAppConfig.SolleFenEmail,
             proAppConfig.SolleFenUrl,
-            supervisorProApp);
+            proApp);
 
         var proAppVelviria = new ApplicationEndpoint(
             ProAppVelviriaEndpointId,
@@ -263,7 +263,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             VelviriaTheme,
             proAppConfig.VelviriaEmail,
             proAppConfig.VelviriaUrl,
-            supervisorProApp);
+            proApp);
 
         // Add Application EndPoints for UserApp.
         var appUserAppTacEndpointAldaria = new ApplicationEndpoint(
@@ -272,7 +272,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             AldariaTheme,
             userAppConfig.AldariaEmail,
             userAppConfig.AldariaUrl,
-            supervisorUserApp);
+            userApp);
 
         var appUserAppTacEndpointLorbemex = new ApplicationEndpoint(
             UserAppLorbemexConnectEndpointId,
@@ -280,7 +280,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             LorbemexConnectTheme,
             userAppConfig.LorbemexConnectEmail,
             userAppConfig.LorbemexConnectUrl,
-            supervisorUserApp);
+            userApp);
 
         // Despite the variable name, this endpoint is the SolleFen user app, using the SolleFen
         // id, theme and settings.
@@ -290,7 +290,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             SolleFenTheme,
             userAppConfig.SolleFenEmail,
             userAppConfig.SolleFenUrl,
-            supervisorUserApp);
+            userApp);
 
         var appUserAppTacEndpointNorvera = new ApplicationEndpoint(
             UserAppNorveraEndpointId,
@@ -298,7 +298,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             NorveraTheme,
             userAppConfig.NorveraEmail,
             userAppConfig.NorveraUrl,
-            supervisorUserApp);
+            userApp);
 
         var appUserAppTacEndpointVelviria = new ApplicationEndpoint(
             UserAppVelviriaEndpointId,
@@ -306,7 +306,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             VelviriaTheme,
             userAppConfig.VelviriaEmail,
             userAppConfig.VelviriaUrl,
-            supervisorUserApp);
+            userApp);
 
         var appUserAppTacEndpointCynoLio = new ApplicationEndpoint(
             UserAppCynoLioEndpointId,
@@ -314,7 +314,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             CynoLioTheme,
             userAppConfig.CynoLioEmail,
             userAppConfig.CynoLioUrl,
-            supervisorUserApp);
+            userApp);
 
         // Add Application EndPoints for SimulatorApp.
         var tacEndpointSimulatorAldaria = new ApplicationEndpoint(
@@ -323,7 +323,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             AldariaTheme,
             simulatorConfig.AldariaEmail,
             simulatorConfig.AldariaUrl,
-            supervisorSimulatorApp);
+            simulatorApp);
 
         // Add Application EndPoints for HeatPump.
         var heatPumpAppTacEndpointDefault = new ApplicationEndpoint(
@@ -332,7 +332,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             LorbemexConnectTheme,
             heatpumpConfig.DefaultEmail,
             heatpumpConfig.DefaultUrl,
-            supervisorHeatPumpApp);
+            heatPumpApp);
 
 
         // Add Application EndPoints for Extension App.
@@ -342,7 +342,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             AldariaTheme,
             extensionConfig.AldariaEmail,
             extensionConfig.AldariaUrl,
-            supervisorExtensionApp);
+            extensionApp);
 
         var extensionAppTacEndpointSolderio = new ApplicationEndpoint(
             ExtensionAppSolderioEndpointId,
@@ -350,7 +350,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             SolderioTheme,
             extensionConfig.SolderioEmail,
             extensionConfig.SolderioUrl,
-            supervisorExtensionApp);
+            extensionApp);
 
         // Endpoints are added only after their parent applications were added above.
         ApplicationContext.Instance.AddApplicationEndpoint(maintainerAldaria);
