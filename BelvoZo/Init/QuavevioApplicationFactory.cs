@@ -225,7 +225,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
 
 
         // Add Application EndPoints for ProApp
-        var proAppTacAldaria = new ApplicationEndpoint(
+        var proAppAldaria = new ApplicationEndpoint(
             ProAppAldariaEndpointId,
             "Aldaria Pro App",
             AldariaTheme,
@@ -266,7 +266,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             proApp);
 
         // Add Application EndPoints for UserApp.
-        var appUserAppTacEndpointAldaria = new ApplicationEndpoint(
+        var userAppAldaria = new ApplicationEndpoint(
             UserAppAldariaEndpointId,
             "Aldaria User App",
             AldariaTheme,
@@ -274,7 +274,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userAppConfig.AldariaUrl,
             userApp);
 
-        var appUserAppTacEndpointLorbemex = new ApplicationEndpoint(
+        var userAppLorbemex = new ApplicationEndpoint(
             UserAppLorbemexConnectEndpointId,
             "LorbemexConnect User App",
             LorbemexConnectTheme,
@@ -282,9 +282,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userAppConfig.LorbemexConnectUrl,
             userApp);
 
-        // Despite the variable name, this endpoint is the SolleFen user app, using the SolleFen
-        // id, theme and settings.
-        var appUserAppTacEndpointSolderio = new ApplicationEndpoint(
+        var userAppSolleFen = new ApplicationEndpoint(
             UserAppSolleFenEndpointId,
             "SolleFen User App",
             SolleFenTheme,
@@ -292,7 +290,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userAppConfig.SolleFenUrl,
             userApp);
 
-        var appUserAppTacEndpointNorvera = new ApplicationEndpoint(
+        var userAppNorvera = new ApplicationEndpoint(
             UserAppNorveraEndpointId,
             "Norvera User App",
             NorveraTheme,
@@ -300,7 +298,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userAppConfig.NorveraUrl,
             userApp);
 
-        var appUserAppTacEndpointVelviria = new ApplicationEndpoint(
+        var userAppVelviria = new ApplicationEndpoint(
             UserAppVelviriaEndpointId,
             "Velviria User App",
             VelviriaTheme,
@@ -308,7 +306,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userAppConfig.VelviriaUrl,
             userApp);
 
-        var appUserAppTacEndpointCynoLio = new ApplicationEndpoint(
+        var userAppCynoLio = new ApplicationEndpoint(
             UserAppCynoLioEndpointId,
             "CynoLio User App",
             CynoLioTheme,
@@ -317,7 +315,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             userApp);
 
         // Add Application EndPoints for SimulatorApp.
-        var tacEndpointSimulatorAldaria = new ApplicationEndpoint(
+        var simulatorAldaria = new ApplicationEndpoint(
             SimulatorAldariaEndpointId,
             "Aldaria Simulator",
             AldariaTheme,
@@ -326,7 +324,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             simulatorApp);
 
         // Add Application EndPoints for HeatPump.
-        var heatPumpAppTacEndpointDefault = new ApplicationEndpoint(
+        var heatPumpAppDefault = new ApplicationEndpoint(
             HeatPumpAppDefaultEndpointId,
             "HeatPump App",
             LorbemexConnectTheme,
@@ -336,7 +334,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
 
 
         // Add Application EndPoints for Extension App.
-        var extensionAppTacEndpointAldaria = new ApplicationEndpoint(
+        var extensionAppAldaria = new ApplicationEndpoint(
             ExtensionAppAldariaEndpointId,
             "Extension App Aldaria",
             AldariaTheme,
@@ -344,7 +342,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             extensionConfig.AldariaUrl,
             extensionApp);
 
-        var extensionAppTacEndpointSolderio = new ApplicationEndpoint(
+        var extensionAppSolderio = new ApplicationEndpoint(
             ExtensionAppSolderioEndpointId,
             "Extension App Solderio",
             SolderioTheme,
@@ -357,21 +355,21 @@ public class QuavevioApplicationFactory : IApplicationFactory
         ApplicationContext.Instance.AddApplicationEndpoint(maintainerLorbemex);
         ApplicationContext.Instance.AddApplicationEndpoint(maintainerSolderio);
         ApplicationContext.Instance.AddApplicationEndpoint(maintainerNorvera);
-        ApplicationContext.Instance.AddApplicationEndpoint(proAppTacAldaria);
+        ApplicationContext.Instance.AddApplicationEndpoint(proAppAldaria);
         ApplicationContext.Instance.AddApplicationEndpoint(proAppNorvera);
         ApplicationContext.Instance.AddApplicationEndpoint(proAppLorbemex);
         ApplicationContext.Instance.AddApplicationEndpoint(proAppSollefen);
         ApplicationContext.Instance.AddApplicationEndpoint(proAppVelviria);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointAldaria);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointLorbemex);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointSolderio);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointNorvera);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointVelviria);
-        ApplicationContext.Instance.AddApplicationEndpoint(appUserAppTacEndpointCynoLio);
-        ApplicationContext.Instance.AddApplicationEndpoint(tacEndpointSimulatorAldaria);
-        ApplicationContext.Instance.AddApplicationEndpoint(heatPumpAppTacEndpointDefault);
-        ApplicationContext.Instance.AddApplicationEndpoint(extensionAppTacEndpointAldaria);
-        ApplicationContext.Instance.AddApplicationEndpoint(extensionAppTacEndpointSolderio);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppAldaria);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppLorbemex);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppSolleFen);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppNorvera);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppVelviria);
+        ApplicationContext.Instance.AddApplicationEndpoint(userAppCynoLio);
+        ApplicationContext.Instance.AddApplicationEndpoint(simulatorAldaria);
+        ApplicationContext.Instance.AddApplicationEndpoint(heatPumpAppDefault);
+        ApplicationContext.Instance.AddApplicationEndpoint(extensionAppAldaria);
+        ApplicationContext.Instance.AddApplicationEndpoint(extensionAppSolderio);
     }
 
     /// <summary>
