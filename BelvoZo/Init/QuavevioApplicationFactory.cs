@@ -55,7 +55,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
     /// without these breaks lookups by id.
     /// </summary>
     public const string MaintainerAldariaEndpointId = "maintainerApp_aldaria";
-    public const string MaintainerLorbeMexEndpointId = "maintainerApp_lorbemexConnect";
+    public const string MaintainerLorbemexConnectEndpointId = "maintainerApp_lorbemexConnect";
     public const string MaintainerSolderioEndpointId = "maintainerApp_solderio";
     public const string MaintainerNorveraEndpointId = "maintainerApp_norvera";
 
@@ -198,7 +198,7 @@ public class QuavevioApplicationFactory : IApplicationFactory
             maintainerApp);
 
         var maintainerLorbemex = new ApplicationEndpoint(
-            MaintainerLorbeMexEndpointId,
+            MaintainerLorbemexConnectEndpointId,
             "Lorbemex Connect Maintainer App",
             LorbemexConnectMaintainerTheme,
             maintainerConfig.LorbemexConnectEmail,
