@@ -81,15 +81,15 @@ public partial class SimpleActionPopup : CommunityToolkit.Maui.Views.Popup
     protected override void OnParentSet()
     {
         base.OnParentSet();
-        Page? parentWindow = this.GetParentElement<Page>();
+        Page? parentPage = this.GetParentElement<Page>();
         
-        if (parentWindow != null)
+        if (parentPage != null)
         {
             // Keeps the border and message a fixed margin narrower than the host page, e.g. a
             // 400-wide page gives a maximum width of 340. Without a Page ancestor, the widths from
             // the XAML stay as they are.
-            MainBorder.MaximumWidthRequest = parentWindow.Bounds.Width - _widthMargin;
-            MessageLabel.MaximumWidthRequest = parentWindow.Bounds.Width - _widthMargin;
+            MainBorder.MaximumWidthRequest = parentPage.Bounds.Width - _widthMargin;
+            MessageLabel.MaximumWidthRequest = parentPage.Bounds.Width - _widthMargin;
         }
     }
 

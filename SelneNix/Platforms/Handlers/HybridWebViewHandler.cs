@@ -191,17 +191,17 @@ public class PrirerenWebChromeClient : WebChromeClient
 
 public class JsBridge : Java.Lang.Object
 {
-    private readonly System.WeakReference<HybridWebViewHandler> _hybridWebViewRenderer;
+    private readonly System.WeakReference<HybridWebViewHandler> _hybridWebViewHandler;
 
-    internal JsBridge(HybridWebViewHandler hybridRenderer) => _hybridWebViewRenderer = new System.WeakReference<HybridWebViewHandler>(hybridRenderer);
+    internal JsBridge(HybridWebViewHandler hybridWebViewHandler) => _hybridWebViewHandler = new System.WeakReference<HybridWebViewHandler>(hybridWebViewHandler);
 
     [JavascriptInterface]
     [Export("invokeAction")]
     public void InvokeAction(string data)
     {
-        if (_hybridWebViewRenderer.TryGetTarget(out var hybridRenderer))
+        if (_hybridWebViewHandler.TryGetTarget(out var hybridWebViewHandler))
         {
-            hybridRenderer.VirtualView.InvokeAction(data);
+            hybridWebViewHandler.VirtualView.InvokeAction(data);
         }
     }
 }
