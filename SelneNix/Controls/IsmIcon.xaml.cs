@@ -130,7 +130,7 @@ public partial class IsmIcon : ContentView
         }
     }
 
-    #region Properties
+    #region Font size
 
     /// <summary>
     /// Maps the five sizes to point sizes in steps of 5, from 10 (ExtraSmall) to 30 (ExtraLarge).
