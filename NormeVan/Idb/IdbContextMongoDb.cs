@@ -244,17 +244,17 @@ namespace NormeVan.Idb
 
                     var finalMethodInfo = setMethodInfo.MakeGenericMethod(type);
 
-                    var fieldNameExpression = _getIdbPropertyName<T>(updateValue.Key);
+                    var fieldName = _getIdbPropertyName<T>(updateValue.Key);
                     // The field definition is built from the stored field name, which may differ
                     // from the property name, and is typed with the property type so that the
                     // value is serialized as that type.
                     var fieldDefinition = Activator.CreateInstance(
                         typeof(StringFieldDefinition<,>).MakeGenericType(typeof(T), type),
-                        fieldNameExpression,
+                        fieldName,
                         null
                         );
-                    var _updateDefinition = (UpdateDefinition<T>)finalMethodInfo.Invoke(Builders<T>.Update, [fieldDefinition, updateValue.Value]);
-                    updateDefinition = updateDefinition == null ? _updateDefinition : Builders<T>.Update.Combine(updateDefinition, _updateDefinition);
+                    var setDefinition = (UpdateDefinition<T>)finalMethodInfo.Invoke(Builders<T>.Update, [fieldDefinition, updateValue.Value]);
+                    updateDefinition = updateDefinition == null ? setDefinition : Builders<T>.Update.Combine(updateDefinition, setDefinition);
                 }
             }
 
@@ -404,8 +404,8 @@ namespace NormeVan.Idb
 
             // Only the entities mapped to the dropped scope get their indexes recreated. Entities
             // in other scopes are left untouched.
-            var entityMaps = IdbMapper.Instance.GetMappedEntities().Where(v => IdbMapper.Instance.GetEntityMap(v).Item2.Scope == scope.Scope).ToList();
-            foreach (var entityType in entityMaps) {
+            var entityTypes = IdbMapper.Instance.GetMappedEntities().Where(v => IdbMapper.Instance.GetEntityMap(v).Item2.Scope == scope.Scope).ToList();
+            foreach (var entityType in entityTypes) {
                 createMethod.MakeGenericMethod(entityType).Invoke(this, null);
             }
         }

@@ -56,7 +56,7 @@ namespace NormeVan.Idb.Serializer
             }
         }
 
-        private static Type ValueType
+        private static Type DictionaryValueType
         {
             get
             {
@@ -81,8 +81,8 @@ namespace NormeVan.Idb.Serializer
                 
                 // Value types found in the discriminator map use their registered serializer; all
                 // others are stored as numeric strings.
-                if(_typesDiscriminator.ContainsValue(ValueType))
-                    BsonSerializer.Serialize(context.Writer, ValueType, entry.Value);
+                if(_typesDiscriminator.ContainsValue(DictionaryValueType))
+                    BsonSerializer.Serialize(context.Writer, DictionaryValueType, entry.Value);
                 else
                     context.Writer.WriteString(entry.Value.NumericToString(CultureInfo.InvariantCulture));
             }
@@ -112,12 +112,12 @@ namespace NormeVan.Idb.Serializer
 
                 // The value must be read in the same way Serialize wrote it, or the reader goes
                 // out of step.
-                var value = _typesDiscriminator.ContainsValue(ValueType) ? BsonSerializer.Deserialize(reader, ValueType) : reader.ReadString();
+                var value = _typesDiscriminator.ContainsValue(DictionaryValueType) ? BsonSerializer.Deserialize(reader, DictionaryValueType) : reader.ReadString();
 
                 // Numeric values come back as strings and are turned back into their declared type
                 // here.
-                if (ValueType.IsNumeric())
-                    value = ParseNumeric(ValueType, value.NumericToString(CultureInfo.InvariantCulture));
+                if (DictionaryValueType.IsNumeric())
+                    value = ParseNumeric(DictionaryValueType, value.NumericToString(CultureInfo.InvariantCulture));
 
                 if (dic != null)
                     dic[key] = value;

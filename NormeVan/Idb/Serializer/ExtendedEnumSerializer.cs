@@ -32,15 +32,15 @@ public class ExtendedEnumSerializer<T> : SerializerBase<T> where T : ExtendedEnu
 
 		// A mapped type name decides the stored shape: a plain Int32, or a document holding "_t"
 		// and "v".
-		string t = ExtendedEnumMapper.Instance.GetSerializationTypeName(value.GetType());
+		string typeName = ExtendedEnumMapper.Instance.GetSerializationTypeName(value.GetType());
 
-		if(t == null)
+		if(typeName == null)
 			context.Writer.WriteInt32(value.EnumValue);
 		else
 		{
 			context.Writer.WriteStartDocument();
 			context.Writer.WriteName("_t");
-			context.Writer.WriteString(t);
+			context.Writer.WriteString(typeName);
 			context.Writer.WriteName("v");
 			context.Writer.WriteInt32(value.EnumValue);
 			context.Writer.WriteEndDocument();
@@ -61,9 +61,9 @@ public class ExtendedEnumSerializer<T> : SerializerBase<T> where T : ExtendedEnu
 		{
 			context.Reader.ReadStartDocument();
 			// Fields are read by name in the order they were written, "_t" and then "v".
-			var t = context.Reader.ReadString("_t");
+			var typeName = context.Reader.ReadString("_t");
 			// The stored "_t" chooses the concrete type, which may be a subtype of T.
-			var type = ExtendedEnumMapper.Instance.GetTypeFromName(t);
+			var type = ExtendedEnumMapper.Instance.GetTypeFromName(typeName);
 			var enumValue = context.Reader.ReadInt32("v");
 			context.Reader.ReadEndDocument();
 			return (T) ExtendedEnumConverter.GetValue(type, enumValue);

@@ -119,13 +119,13 @@ namespace NormeVan.Service.Files
             var fileData = new byte[data.Length - data.Position];
             // ReadAsync may return fewer bytes than asked, so reading loops until the rest of the
             // stream is buffered or it ends early; the stream must be seekable for Length.
-            var ur = 0;
+            var totalRead = 0;
             var read = -1;
-            while (fileData.Length > ur && read != 0)
+            while (fileData.Length > totalRead && read != 0)
             {
-                ur += read = await data.ReadAsync(fileData, ur, fileData.Length - ur);
+                totalRead += read = await data.ReadAsync(fileData, totalRead, fileData.Length - totalRead);
             }
-            Array.Resize(ref fileData, ur);
+            Array.Resize(ref fileData, totalRead);
 
             // The GridFS id is stored as a string on the entity and parsed back with
             // ObjectId.Parse when reading or deleting.

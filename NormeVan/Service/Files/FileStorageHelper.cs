@@ -123,9 +123,9 @@ namespace NormeVan.Service.Files
         private ObjectId GetStorageInfos(object storageInfos)
         {
             ObjectId storageInfoAsObjectId;
-            if (storageInfos is ObjectId stos)
+            if (storageInfos is ObjectId objectId)
             {
-                storageInfoAsObjectId = stos;
+                storageInfoAsObjectId = objectId;
             }
             else
             {
