@@ -30,9 +30,7 @@ namespace NormeVan.Idb
         public IMongoDatabase GetConnection(IdbScope scope)
         {
             var client = this.GetClient(scope);
-            var database = client.GetDatabase(scope.DatabaseName);
-
-            return database;
+            return client.GetDatabase(scope.DatabaseName);
         }
 
         public MongoClient GetClient(IdbScope scope)
@@ -71,9 +69,7 @@ namespace NormeVan.Idb
         {
             var map = IdbMapper.Instance.GetEntityMap(typeof(T));
             var connection = this.GetConnection(map.Item2);
-            var collection = connection.GetCollection<T>(map.Item1);
-
-            return collection;
+            return connection.GetCollection<T>(map.Item1);
         }
 
         public override IQueryable<T> FilterSubtypes<T>(params Type[] subtypes)
@@ -88,7 +84,7 @@ namespace NormeVan.Idb
                 // whose value is the subtype's readable name. The filter passed in must therefore
                 // not be null-initialised in a way that OR ignores.
                 filter |= _makeFilter<T>(new Dictionary<string, object> {
-                    { "_t", entryType.ReadableName() }
+                    { _typeFieldStr, entryType.ReadableName() }
                 });
             }
 
@@ -221,7 +217,7 @@ namespace NormeVan.Idb
                 else if (Attribute.IsDefined(propertyInfo, typeof(IdbForeignKeyAttribute))) {
                     // Foreign key values are converted to the stored id form before being written,
                     // so a string id here is not written as a plain string.
-                    var convertedId = IdbContextFactory.Implementation.Generator.ConvertId((string)updateValue.Value.ToString()!);
+                    var convertedId = IdbContextFactory.Implementation.Generator.ConvertId(updateValue.Value.ToString()!);
                      updateDefinition = updateDefinition == null ?
                            Builders<T>.Update.Set(_getIdbPropertyName<T>(updateValue.Key), convertedId)
                            : Builders<T>.Update.Combine(updateDefinition, Builders<T>.Update.Set(_getIdbPropertyName<T>(updateValue.Key), convertedId));
@@ -471,7 +467,7 @@ namespace NormeVan.Idb
 
             var setMethod = linkProperty.PropertyType.GetMethod("SetValue", BindingFlags.Instance | BindingFlags.NonPublic);
             if (setMethod == null) {
-                throw new Exception($"Unable to find method '{"SetValue"}' in type '{typeof(IdbLink<>).FullName}'");
+                throw new Exception($"Unable to find method 'SetValue' in type '{typeof(IdbLink<>).FullName}'");
             }
 
             // A separate context from the factory runs the lookup and is disposed when the method
@@ -501,12 +497,12 @@ namespace NormeVan.Idb
             // The owner ids are converted to their stored form so that they match the stored
             // foreign key values in the query.
             var entitiesId = entities
-                .Select(v => (Object)IdbContextFactory.Implementation.Generator.ConvertId(v.Id))
+                .Select(v => IdbContextFactory.Implementation.Generator.ConvertId(v.Id))
                 .ToArray();
 
             var setMethod = linkProperty.PropertyType.GetMethod("SetValues", BindingFlags.Instance | BindingFlags.NonPublic);
             if (setMethod == null) {
-                throw new Exception($"Unable to find method '{"SetValues"}' in type '{typeof(IdbCollectionLink<>).FullName}'");
+                throw new Exception($"Unable to find method 'SetValues' in type '{typeof(IdbCollectionLink<>).FullName}'");
             }
 
             using var dbContext = IdbContextFactory.Implementation.MakeContext();

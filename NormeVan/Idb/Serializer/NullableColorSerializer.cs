@@ -19,8 +19,7 @@ public class NullableColorSerializer : SerializerBase<Color?>
 		// Colour is written as #AARRGGBB with alpha first; opaque red becomes "#FFFF0000".
 		var str = $"#{value.Value.A:X2}{value.Value.R:X2}{value.Value.G:X2}{value.Value.B:X2}";
 		
-		IBsonWriter writer = context.Writer;
-		writer.WriteString(str);
+		context.Writer.WriteString(str);
 	}
 
 	public override Color? Deserialize(BsonDeserializationContext context, BsonDeserializationArgs args)
