@@ -14,7 +14,7 @@ namespace NormeVan.Idb
 {
     public class IdbContextMongoDb : IdbContextBase
     {
-        //= Constructor =======================================================
+        //= Dispose ===========================================================
         public override void Dispose() { }
 
         //= Connection ========================================================

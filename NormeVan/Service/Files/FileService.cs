@@ -11,7 +11,7 @@ using System.Security.Cryptography;
 namespace NormeVan.Service.Files
 {
     /// <summary>
-    /// IFileLoader implementation to use with MongoDB
+    /// IFileService implementation to use with MongoDB
     /// </summary>
     public class FileService : IFileService
     {
