@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 public abstract class NatsControllerBase
 {
     protected readonly int _replierCount;
-    public NatsScope UtNatsScope;
+    public NatsScope NatsScope;
     public string ClientId;
     public TimeSpan DelayBeforeReconnecting;
     public string GroupName;
@@ -25,26 +25,26 @@ public abstract class NatsControllerBase
 
     protected List<NatsReplier> _repliers = [];
 
-    public NatsControllerBase(NatsScope utNatsScope, string clientId, string groupName,
+    public NatsControllerBase(NatsScope natsScope, string clientId, string groupName,
         TimeSpan delayBeforeReconnecting, int replierCount = 3)
     {
-        UtNatsScope = utNatsScope;
+        NatsScope = natsScope;
         ClientId = clientId;
         DelayBeforeReconnecting = delayBeforeReconnecting;
         GroupName = groupName;
         _replierCount = replierCount;
         // Repliers are created and connected inside the constructor, before a derived constructor
         // body runs.
-        CreateReplier();
+        CreateRepliers();
     }
 
-    private void CreateReplier()
+    private void CreateRepliers()
     {
         for (var i = 0; i < _replierCount; i++)
         {
             // The index suffix gives each replier its own client id, e.g. "svc-0", "svc-1",
             // "svc-2" for the default of three.
-            var replier = new NatsReplier(UtNatsScope, $"{ClientId}-{i}", GroupName, DelayBeforeReconnecting);
+            var replier = new NatsReplier(NatsScope, $"{ClientId}-{i}", GroupName, DelayBeforeReconnecting);
             _repliers.Add(replier);
             replier.TryConnect();
         }
