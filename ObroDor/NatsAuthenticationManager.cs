@@ -8,7 +8,7 @@ namespace ObroDor;
 /// </summary>
 public class NatsAuthenticationManager
 {
-    private NatsAccount _natsAccounts;
+    private NatsAccount _natsAccount;
     private Func<string, (PermissionSet pubPerSet, PermissionSet subPerSet)> _getNatsPermissionsFunc;
     private long? _validityDurationInSeconds;
     private DateTimeOffset? _fixedDateTime;
@@ -25,10 +25,10 @@ public class NatsAuthenticationManager
     /// <summary>
     /// Replaces every setting except the fixed clock, which stays in place until Clean runs.
     /// </summary>
-    public void Init(NatsAccount accounts, Func<string, (PermissionSet pubPerSet, PermissionSet subPerSet)> getNatsPermissionsFunc,
+    public void Init(NatsAccount account, Func<string, (PermissionSet pubPerSet, PermissionSet subPerSet)> getNatsPermissionsFunc,
         long? validityDurationInSeconds = null)
     {
-        _natsAccounts = accounts;
+        _natsAccount = account;
         _getNatsPermissionsFunc = getNatsPermissionsFunc;
         _validityDurationInSeconds = validityDurationInSeconds;
     }
@@ -50,7 +50,7 @@ public class NatsAuthenticationManager
         {
             NatsJwtHeader = new NatsJwtHeader(),
             IssuedAtInSeconds = _fixedDateTime?.ToUnixTimeSeconds() ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            Issuer = _natsAccounts.AccountPublicKey,
+            Issuer = _natsAccount.AccountPublicKey,
             Name = natsScopeUserName,
             UserPublicKey = userKeyPub,
             NatsInformation = new NatsInformation()
@@ -67,9 +67,7 @@ public class NatsAuthenticationManager
             natsJwt.ValidUntilInSeconds = natsJwt.IssuedAtInSeconds + _validityDurationInSeconds;
         }
 
-        var b64 = natsJwt.ToBase64(_natsAccounts.AccountSigningKey);
-
-        return (natsJwt, b64);
+        return (natsJwt, natsJwt.ToBase64(_natsAccount.AccountSigningKey));
     }
 
     public void SetFixedDateTime(DateTimeOffset dateTimeOffset)
@@ -82,7 +80,7 @@ public class NatsAuthenticationManager
     /// </summary>
     public void Clean()
     {
-        _natsAccounts = null;
+        _natsAccount = null;
         _getNatsPermissionsFunc = null;
         _validityDurationInSeconds = null;
         _fixedDateTime = null;
