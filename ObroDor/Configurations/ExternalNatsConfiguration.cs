@@ -64,12 +64,12 @@ public class ExternalNatsConfiguration : IConfiguration
     {
         get
         {
-            var optsOutput = ConnectionFactory.GetDefaultOptions();
-            optsOutput.Url = $"{NatsUrl}:{NatsPort}";
-            optsOutput.Token = Token;
-            optsOutput.User = Username;
-            optsOutput.Password = Password;
-            return optsOutput;
+            var options = ConnectionFactory.GetDefaultOptions();
+            options.Url = $"{NatsUrl}:{NatsPort}";
+            options.Token = Token;
+            options.User = Username;
+            options.Password = Password;
+            return options;
         }
     }
 }
