@@ -368,7 +368,7 @@ public class NatsClient(
     /// <summary>
     /// Turns a name into one subject token: dots, wildcards and white space become "-".
     /// </summary>
-    protected string SafelyAddRootSubject(string name)
+    protected string ToSubjectToken(string name)
     {
         return Regex.Replace(name, @"[.*>\s]", "-");
     }

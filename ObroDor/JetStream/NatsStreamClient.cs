@@ -37,7 +37,7 @@ public class NatsStreamClient(
         bool isTestConsumer) where T : class, new()
     {
         
-        var deliverSubject = $"{subject}.{SafelyAddRootSubject(ClientId)}.Consumer";
+        var deliverSubject = $"{subject}.{ToSubjectToken(ClientId)}.Consumer";
         
         var consumerInfo = JetStreamManager.FromObjToConsumerInfo(_jetStreamManager.AddTemporaryConsumer(
             new ConsumerParameter(lastMessageDateTime)
@@ -59,7 +59,7 @@ public class NatsStreamClient(
         bool isMessageAck) where T : class, new()
     {
         var deliverSubject =
-            $"{subject.Replace('.', '-').Replace("*", "wildCard")}.{SafelyAddRootSubject(ClientId)}.Consumer";
+            $"{subject.Replace('.', '-').Replace("*", "wildCard")}.{ToSubjectToken(ClientId)}.Consumer";
 
         // The name is fixed per stream, subject and client, so resubscribing asks for the same
         // durable consumer; stream "S", subject "a.*", ClientId "c" gives "Sa-wildCard-cConsumer".
@@ -95,7 +95,7 @@ public class NatsStreamClient(
         bool isMessageAck) where T : class, new()
     {
         var deliverSubject =
-            $"{subject.Replace('.', '-').Replace("*", "wildCard")}.{SafelyAddRootSubject(ClientId)}.Consumer";
+            $"{subject.Replace('.', '-').Replace("*", "wildCard")}.{ToSubjectToken(ClientId)}.Consumer";
 
         var consumerInfo = JetStreamManager.FromObjToConsumerInfo(_jetStreamManager.AddDurableConsumer(new ConsumerParameter()
         {
@@ -122,7 +122,7 @@ public class NatsStreamClient(
         where TPayload : class, new() 
         where TFlowMessage : class, new()
     {
-        var deliverSubject = $"{subject}.{SafelyAddRootSubject(ClientId)}.Consumer";
+        var deliverSubject = $"{subject}.{ToSubjectToken(ClientId)}.Consumer";
         // The name uses only subject and serviceName, so clients passing the same service name
         // target one durable consumer.
         var obj = _jetStreamManager.AddDurableConsumer(new ConsumerParameter(lastMessageDateTime)
