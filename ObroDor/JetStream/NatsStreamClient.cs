@@ -73,16 +73,16 @@ public class NatsStreamClient(
 
         };
         
-        var obj = _jetStreamManager.AddDurableConsumer(consumerParameter, false, true);
+        var consumer = _jetStreamManager.AddDurableConsumer(consumerParameter, false, true);
 
         // A null result is reported as a missing stream.
-        if(obj == null)
+        if(consumer == null)
         {
             throw new StreamNotFoundException(
                 $"Impossible to add {consumerParameter.Name} consumer to stream {streamName}. Stream not found");
         }
         
-        var consumerInfo = JetStreamManager.FromObjToConsumerInfo(obj);
+        var consumerInfo = JetStreamManager.FromObjToConsumerInfo(consumer);
 
         _consumerInfoDictionary[subject] = (consumerInfo, isMessageAck);
 
@@ -125,7 +125,7 @@ public class NatsStreamClient(
         var deliverSubject = $"{subject}.{ToSubjectToken(ClientId)}.Consumer";
         // The name uses only subject and serviceName, so clients passing the same service name
         // target one durable consumer.
-        var obj = _jetStreamManager.AddDurableConsumer(new ConsumerParameter(lastMessageDateTime)
+        var consumer = _jetStreamManager.AddDurableConsumer(new ConsumerParameter(lastMessageDateTime)
         {
             Name = $"{subject.Replace('.', '-')}-{serviceName}Consumer",
             StreamName = streamName,
@@ -135,12 +135,12 @@ public class NatsStreamClient(
 
         }, false, false);
 
-        if (obj == null)
+        if (consumer == null)
         {
             throw new StreamNotFoundException("impossible to AddDurableConsumer, consumerInfo is null");
         }
         
-        var consumerInfo = JetStreamManager.FromObjToConsumerInfo(obj);
+        var consumerInfo = JetStreamManager.FromObjToConsumerInfo(consumer);
         
         // Stored with acking off whatever isMessageAck is, so MessageReceivedHandler never acks
         // these messages itself.
