@@ -242,7 +242,7 @@ public static class DockerController
         {
             // The command's exit code is ignored; the method returns false only when Execute
             // throws.
-            ShellFactory.GetShell().Execute(pipePath == null ? downComposeCommand : GetPipeCommand(downComposeCommand, pipePath), out string? stdout, out int exitCode);
+            ShellFactory.GetShell().Execute(pipePath == null ? downComposeCommand : GetPipeCommand(downComposeCommand, pipePath), out string? error, out int exitCode);
 
             return true;
         }
@@ -263,7 +263,7 @@ public static class DockerController
         IShell shell;
         string dockerComposeFilePath;
         string upComposeCommand;
-        string stdout;
+        string error;
         int exitCode;
 
         switch (descriptor.RepositoryKind)
@@ -315,10 +315,10 @@ public static class DockerController
                 // state.
                 await StopDockerComposeAsync(descriptor, pipePath);
 
-                shell.Execute(pipePath == null ? upComposeCommand : GetPipeCommand(upComposeCommand, pipePath), out stdout, out exitCode);
+                shell.Execute(pipePath == null ? upComposeCommand : GetPipeCommand(upComposeCommand, pipePath), out error, out exitCode);
                 if (exitCode != 0)
                 {
-                    throw new Exception("Impossible to run docker compose : " + stdout);
+                    throw new Exception("Impossible to run docker compose : " + error);
                 }
 
                 Console.WriteLine(dockerComposeFilePath);
