@@ -349,17 +349,18 @@ public static class DockerController
         List<(string, string)> containerList = new();
         try
         {
-            using StreamReader fs = new StreamReader(dockerComposeYml);
+            using StreamReader reader = new StreamReader(dockerComposeYml);
             YamlStream stream = new();
-            stream.Load(fs);
+            stream.Load(reader);
             YamlMappingNode mapping = (YamlMappingNode)stream.Documents[0].RootNode;
             YamlMappingNode? services = (YamlMappingNode)mapping.Children[new YamlScalarNode("services")];
-            containerList.AddRange(services.Children
-                .Select(serviceNode => new { serviceNode, serviceName = ((YamlScalarNode)serviceNode.Key).Value })
-                .Select(x => new { x, serviceData = (YamlMappingNode)x.serviceNode.Value })
-                .Where(x => x.serviceData.Children.ContainsKey(new YamlScalarNode("image")))
-                .Select(x => new { x, image = ((YamlScalarNode)x.serviceData.Children[new YamlScalarNode("image")]).Value })
-                .Select(x => (x.x.x.serviceName!, x.image)));
+            containerList.AddRange(
+                from serviceNode in services.Children
+                let serviceName = ((YamlScalarNode)serviceNode.Key).Value
+                let serviceData = (YamlMappingNode)serviceNode.Value
+                where serviceData.Children.ContainsKey(new YamlScalarNode("image"))
+                let image = ((YamlScalarNode)serviceData.Children[new YamlScalarNode("image")]).Value
+                select (serviceName!, image));
         }
         catch (Exception e)
         {
