@@ -417,14 +417,12 @@ public static class DockerController
     public static async Task<IList<ContainerListResponse>> GetContainerByFilterAsync(Dictionary<string, IDictionary<string, bool>> filter)
     {
         await Initialize();
-        IList<ContainerListResponse>? containers = await DockerClient.Containers.ListContainersAsync(
+        return await DockerClient.Containers.ListContainersAsync(
             new ContainersListParameters()
             {
                 Filters = filter,
                 All = true,
             });
-
-        return containers;
     }
 
     /// <summary>
@@ -512,8 +510,7 @@ public static class DockerController
     internal static async Task<bool> StartExistingContainer(DockerContainerDescriptor descriptor)
     {
         await Initialize();
-        var result = await DockerClient.Containers.StartContainerAsync(descriptor.ContainerName, new ContainerStartParameters());
-        return result;
+        return await DockerClient.Containers.StartContainerAsync(descriptor.ContainerName, new ContainerStartParameters());
     }
     
     /// <summary>
@@ -825,10 +822,7 @@ public static class DockerController
     {
         await Initialize();
         Console.WriteLine("Stopping..");
-        bool result = await DockerClient.Containers.StopContainerAsync(containerId, new ContainerStopParameters());
-
-
-        return result;
+        return await DockerClient.Containers.StopContainerAsync(containerId, new ContainerStopParameters());
     }
 
     public static async Task CleanSafeAsync(DockerContainerDescriptor descriptor)
@@ -942,8 +936,7 @@ public static class DockerController
 
     public static async Task<IList<NetworkResponse>> ListNetworksAsync()
     {
-        IList<NetworkResponse>? result = await DockerClient.Networks.ListNetworksAsync(new NetworksListParameters());
-        return result;
+        return await DockerClient.Networks.ListNetworksAsync(new NetworksListParameters());
     }
 
     public static async Task<bool> IsNetworkExist(string networkName)
