@@ -41,11 +41,11 @@ namespace IxteTix.Configuration
             this._filePath = filePath;
             if (File.Exists(filePath))
             {
-                JsonSerializer<UnixRegistryData> loadSerialize = new JsonSerializer<UnixRegistryData>();
+                JsonSerializer<UnixRegistryData> loadSerializer = new JsonSerializer<UnixRegistryData>();
                 try
                 {
                     // A read failure is wrapped, so callers see one exception type for a bad file.
-                    this._registry = loadSerialize.ReadObject(filePath);
+                    this._registry = loadSerializer.ReadObject(filePath);
                 }
                 catch (Exception e)
                 {
