@@ -17,7 +17,7 @@ namespace IxteTix.Configuration
         private readonly string _cipherKey;
 
         /// <summary>
-        /// The constructor of the ConfigurationHandlerFile
+        /// The constructor of the FileConfigurationHandler.
         /// </summary>
         /// <param name="cipherData">Indicates whether to cipher the data. By default, it's false.</param>
         /// <param name="cipherKey">The key used for cipher data. By default, a built-in key is used</param>
