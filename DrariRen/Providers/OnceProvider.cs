@@ -147,17 +147,17 @@ public class OnceProvider : IMvnoProvider
     /// </summary>
     private (bool? isSuccess, T? result) MakeGetRequest<T>(string endPointUrl) where T : BaseRequestResult
     {
-        RestResponse? decoded = MakeGetRequest(endPointUrl);
-        bool? isSuccess = decoded?.IsSuccessStatusCode;
+        RestResponse? response = MakeGetRequest(endPointUrl);
+        bool? isSuccess = response?.IsSuccessStatusCode;
         // A body that is not valid JSON throws from the deserializer instead of returning a
         // failure.
-        var result = decoded?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(decoded.Content) : new BaseRequestResult();
+        var result = response?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
 
-        if (result == null || decoded == null) 
+        if (result == null || response == null) 
             return (isSuccess, result as T);
             
-        result.StatusCode = decoded.StatusCode; 
-        result.IsSuccessful = decoded.IsSuccessStatusCode;
+        result.StatusCode = response.StatusCode; 
+        result.IsSuccessful = response.IsSuccessStatusCode;
         return (isSuccess, result as T);
     }
 
@@ -200,15 +200,15 @@ public class OnceProvider : IMvnoProvider
     }
     private (bool? isSuccess, T?) MakePutRequest<T>(string endPointUrl, object? payload = null) where T : BaseRequestResult
     {
-        RestResponse? decoded = MakePutRequest(endPointUrl, payload);
-        bool? isSuccess = decoded?.IsSuccessStatusCode;
-        var result = decoded?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(decoded.Content) : new BaseRequestResult();
+        RestResponse? response = MakePutRequest(endPointUrl, payload);
+        bool? isSuccess = response?.IsSuccessStatusCode;
+        var result = response?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
 
-        if (result == null || decoded == null) 
+        if (result == null || response == null) 
             return (isSuccess, result as T);
             
-        result.StatusCode = decoded.StatusCode; 
-        result.IsSuccessful = decoded.IsSuccessStatusCode;
+        result.StatusCode = response.StatusCode; 
+        result.IsSuccessful = response.IsSuccessStatusCode;
         return (isSuccess, result as T);
     }
 
@@ -217,17 +217,17 @@ public class OnceProvider : IMvnoProvider
     /// </summary>
     private (bool? isSuccess, T?) MakePutRequestList<T>(string endPointUrl, object? payload = null) where T : List<BaseRequestResult>
     {
-        RestResponse? decoded = MakePutRequest(endPointUrl, payload);
-        bool? isSuccess = decoded?.IsSuccessStatusCode;
-        var result = decoded?.Content != null ? (List<BaseRequestResult>?)JsonConvert.DeserializeObject<T>(decoded.Content) : new List<BaseRequestResult>();
+        RestResponse? response = MakePutRequest(endPointUrl, payload);
+        bool? isSuccess = response?.IsSuccessStatusCode;
+        var result = response?.Content != null ? (List<BaseRequestResult>?)JsonConvert.DeserializeObject<T>(response.Content) : new List<BaseRequestResult>();
 
-        if (result == null || decoded == null) 
+        if (result == null || response == null) 
             return (isSuccess, result as T);
 
         foreach (var row in result)
         {
-            row.StatusCode = decoded.StatusCode; 
-            row.IsSuccessful = decoded.IsSuccessStatusCode;
+            row.StatusCode = response.StatusCode; 
+            row.IsSuccessful = response.IsSuccessStatusCode;
         }
         return (isSuccess, result as T);
     }
