@@ -151,7 +151,7 @@ public class OnceProvider : IMvnoProvider
         bool? isSuccess = response?.IsSuccessStatusCode;
         // A body that is not valid JSON throws from the deserializer instead of returning a
         // failure.
-        var result = response?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
+        var result = response?.Content != null ? JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
 
         if (result == null || response == null) 
             return (isSuccess, result as T);
@@ -189,7 +189,7 @@ public class OnceProvider : IMvnoProvider
             row.TotalSimCount = int.Parse(strCount);
         }
         
-        return (isSuccess, (result));
+        return (isSuccess, result);
     }
 
     private RestResponse? MakeGetRequest(string endPointUrl)
@@ -202,7 +202,7 @@ public class OnceProvider : IMvnoProvider
     {
         RestResponse? response = MakePutRequest(endPointUrl, payload);
         bool? isSuccess = response?.IsSuccessStatusCode;
-        var result = response?.Content != null ? (BaseRequestResult?)JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
+        var result = response?.Content != null ? JsonConvert.DeserializeObject<T>(response.Content) : new BaseRequestResult();
 
         if (result == null || response == null) 
             return (isSuccess, result as T);
@@ -219,7 +219,7 @@ public class OnceProvider : IMvnoProvider
     {
         RestResponse? response = MakePutRequest(endPointUrl, payload);
         bool? isSuccess = response?.IsSuccessStatusCode;
-        var result = response?.Content != null ? (List<BaseRequestResult>?)JsonConvert.DeserializeObject<T>(response.Content) : new List<BaseRequestResult>();
+        var result = response?.Content != null ? JsonConvert.DeserializeObject<T>(response.Content) : new List<BaseRequestResult>();
 
         if (result == null || response == null) 
             return (isSuccess, result as T);
