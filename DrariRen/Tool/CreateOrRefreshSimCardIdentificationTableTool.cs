@@ -39,20 +39,18 @@ public class CreateOrRefreshSimCardIdentificationTableTool : IExecutableTool
 
         // Example: 250 SIMs give 2 full pages of 100 and a last page of 50, so the loop runs pages
         // 1 to 3.
-        var pagingCount = (totalSim / 100);
+        var pageCount = (totalSim / 100);
         var lastPageCount = (totalSim % 100);
-        progress?.Report(new ExecutionProgress { Message = $"{pagingCount} page of 100 sim and a last query of {lastPageCount}", Percent = 5 });
+        progress?.Report(new ExecutionProgress { Message = $"{pageCount} page of 100 sim and a last query of {lastPageCount}", Percent = 5 });
 
-        var pageCount = pagingCount;
-
-        var simInformation = db.QueryCollection<SimCardIdentification>()
+        var storedImsis = db.QueryCollection<SimCardIdentification>()
             .ToList()
             .Select(x => x.Imsi)
             .ToList();
 
         // Compares counts only; a table of equal size holding different Imsis is still treated as
         // up to date.
-        if (simInformation.Count == totalSim)
+        if (storedImsis.Count == totalSim)
         {
             progress?.Report(new ExecutionProgress { Message = "DB Table has the same size than simCard Count -> NO UPDATE", Percent = 100, Success = true });
             return Task.CompletedTask;
@@ -67,7 +65,7 @@ public class CreateOrRefreshSimCardIdentificationTableTool : IExecutableTool
         // insert report.
         var percentageHelper = new PercentHelper(5, 98, pageCount.Value);
 
-        // Runs one page past pagingCount to pick up the remainder; when the total is an exact
+        // Runs one page past pageCount to pick up the remainder; when the total is an exact
         // multiple of 100 that extra page is still requested.
         for (var currentPage = 1; currentPage <= (pageCount + 1) && !cancellationToken.IsCancellationRequested; currentPage++)
         {
@@ -76,11 +74,11 @@ public class CreateOrRefreshSimCardIdentificationTableTool : IExecutableTool
             {
                 progress?.Report(percentageHelper.GetValue(currentPage));
                 resultTransaction.AddRange(information
-                    .Where(information => information.Imsi != null && information.Iccid != null && !simInformation.Contains(information.Imsi))
-                    .Select(information => new SimCardIdentification
+                    .Where(sim => sim.Imsi != null && sim.Iccid != null && !storedImsis.Contains(sim.Imsi))
+                    .Select(sim => new SimCardIdentification
                     {
-                        Iccid = information.Iccid!,
-                        Imsi = information.Imsi!
+                        Iccid = sim.Iccid!,
+                        Imsi = sim.Imsi!
                     })
                 );
             }
