@@ -27,7 +27,7 @@ public class GetConnectionStateTool : IExecutableTool
 
         // Any parameter that is not a SimIccidParameter, including null, stops the tool before the
         // provider is created.
-        if (parameters is not SimIccidParameter simparameter)
+        if (parameters is not SimIccidParameter simParameter)
         {
             progress?.Report(
                 new ExecutionProgress
@@ -39,7 +39,7 @@ public class GetConnectionStateTool : IExecutableTool
             return Task.CompletedTask;
         }
 
-        if (string.IsNullOrEmpty(simparameter.Iccid))
+        if (string.IsNullOrEmpty(simParameter.Iccid))
         {
             progress?.Report(
                 new ExecutionProgress
@@ -56,14 +56,14 @@ public class GetConnectionStateTool : IExecutableTool
         var provider = new OnceProvider();
 
         // A null result is reported as an unknown Iccid, whatever made the provider return null.
-        var ConnectionState = provider.GetConnectionState(simparameter.Iccid);
+        var connectionState = provider.GetConnectionState(simParameter.Iccid);
 
-        if (ConnectionState == null)
+        if (connectionState == null)
         {
             progress?.Report(
                 new ExecutionProgress
                 {
-                    Message = "Impossible to find sim with iccid " + simparameter.Iccid,
+                    Message = "Impossible to find sim with iccid " + simParameter.Iccid,
                     Success = false
                 }
             );
@@ -72,14 +72,14 @@ public class GetConnectionStateTool : IExecutableTool
         {
             // These lines use a string overload of Report rather than ExecutionProgress; only the
             // last line carries Percent and Success.
-            progress?.Report($"Iccid : '{simparameter.Iccid}'");
-            progress?.Report($"Connection state : '{ConnectionState.SimStatusString}'");
+            progress?.Report($"Iccid : '{simParameter.Iccid}'");
+            progress?.Report($"Connection state : '{connectionState.SimStatusString}'");
             // Location and Country may be absent; the null-conditional chain leaves empty text
             // instead of throwing.
-            progress?.Report($"Country : '{ConnectionState.Location?.Country?.Name}' ({ConnectionState.Location?.Country?.IsoCode})");
-            progress?.Report($"Longitude : '{ConnectionState.Location?.Country?.Longitude}'");
-            progress?.Report($"Latitude : '{ConnectionState.Location?.Country?.Latitude}'");
-            progress?.Report(new ExecutionProgress{ Message = $"Operator : '{ConnectionState.Location?.Operator?.Name}'", Percent = 100, Success = true });
+            progress?.Report($"Country : '{connectionState.Location?.Country?.Name}' ({connectionState.Location?.Country?.IsoCode})");
+            progress?.Report($"Longitude : '{connectionState.Location?.Country?.Longitude}'");
+            progress?.Report($"Latitude : '{connectionState.Location?.Country?.Latitude}'");
+            progress?.Report(new ExecutionProgress{ Message = $"Operator : '{connectionState.Location?.Operator?.Name}'", Percent = 100, Success = true });
         }
 
         return Task.CompletedTask;

@@ -28,7 +28,7 @@ public class GetSimInformationTool : IExecutableTool
         );
 
         // A missing or wrong-type parameter ends the run with Success false and no provider call.
-        if (parameters is not SimIccidParameter simparameter)
+        if (parameters is not SimIccidParameter simParameter)
         {
             progress?.Report(
                 new ExecutionProgress
@@ -41,7 +41,7 @@ public class GetSimInformationTool : IExecutableTool
         }
 
         // An empty Iccid is rejected together with null, since the provider lookup needs a value.
-        if (string.IsNullOrEmpty(simparameter.Iccid))
+        if (string.IsNullOrEmpty(simParameter.Iccid))
         {
             progress?.Report(
                 new ExecutionProgress
@@ -59,14 +59,14 @@ public class GetSimInformationTool : IExecutableTool
 
         // Null here is the only not-found signal; the tool does not separate an unknown Iccid from
         // a failed call.
-        var simInformation = provider.GetSimInformation(simparameter.Iccid);
+        var simInformation = provider.GetSimInformation(simParameter.Iccid);
 
         if (simInformation == null)
         {
             progress?.Report(
                 new ExecutionProgress
                 {
-                    Message = "Impossible to find sim card with iccid " + simparameter.Iccid,
+                    Message = "Impossible to find sim card with iccid " + simParameter.Iccid,
                     Success = false
                 }
             );

@@ -26,7 +26,7 @@ public class GetSimUsageByDateTool : IExecutableTool
             }
         );
 
-        if (parameters is not GetSimUsageByDateParameter simparameter)
+        if (parameters is not GetSimUsageByDateParameter simParameter)
         {
             progress?.Report(
                 new ExecutionProgress
@@ -40,9 +40,9 @@ public class GetSimUsageByDateTool : IExecutableTool
 
         // DateTime.MinValue is the default of an unset DateTime, so it is treated as a missing
         // date; the range order itself is not checked.
-        if (string.IsNullOrEmpty(simparameter.Iccid)
-            || simparameter.StartDate <= DateTime.MinValue
-            || simparameter.EndDate <= DateTime.MinValue)
+        if (string.IsNullOrEmpty(simParameter.Iccid)
+            || simParameter.StartDate <= DateTime.MinValue
+            || simParameter.EndDate <= DateTime.MinValue)
         {
             progress?.Report(
                 new ExecutionProgress {
@@ -59,23 +59,23 @@ public class GetSimUsageByDateTool : IExecutableTool
 
         // The dates are passed through unchanged; the provider decides how the range bounds are
         // interpreted. A failed request comes back flagged unsuccessful rather than null.
-        var SimUsageByDate = provider.GetSimUsageByDate(simparameter.Iccid, simparameter.StartDate, simparameter.EndDate);
+        var simUsageByDate = provider.GetSimUsageByDate(simParameter.Iccid, simParameter.StartDate, simParameter.EndDate);
 
-        if(SimUsageByDate?.IsSuccessful != true)
+        if(simUsageByDate?.IsSuccessful != true)
         {
             progress?.Report(
                 new ExecutionProgress { 
-                    Message = "Impossible to find sim with iccid " + simparameter.Iccid,
+                    Message = "Impossible to find sim with iccid " + simParameter.Iccid,
                     Success = false
                 }
             );
         } else
         {
-            progress?.Report(new ExecutionProgress { Message = "Iccid : '" + simparameter.Iccid + "'" });
+            progress?.Report(new ExecutionProgress { Message = "Iccid : '" + simParameter.Iccid + "'" });
             // A null day list still ends in success, with only the Iccid line reported.
-            if (SimUsageByDate.DailyUsageList != null)
+            if (simUsageByDate.DailyUsageList != null)
             {
-                foreach (var item in SimUsageByDate.DailyUsageList)
+                foreach (var item in simUsageByDate.DailyUsageList)
                 {
                     // Volume appears both on the date line and on its own line; Usage may be null
                     // and then prints empty.

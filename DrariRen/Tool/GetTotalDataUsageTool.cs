@@ -27,7 +27,7 @@ public class GetTotalDataUsageTool : IExecutableTool
         );
 
         // The parameter type is the same single-Iccid type shared by the other per-SIM tools.
-        if (parameters is not SimIccidParameter simparameter)
+        if (parameters is not SimIccidParameter simParameter)
         {
             progress?.Report(
                 new ExecutionProgress
@@ -39,7 +39,7 @@ public class GetTotalDataUsageTool : IExecutableTool
             return Task.CompletedTask;
         }
 
-        if (string.IsNullOrEmpty(simparameter.Iccid))
+        if (string.IsNullOrEmpty(simParameter.Iccid))
         {
             progress?.Report(
                 new ExecutionProgress
@@ -56,25 +56,25 @@ public class GetTotalDataUsageTool : IExecutableTool
         var provider = new OnceProvider();
 
         // A null result is reported as an unknown Iccid and ends with Success false.
-        var TotalDataUsage = provider.GetTotalDataUsage(simparameter.Iccid);
+        var totalDataUsage = provider.GetTotalDataUsage(simParameter.Iccid);
 
-        if (TotalDataUsage == null)
+        if (totalDataUsage == null)
         {
             progress?.Report(
                 new ExecutionProgress
                 {
-                    Message = "Impossible to find sim with iccid " + simparameter.Iccid,
+                    Message = "Impossible to find sim with iccid " + simParameter.Iccid,
                     Success = false
                 }
             );
         }
         else
         {
-            progress?.Report(new ExecutionProgress { Message = "Iccid : '" + simparameter.Iccid + "'" });
+            progress?.Report(new ExecutionProgress { Message = "Iccid : '" + simParameter.Iccid + "'" });
             // Remaining volume and total added volume are printed as the provider returns them,
             // without unit conversion.
-            progress?.Report(new ExecutionProgress { Message = $"Volume : '{TotalDataUsage.RemainingVolumeDouble}'" });
-            progress?.Report(new ExecutionProgress { Message = $"Total Volume : '{TotalDataUsage.TotalAddedVolumeDouble}' ", Percent = 100, Success = true });
+            progress?.Report(new ExecutionProgress { Message = $"Volume : '{totalDataUsage.RemainingVolumeDouble}'" });
+            progress?.Report(new ExecutionProgress { Message = $"Total Volume : '{totalDataUsage.TotalAddedVolumeDouble}' ", Percent = 100, Success = true });
         }
 
         return Task.CompletedTask;
