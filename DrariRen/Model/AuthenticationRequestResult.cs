@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace DrariRen.Model;
 
 /// <summary>
-/// Token response; the lifetime is counted from the time of the last request.
+/// Token response; the lifetime is counted from when this result was built.
 /// </summary>
 public class AuthenticationRequestResult : BaseRequestResult
 {

@@ -6,8 +6,8 @@ using DrariRen.Tool.Parameter;
 namespace DrariRen.Tool;
 
 /// <summary>
-/// Reports the stored details of one SIM given its Iccid; every field goes out as its own progress
-/// message.
+/// Reports the carrier's details of one SIM given its Iccid; every field goes out as its own
+/// progress message.
 /// </summary>
 public class GetSimInformationTool : IExecutableTool
 {
