@@ -18,42 +18,42 @@ namespace BeldeFen.VerneMq
     {
         public void AddCredential(MqttCredentialRules credentials)
         {
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var context = IdbContextFactory.Implementation.MakeContext();
 
             if (HasCredential(credentials.Client))
             {
                 throw new Exception($"Credential already exist for client {credentials.Client}");
             }
 
-            srcContet.Insert(MakeRbacEntity(credentials));
+            context.Insert(MakeRbacEntity(credentials));
         }
 
         public void AddCredentials(IEnumerable<MqttCredentialRules> credentials
             , IProgress<ExecutionProgress>? progress = null
             , CancellationToken cancellationToken = default)
         {
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var context = IdbContextFactory.Implementation.MakeContext();
 
             // Deferred query over the input; it is enumerated again in both database queries and
             // in batching.
             var clientIds = credentials.Select(v => v.Client);
             // Checks the whole input against stored ids first, so a conflict rejects the batch
             // before any row is written.
-            if (srcContet.QueryCollection<VerneMqRbacEntity>().Any(v => clientIds.Contains(v.ClientId)))
+            if (context.QueryCollection<VerneMqRbacEntity>().Any(v => clientIds.Contains(v.ClientId)))
             {
-                var conflictedCredentials = srcContet.QueryCollection<VerneMqRbacEntity>().Where(v => clientIds.Contains(v.ClientId)).ToList();
+                var conflictedCredentials = context.QueryCollection<VerneMqRbacEntity>().Where(v => clientIds.Contains(v.ClientId)).ToList();
                 throw new Exception($"Credential already exist for clients {string.Join(", ", conflictedCredentials.Select(v => v.ClientId))}");
             }
 
             // Inserts in groups of 100, so 250 credentials take 3 steps: 100, 100, then 50.
-            var batchs = credentials.Batch(100).ToList();
-            progress?.Report($"Insertions will be done in {batchs.Count} steps");
+            var batches = credentials.Batch(100).ToList();
+            progress?.Report($"Insertions will be done in {batches.Count} steps");
 
             int steps = 0;
             // Maps steps 0 to batch count onto 0 to 100 percent; with 4 batches each step adds
             // about 25.
-            var step = new PercentHelper(0, 100, batchs.Count);
-            foreach (var batch in batchs)
+            var percent = new PercentHelper(0, 100, batches.Count);
+            foreach (var batch in batches)
             {
                 // Cancellation is only checked between batches; groups already inserted stay
                 // stored.
@@ -62,11 +62,11 @@ namespace BeldeFen.VerneMq
                     return;
                 }
 
-                srcContet.InsertAll(batch.Select(MakeRbacEntity));
+                context.InsertAll(batch.Select(MakeRbacEntity));
                 progress?.Report(new ExecutionProgress() 
                 { 
                     Message= $"Insert {batch.Count()} credentials",
-                    Percent = step.GetValue(++steps)
+                    Percent = percent.GetValue(++steps)
                 });
             }
         }
@@ -88,8 +88,8 @@ namespace BeldeFen.VerneMq
 
         public bool HasCredential(string client)
         {
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
-            return srcContet.QueryCollection<VerneMqRbacEntity>().Any(v => v.ClientId == client);
+            using var context = IdbContextFactory.Implementation.MakeContext();
+            return context.QueryCollection<VerneMqRbacEntity>().Any(v => v.ClientId == client);
         }
 
         public bool HasCredential(MqttCredentialRules credential)
@@ -99,26 +99,26 @@ namespace BeldeFen.VerneMq
 
         public void UpdateRules(string client, List<TopicPattern> publish, List<TopicPattern> subscribe)
         {
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var context = IdbContextFactory.Implementation.MakeContext();
             // An unknown client is silently ignored rather than reported.
-            var srcValue = srcContet.QueryCollection<VerneMqRbacEntity>().FirstOrDefault(v => v.ClientId == client);
-            if (srcValue == null)
+            var entity = context.QueryCollection<VerneMqRbacEntity>().FirstOrDefault(v => v.ClientId == client);
+            if (entity == null)
             {
                 return;
             }
 
-            srcValue.PublishTopics = publish;
-            srcValue.SubscribeTopics = subscribe;
+            entity.PublishTopics = publish;
+            entity.SubscribeTopics = subscribe;
             // Writes only the two permission columns, leaving the password hash and identity
             // untouched.
-            srcContet.Update(srcValue, new List<string> { nameof(VerneMqRbacEntity.PublishTopics), nameof(VerneMqRbacEntity.SubscribeTopics) });
+            context.Update(entity, new List<string> { nameof(VerneMqRbacEntity.PublishTopics), nameof(VerneMqRbacEntity.SubscribeTopics) });
         }
 
         public void ClearCredentials()
         {
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
+            using var context = IdbContextFactory.Implementation.MakeContext();
             // Drops the whole credential table, removing every client at once.
-            srcContet.DropCollection<VerneMqRbacEntity>();
+            context.DropCollection<VerneMqRbacEntity>();
         }
 
         public void RemoveCredential(MqttCredentialRules credential)
@@ -134,8 +134,8 @@ namespace BeldeFen.VerneMq
                 return;
             }
 
-            using var srcContet = IdbContextFactory.Implementation.MakeContext();
-            srcContet.RemoveOne<VerneMqRbacEntity>(v => v.ClientId == client);
+            using var context = IdbContextFactory.Implementation.MakeContext();
+            context.RemoveOne<VerneMqRbacEntity>(v => v.ClientId == client);
         }
     }
 }
