@@ -40,8 +40,8 @@ namespace ObroTor.Security
         }
         private byte[] _computeSha512Hash(string data)
         {
-            using var sha256 = SHA512.Create();
-            return sha256.ComputeHash(Encoding.UTF8.GetBytes(data));
+            using var sha512 = SHA512.Create();
+            return sha512.ComputeHash(Encoding.UTF8.GetBytes(data));
         }
         
         public string ComputeSha256Hash(string rawData)

@@ -67,7 +67,7 @@ namespace ObroTor.Transaction
             if (transaction.Version != TransactionProtocolVersion.Version1)
             {
                 _logger.Debug($"Version not supported : {transaction.Version}");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionVersionNotSupported);
+                return (serializedPayload: null!, TransactionStatus.TransactionVersionNotSupported);
             }
 
             var (encodedPayload, payloadSignature) = GetPayloadAndSignature(transaction.EncodedSignedPayload);
@@ -79,7 +79,7 @@ namespace ObroTor.Transaction
                 _logger.Debug("Ref : " + payloadSignature);
                 _logger.Debug("Payload : " + encodedPayload);
 
-                return (unsignedTransaction: null!, TransactionStatus.TransactionInvalidPublicSignature);
+                return (serializedPayload: null!, TransactionStatus.TransactionInvalidPublicSignature);
             }
 
             var decodedPayload = DecodeProtectedPayload(encodedPayload);
@@ -87,7 +87,7 @@ namespace ObroTor.Transaction
             if (decodedPayload == null)
             {
                 _logger.Debug("FailedToDeserializeProtectedPayload");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionFailedToDeserializeProtectedPayload);
+                return (serializedPayload: null!, TransactionStatus.TransactionFailedToDeserializeProtectedPayload);
             }
 
             if (!string.Equals(GetTimePrint(decodedPayload.Date), decodedPayload.TimePrint))
@@ -96,7 +96,7 @@ namespace ObroTor.Transaction
             if (!IsValidTime(decodedPayload.Date))
             {
                 _logger.Debug("InvalidTime");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionInvalidTime);
+                return (serializedPayload: null!, TransactionStatus.TransactionInvalidTime);
             }
 
             return (decodedPayload.SerializedPayload, TransactionStatus.TransactionSuccess);
@@ -151,20 +151,20 @@ namespace ObroTor.Transaction
             if (string.IsNullOrEmpty(transaction.TerminalId))
             {
                 _logger.Debug("Terminal Id can not be null or empty");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionTerminalNotFound);
+                return (serializedPayload: null!, TransactionStatus.TransactionTerminalNotFound);
             }
 
             var terminal = _terminalSecurityProvider.Value.GetTerminal(transaction.TerminalId);
             if (terminal == null || terminal.State != TerminalState.Enabled)
             {
                 _logger.Debug("No terminal or not enabled");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionTerminalNotFound);
+                return (serializedPayload: null!, TransactionStatus.TransactionTerminalNotFound);
             }
 
             if (transaction.Version != TransactionProtocolVersion.Version1)
             {
                 _logger.Debug("Version Unknown");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionVersionNotSupported);
+                return (serializedPayload: null!, TransactionStatus.TransactionVersionNotSupported);
             }
 
             var (encodedPayload, payloadSignature) = GetPayloadAndSignature(transaction.EncodedSignedPayload);
@@ -176,7 +176,7 @@ namespace ObroTor.Transaction
                 _logger.Debug("Ref : " + payloadSignature);
                 _logger.Debug("Payload : " + encodedPayload);
 
-                return (unsignedTransaction: null!, TransactionStatus.TransactionInvalidPublicSignature);
+                return (serializedPayload: null!, TransactionStatus.TransactionInvalidPublicSignature);
             }
 
 
@@ -184,7 +184,7 @@ namespace ObroTor.Transaction
             if (decodedPayload == null)
             {
                 _logger.Debug("Failed to deserialize");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionFailedToDeserializeProtectedPayload);
+                return (serializedPayload: null!, TransactionStatus.TransactionFailedToDeserializeProtectedPayload);
             }
 
 
@@ -195,7 +195,7 @@ namespace ObroTor.Transaction
             if (!IsValidTime(decodedPayload.Date))
             {
                 _logger.Debug("InvalidTime");
-                return (unsignedTransaction: null!, TransactionStatus.TransactionInvalidTime);
+                return (serializedPayload: null!, TransactionStatus.TransactionInvalidTime);
             }
 
 
