@@ -32,5 +32,5 @@ public static class ApplicationRemoteClientFactory
     /// <summary>
     /// The function to create a remote client.
     /// </summary>
-    private static Func<string, string, IApplicationRemoteClient> _makeRemoteClient = (v, x) => new ApplicationRemoteClient(v, x);
+    private static Func<string, string, IApplicationRemoteClient> _makeRemoteClient = (baseUrl, terminalId) => new ApplicationRemoteClient(baseUrl, terminalId);
 }

@@ -22,5 +22,5 @@ public static class TerminalRemoteClientFactory
     /// <summary>
     /// The default uses a 5000 ms timeout, half the application client's default.
     /// </summary>
-    private static Func<string, ITerminalRemoteClient> _makeRemoteClient = (v) => new TerminalApiRemoteClient(v);
+    private static Func<string, ITerminalRemoteClient> _makeRemoteClient = (baseUrl) => new TerminalApiRemoteClient(baseUrl);
 }
