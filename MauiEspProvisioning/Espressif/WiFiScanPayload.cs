@@ -44,7 +44,7 @@ namespace Espressif
             msg_ = other.msg_;
             status_ = other.status_;
             // The active payload is cloned, not shared, so changes to the copy's payload leave the
-            // original alone. Msg and Status are enums and copy by value.
+            // source alone. Msg and Status are enums and copy by value.
             switch (other.PayloadCase) {
               case PayloadOneofCase.CmdScanStart:
                 CmdScanStart = other.CmdScanStart.Clone();
