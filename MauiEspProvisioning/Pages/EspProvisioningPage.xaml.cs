@@ -51,7 +51,7 @@ public partial class EspProvisioningPage : ContentPage
     [ObservableProperty] private string _internalErrorText;
     [ObservableProperty] private string _unknownErrorText;
     [ObservableProperty] private string _failedToGetWiFiStatus;
-    [ObservableProperty] private string _acceptContextAccessText;
+    [ObservableProperty] private string _acceptContactAccessText;
     [ObservableProperty] private string _authFailed;
     [ObservableProperty] private string _networkNotFound;
     [ObservableProperty] private string _deviceDisconnected;
@@ -76,12 +76,12 @@ public partial class EspProvisioningPage : ContentPage
     {
     }
 
-    public EspProvisioningPage(string parameter, bool isInternetCheckNeeded)
+    public EspProvisioningPage(string gatewaySerialNumber, bool isInternetCheckNeeded)
     {
         InitializeComponent();
         CheckInternetIsmStatusIndicator.IsVisible = isInternetCheckNeeded;
         CheckInternetLabel.IsVisible = isInternetCheckNeeded;
-        _gatewaySn = parameter;
+        _gatewaySn = gatewaySerialNumber;
         _isInternetCheckNeeded = isInternetCheckNeeded;
         RetryButton.IsVisible = false;
         ReloadI18N();
@@ -97,7 +97,7 @@ public partial class EspProvisioningPage : ContentPage
         SendWiFiConfigurationText = Translate(nameof(MauiEspProvisioningText.BlePairing_SendWiFiConfiguration));
         ApplyWiFiConfigurationText = Translate(nameof(MauiEspProvisioningText.BlePairing_ApplyWiFiConfiguration));
         TryAgainText = Translate(nameof(MauiEspProvisioningText.TryAgain));
-        AcceptContextAccessText = Translate(nameof(MauiEspProvisioningText.AcceptContactAccess));
+        AcceptContactAccessText = Translate(nameof(MauiEspProvisioningText.AcceptContactAccess));
         ConfirmWiFiConfigurationText =
             SimpleI18nProvider.Instance.GetText<MauiEspProvisioningText>()
                 .BlePairing_ConfirmWiFiConfiguration;
@@ -489,21 +489,21 @@ public partial class EspProvisioningPage : ContentPage
                 if (string.IsNullOrWhiteSpace(errorMessage))
                     return ProvisioningFailedText;
                 
-                var s = new Dictionary<string, string>
+                var errorTexts = new Dictionary<string, string>
                 {
                     {"Failed to create session", FailedToCreateSession},
                     {"Failed to get WiFi Networks", FailedToGetWiFiNetworks},
                     {"Failed to send WiFi credentials to device", FailedToSendCredentials},
                     {"Failed to apply WiFi credentials", FailedToApplyCredentials},
                     {"Failed to get WiFi status", FailedToGetWiFiStatus},
-                    {"You must accept contact access", AcceptContextAccessText},
+                    {"You must accept contact access", AcceptContactAccessText},
                     {"AuthFailed", AuthFailed},
                     {"NetworkNotFound", NetworkNotFound},
                     {"DeviceDisconnected", DeviceDisconnected},
                     {"Unknown", ProvisioningFailedText}
                 };
                 
-                return s.GetValueOrDefault(errorMessage, errorMessage);
+                return errorTexts.GetValueOrDefault(errorMessage, errorMessage);
             }
 
             RetryButton.IsVisible = true;
