@@ -94,9 +94,9 @@ public partial class WiFiSelectionPage : ContentPage
             await this.ShowPopupMessageAsync(NoWiFiNetworkText + ". " + AcceptContactAccessText + ".", false);
         }
         
-        foreach (var e in wiFis)
+        foreach (var accessPoint in wiFis)
         {
-            AvailableWiFiAccessPoints.Add(WiFiAccessPointViewModel.FromModel(e));
+            AvailableWiFiAccessPoints.Add(WiFiAccessPointViewModel.FromModel(accessPoint));
         }
 
         IsScanning = false;
