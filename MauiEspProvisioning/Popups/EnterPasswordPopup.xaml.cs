@@ -5,9 +5,7 @@ using PrirerenStd.I18n;
 using SelneNix.Controls.NeoControls;
 using SelneNix.I18nText;
 using SelneNix.Utils;
-using Application = Microsoft.Maui.Controls.Application;
 using Page = Microsoft.Maui.Controls.Page;
-using View = Microsoft.Maui.Controls.BindableObject;
 
 namespace MauiEspProvisioning.Popups;
 
