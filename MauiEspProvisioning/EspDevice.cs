@@ -74,7 +74,7 @@ public class EspDevice
             var service = (await BluetoothDevice.Gatt.GetPrimaryServicesAsync(PrimaryServiceUuid)).Single();
             foreach (var characteristic in await service.GetCharacteristicsAsync())
             {
-                if (await characteristic.GetDescriptorAsync((ushort)0x2901) is { } description)
+                if (await characteristic.GetDescriptorAsync(0x2901) is { } description)
                 {
                     _endpoints[Encoding.UTF8.GetString(await description.ReadValueAsync())] = characteristic;
                 }
