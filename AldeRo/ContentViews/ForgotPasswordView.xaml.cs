@@ -59,7 +59,7 @@ public partial class ForgotPasswordView : ContentView
         // is never empty.
         string login = LoginEntry.Text.ToLower().Trim();
         var result = BlazorApplicationService.Instance.TrySendResetPassword(login);
-        if (result.Item1)
+        if (result.success)
         {
             await this.ShowPopupMessageAsync(ResetPasswordSentText);
             // Raised only after the popup call completes, so the confirmation comes before the
@@ -72,7 +72,7 @@ public partial class ForgotPasswordView : ContentView
 
             // A message containing "InternalServerError" is replaced by the translated text. Other
             // messages are shown as returned.
-            if (result.Item2.Contains("InternalServerError"))
+            if (result.message.Contains("InternalServerError"))
             {
                 error = InternalServerErrorText;
             }
@@ -81,7 +81,7 @@ public partial class ForgotPasswordView : ContentView
             // the popup always gives a reason.
             if (string.IsNullOrWhiteSpace(error))
             {
-                error = result.Item2;
+                error = result.message;
             }
             await this.ShowPopupMessageAsync(ResetFailedText + " : "+ error);
             await StandardAnimations.FailAnimation(ResetButton, 0.3, 500d);

@@ -84,25 +84,25 @@ public partial class LoginView
             return;
         }
 
-        var errID = "";
+        var reason = "";
         // Errors are matched by substring, so any message containing one of these keys gets the
         // translated text.
         if (error.Contains("BadCredentials"))
         {
-            errID = BadCredentialsText;
+            reason = BadCredentialsText;
         }
         else if (error.Contains("InternalServerError"))
         {
-            errID = InternalServerErrorText;
+            reason = InternalServerErrorText;
         }
 
         // An error that matches neither key is shown as the raw service text rather than a blank
         // reason.
-        if (string.IsNullOrWhiteSpace(errID))
+        if (string.IsNullOrWhiteSpace(reason))
         {
-            errID = error;
+            reason = error;
         }
-        await this.ShowPopupMessageAsync(LoginFailedText + " : " + errID);
+        await this.ShowPopupMessageAsync(LoginFailedText + " : " + reason);
         await StandardAnimations.FailAnimation(ConnectionButton, 0.3, 500);
     }
 

@@ -84,7 +84,7 @@ public partial class WebViewPage : ContentPage
         }
     }
 
-    private async void _provisioningPage_ProvisioningFinished(bool obj)
+    private async void _provisioningPage_ProvisioningFinished(bool success)
     {
         // The reference is cleared before popping so a finished provisioning page is not held
         // after it leaves the stack.
